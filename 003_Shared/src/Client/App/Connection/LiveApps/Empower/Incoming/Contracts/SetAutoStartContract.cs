@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+/// <summary>
+/// Flag for starting automatically.
+/// </summary>
+public class SetAutoStartContract
+{
+    [JsonPropertyName("autoStart")] public bool AutoStart { get; set; }
+}

@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc
+{
+    public class ExistingProfileResultContract
+    {
+        [JsonPropertyName("name")]
+        public string Name { get; set; }
+    }
+}

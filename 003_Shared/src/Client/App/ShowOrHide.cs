@@ -1,0 +1,10 @@
+namespace Shared.Client.App;
+
+/// <summary>
+/// Visibility choice.
+/// </summary>
+public enum ShowOrHide
+{
+	Show,
+	Hide,
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.DeviceClaims.Implementations;
+
+public class SystemTimeProvider : ITimeProvider
+{
+    public DateTime UtcNow => DateTime.UtcNow;
+}

@@ -1,0 +1,15 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+public class DisplayMessageAction : UserAction
+{
+    public DisplayMessageAction(string id, string message, string groupId) : base(id, message, null, groupId, false)
+    {
+    }
+
+    public override string ToString()
+    {
+        return "Message: " + (Message ?? "null");
+    }
+
+    public override string Type => "displayMessage";
+}

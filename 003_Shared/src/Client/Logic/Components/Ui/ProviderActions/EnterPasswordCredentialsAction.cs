@@ -1,0 +1,17 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+public class EnterPasswordCredentialsAction : UserAction
+{
+    public RemedyProperties RemedyProperties { get; }
+
+    public string Password { get; set; }
+
+    public override string ToString()
+    {
+        return $"RemedyProperties: {RemedyProperties}, Message: {Message ?? "null"}, Password: {Password}";
+    }
+
+    public override string Type => "enterPasswordCredentials";
+}

@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using Shared.Client.App.Interfaces;
+using Shared.Service.Exceptions;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+public abstract class OnboardingLoginAction : LoginAction
+{
+    public override Task ServiceResponseAsync(IConfiguratorManager configurationManager)
+    {
+        throw new OnboardingProviderNotSupportedException("On-boarding with two-factor authentication is not supported");
+    }
+}

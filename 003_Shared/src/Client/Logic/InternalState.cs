@@ -1,0 +1,49 @@
+using System.Threading.Tasks;
+using Shared.Base.Types;
+
+namespace Shared.Client.Logic
+{
+    public interface IInternalState
+    {
+        Task ProcessAsync(Time currentTime);
+        Task<bool> DoTransitionAsync(IInternalState newState);
+    }
+
+    public interface IStateLogic
+    {
+        Task PrepareStateAsync(IInternalState internalState);
+        Task DiscardStateAsync(IInternalState internalState);
+    }
+
+    /// <summary>
+    /// Base for stage objects; each stage decides which stage may follow it.
+    /// </summary>
+    public abstract class InternalState<T> : IInternalState where T : IStateLogic
+    {
+        protected readonly T Logic;
+
+        public abstract Task ProcessAsync(Time currentTime);
+        protected abstract bool IsValidTransition(IInternalState newState);
+
+        internal InternalState(T logic)
+        {
+            Logic = logic;
+        }
+
+        /// <summary>
+        /// Returns false without side effects on an invalid target; otherwise the old stage is
+        /// discarded before the new one is prepared.
+        /// </summary>
+        public async Task<bool> DoTransitionAsync(IInternalState newState)
+        {
+            if (!IsValidTransition(newState))
+            {
+                return false;
+            }
+
+            await Logic.DiscardStateAsync(this).ConfigureAwait(false);
+            await Logic.PrepareStateAsync(newState);
+            return true;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Http;
+
+public class HttpResponseMessage(string message)
+{
+    public string Message { get; } = message;
+}

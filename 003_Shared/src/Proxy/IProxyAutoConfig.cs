@@ -1,0 +1,7 @@
+namespace Shared.Proxy;
+
+public interface IProxyAutoConfig
+{
+    void SetOsProxyConfig(OsProxyConfig config);
+    OsProxyConfig GetOsProxyConfig();
+}

@@ -1,0 +1,10 @@
+namespace Shared.Telemetry.Uplink;
+
+/// <summary>
+/// Records why spooled telemetry was dropped: age limit or size limit.
+/// </summary>
+public enum SpoolDropReason
+{
+    Ttl,
+    SizeLimit
+}
