@@ -1,20 +1,21 @@
 namespace Stratus.WindowsClient.Application;
 
 using System;
+using Debug = Shared.Debug;
 using System.Collections.Generic;
 using System.IO.Pipes;
 using System.Runtime.Versioning;
 using System.Threading.Tasks;
-using Client.Logic.Factory;
-using Client.Logic.Components.AutoUpdate;
-using Client.DeviceClaims.Implementations;
+using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.DeviceClaims.Implementations;
 using SettingsManagement;
 using SystemInformation.DeviceId;
 using Updater;
 using Interfaces;
 using SystemInformation;
 using SystemInformation.Script;
-using Client.App;
+using Shared.Client.App;
 using Shared.Client.DeviceClaims;
 using static Shared.Client.Logic.Components.AutoUpdate.NullVersionUpdateLogic;
 using Shared.Service.Interfaces;

@@ -1,6 +1,7 @@
 namespace Stratus.WindowsClient.Application;
 
 using System;
+using Debug = Shared.Debug;
 using System.Collections.Generic;
 using System.IO.Pipes;
 using Interfaces;
@@ -8,27 +9,26 @@ using Plap;
 using SettingsManagement;
 using System.Threading;
 using System.Threading.Tasks;
-using Client.App;
-using Client.App.Interfaces;
-using Client.DeviceClaims.Implementations;
-using Client.Logic.Factory;
+using Shared.Client.App;
+using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims.Implementations;
+using Shared.Client.Logic.Factory;
 using WindowsUtils.Registry;
 using WindowsUtils.Pipe;
 using Resources;
+using Stratus.WindowsClient.SystemInformation;
 using Stratus.WindowsClient.SystemInformation.DeviceId;
 using Stratus.WindowsClient.Plap.Configuration;
 using Stratus.WindowsClient.SystemInformation.Script;
-using Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Microsoft.Win32;
-using Client.Logic.Components;
-using Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components;
+using Shared.Client.Logic.Components.Ui;
 using Plap.Login;
 using Plap.Factory;
 using Shared.Client.Service;
 using Shared.Service.Interfaces;
 using Shared.Client.App.Configuration;
-using static Shared.Client.Logic.Messages.BaseMessages;
-using static Shared.Client.Logic.Messages.MessageManager;
 
 /// <summary>
 /// Pre-logon access service: runs as a Windows service before user logon and starts per-login UI

@@ -1,16 +1,13 @@
 namespace Stratus.WindowsClient.Application;
 
-using Xml.Options;
 using System;
+using Debug = Shared.Debug;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Threading;
 using System.Threading.Tasks;
-using Constants;
 using Interfaces;
-using Model;
 using Shared.Service.Interfaces;
-using UI;
 using External;
 using SystemInformation.DeviceId;
 using Shared.Debug.Interfaces;
@@ -18,22 +15,19 @@ using Shared.Cryptography;
 using Shared.Debug;
 using Shared.Utility;
 using Shared.Proxy;
-using Client.App.Interfaces;
-using Client.App.Configuration;
-using Client.DeviceClaims.Implementations;
-using Client.Logic.Factory;
-using Client.Logic.Components.AutoUpdate;
+using Shared.Client.App.Interfaces;
+using Shared.Client.App.Configuration;
+using Shared.Client.DeviceClaims.Implementations;
+using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Stratus.WindowsClient.Proxy;
-using ProcessCommunication;
 using Options;
 using SettingsManagement;
-using Regional;
 using SystemInformation;
 using SystemInformation.Script;
-using Telemetry;
-using Client.Logic.Components.Ui;
-using Client.Service;
-using Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Service;
+using Shared.Client.Logic.Components.Ui.Types;
 using Stratus.WindowsClient.Migration;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.FIDO2;
@@ -229,8 +223,8 @@ public class ProxyApplication : IWindowsApplication
         string pipeName = GetUiPipeName(pipeArgs);
 
         IServiceListenerFactory serviceListenerFactory = new PipeServiceListenerFactory(pipeName, true, config.LogicFactory.EmpowerLiveAppFactory).WithDebugWebsocketOverride(useWebsocket, true, config.LogicFactory.EmpowerLiveAppFactory);
-        Client.App.App.RegisterAppExceptionHandler();
-        await using Client.App.App app = new(config.LogicFactory, serviceListenerFactory);
+        Shared.Client.App.App.RegisterAppExceptionHandler();
+        await using Shared.Client.App.App app = new(config.LogicFactory, serviceListenerFactory);
         await app.RunUntilExit().ConfigureAwait(false);
     }
 

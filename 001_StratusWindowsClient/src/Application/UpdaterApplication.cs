@@ -2,7 +2,7 @@ namespace Stratus.WindowsClient.Application;
 
 using System.Diagnostics;
 using System.Threading.Tasks;
-using Client.Logic.Factory;
+using Shared.Client.Logic.Factory;
 using Interfaces;
 using Shared.Service.Interfaces;
 using Updater.Service;

@@ -1,7 +1,9 @@
 namespace Stratus.WindowsClient.Application;
 
 using System;
+using Debug = Shared.Debug;
 using System.Runtime.InteropServices;
+using Interfaces;
 using Options;
 using Resources;
 using Shared.Debug.Interfaces;

@@ -63,8 +63,8 @@ namespace Stratus.WindowsClient.Configurator
                 {
                     // PLAP mode only accepts profile and log level for set; they are copied into a
                     // SetOptions so one set path serves both modes.
-                    var winParsed = WindowsCommandLineParser.Parse<GetOptions, SetPlapOptions, ResetPlapOptions>(args);
-                    winParsed.InnerParsed.WithParsed(ParseDebugLogging);
+                    var winParsed = WindowsCommandLineParser.Parse<GetOptions, SetPlapOptions, ResetPlapOptions>(args, Console.Out);
+                    winParsed.InnerParsed.WithParsed<SharedOptions>(ParseDebugLogging);
 
                     return await winParsed.MapResultAsync(
                             opts => RunGetOptionsAsync(opts),
@@ -79,8 +79,8 @@ namespace Stratus.WindowsClient.Configurator
                 }
 
                 {
-                    var winParsed = WindowsCommandLineParser.Parse<GetOptions, SetOptions, ResetOptions>(args);
-                    winParsed.InnerParsed.WithParsed(ParseDebugLogging);
+                    var winParsed = WindowsCommandLineParser.Parse<GetOptions, SetOptions, ResetOptions>(args, Console.Out);
+                    winParsed.InnerParsed.WithParsed<SharedOptions>(ParseDebugLogging);
                     return await winParsed.MapResultAsync(
                             opts => RunGetOptionsAsync(opts),
                             opts => RunSetOptionsAsync(opts),

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.Threading;
 using Shared.Communication;
-using Shared.Communication.Rpc.Contract;
 using Shared.Communication.Rpc.Factory;
 using Shared.Service.Configurator.Contracts;
 using Shared.Service.Interfaces;
@@ -68,7 +67,7 @@ namespace Stratus.WindowsClient.Configurator
 					if(Log.IsDebugEnabled)
 					{
 						// A null result is logged as the text "null" rather than an empty string.
-						Log.Debug($"Returned JSON '{(result is null ? null : Json.Serializer.ToJson(result)) ?? "null"}'");
+						Log.Debug($"Returned JSON '{(result is null ? null : Shared.Utility.Json.Serializer.ToJson(result)) ?? "null"}'");
 					}
 
 					return result;

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Shared.Debug;
 using Shared.Proxy;
 using Microsoft.Win32;
-using Shared.Client.Logic.EasyLogin.WebDispatcher;
 
 namespace Stratus.WindowsClient.Proxy
 {

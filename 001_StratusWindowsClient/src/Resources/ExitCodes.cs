@@ -7,6 +7,7 @@ namespace Stratus.WindowsClient.Resources
     public static class ExitCodes
     {
         public const int Success = 0;
+        public const int Failure = -1;
         public const int AutoUpdateTrigger = 99;
         public const int DeviceIdMissing = 100;
         public const int RequiredDllMissing = 101;

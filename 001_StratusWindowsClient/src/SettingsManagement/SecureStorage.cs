@@ -399,7 +399,7 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
     /// Gets and deletes profile configurations from secure storage.
     /// </summary>
     /// <returns>A collection of configuring Collective identifiers and their corresponding configuration. These values are raw appliance responses but not specifically parsed as such.</returns>
-    public virtual Task<List<(string configuringCollectiveIdentifier, string configuration)>> GetAndDeleteProfileConfigurationsAsync() => Task.Run(() =>
+    public virtual Task<List<(string? ConfiguringCollectiveIdentifier, string Data)>> GetAndDeleteProfileConfigurationsAsync() => Task.Run(() =>
     {
         List<(string, string)> output = [];
 

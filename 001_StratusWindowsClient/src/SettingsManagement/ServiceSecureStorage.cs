@@ -25,7 +25,7 @@ public class ServiceSecureStorage(ICertificateManager certificateManager, Keycha
     /// <summary>
     /// The service keeps no profile configurations; reads return empty and stores are discarded.
     /// </summary>
-    public override Task<List<(string configuringCollectiveIdentifier, string configuration)>>  GetAndDeleteProfileConfigurationsAsync() => Task.FromResult<List<(string, string)>>([]);
+    public override Task<List<(string? ConfiguringCollectiveIdentifier, string Data)>>  GetAndDeleteProfileConfigurationsAsync() => Task.FromResult<List<(string, string)>>([]);
 
     public override Task StoreProfileConfigurationAsync(string configuringCollectiveIdentifier, string data) => 
         Task.CompletedTask;

@@ -4,7 +4,6 @@ using System.Linq;
 using Torlavio.Stratus.WindowsClient.Properties;
 using Shared.Cryptography;
 using Shared.Client;
-using Shared.Client.Services;
 using Stratus.WindowsClient.Resources;
 using Stratus.WindowsClient.WindowsUtils.Registry;
 using Shared.Client.App.Interfaces;
@@ -13,6 +12,8 @@ using Shared.Debug;
 
 namespace Stratus.WindowsClient.SettingsManagement
 {
+    using Application = Torlavio.Stratus.WindowsClient.Properties.Application;
+
     /// <summary>
     ///     Application and user settings.
     /// </summary>

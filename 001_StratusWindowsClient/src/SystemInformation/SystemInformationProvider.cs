@@ -17,12 +17,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using WmiLight;
 using Newtonsoft.Json.Linq;
-using Shared.Base.Device.Interfaces;
 using Shared.Base.Types;
-using Shared.Base.Ssl;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
-using Shared.Core.Interfaces;
 using Shared.DeviceNetwork;
 using Shared.Debug;
 using Shared.Extensions;
@@ -30,7 +27,6 @@ using Shared.Ssl;
 using Shared.Utility;
 using Stratus.WindowsClient.SystemInformation.DeviceId;
 using Stratus.WindowsClient.SystemInformation.DeviceId.Interfaces;
-using Stratus.WindowsClient.SystemInformation.DeviceId.Providers;
 using Stratus.WindowsClient.WindowsUtils;
 using Stratus.WindowsClient.WindowsUtils.Registry;
 using Microsoft.Win32;
@@ -280,7 +276,7 @@ public class SystemInformationProvider : ISystemInformationProvider
 	}
 
 
-	public async Task<IEnumerable<(string Name, string Content)>> GetCustomSystemInformationAsync(IEnumerable<Uri> dnsAddressesToResolve)
+	public async Task<IEnumerable<(string, string)>> GetCustomSystemInformationAsync(IEnumerable<Uri> dnsAddressesToResolve)
 	{
 		var systemRoot = Environment.GetEnvironmentVariable("systemroot");
 		const int timeoutMs = 10000;
@@ -543,7 +539,7 @@ public class SystemInformationProvider : ISystemInformationProvider
 
 	public Task<bool> IsMultiUserAsync()
 	{
-		return Task.FromResult(SslWrapper.shim_mum_enable() == SslWrapper.ShimMumResult.ShimMumResultOk);
+		return Task.FromResult(SslWrapper.shim_mum_enable() == SslWrapper.ShimMumResult.OK);
 	}
 
 	public Task<bool> IsAlwaysOnAsync()
@@ -554,6 +550,9 @@ public class SystemInformationProvider : ISystemInformationProvider
 
 	public Task<ComparableList> GetMacAddressesAsync() =>
 		Task.FromResult(DeviceClaimCollector.GetMacAddresses());
+
+	public Task<ComparableList> GetFilteredMacAddressesAsync() =>
+		Task.FromResult(DeviceClaimCollector.GetMacAddresses(_networkInformationProvider.GetFilteredNetworkInterfaces));
 
 	public Task<IEnumerable<NetworkInterface>> GetFilteredNetworkInterfacesAsync() =>
 		Task.FromResult(_networkInformationProvider.GetFilteredNetworkInterfaces());
@@ -612,7 +611,7 @@ public class SystemInformationProvider : ISystemInformationProvider
 
 	public string AppDataDirectory => ProgramPaths.GetLocalConfigPath();
 
-	public Task<IEnumerable<(string Path, string SearchPattern)>> GetLogPathsAsync()
+	public Task<IEnumerable<(string Path, string Name)>> GetLogPathsAsync()
 	{
 		var applicationPath = Path.Combine(
 			Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),

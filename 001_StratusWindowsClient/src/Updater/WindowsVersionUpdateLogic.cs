@@ -14,6 +14,12 @@ public class WindowsVersionUpdateLogic : VersionUpdateLogic
 {
     private SettingsManager _settingsManager;
 
+    public WindowsVersionUpdateLogic(SettingsManager settingsManager, string installerDownloadTempPath)
+        : base(settingsManager, installerDownloadTempPath)
+    {
+        _settingsManager = settingsManager;
+    }
+
     protected override bool OnTriggerUpdate(string url)
     {
         try

@@ -406,7 +406,7 @@ namespace Shared.Cryptography
             // uppercase hex, unlike ToHexString.
             var encoded = reader.PeekEncodedValue();
             reader.ReadBitString(out _);
-            return "#" + Convert.ToHexString(encoded.Span);
+            return "#" + System.Convert.ToHexString(encoded.Span);
         }
 
         private static string ReadRelativeObjectIdentifier(ReadOnlySpan<byte> content)
@@ -450,7 +450,7 @@ namespace Shared.Cryptography
 
         private static string ToHexString(ReadOnlyMemory<byte> value)
         {
-            return "#" + Convert.ToHexString(value.Span).ToLowerInvariant();
+            return "#" + System.Convert.ToHexString(value.Span).ToLowerInvariant();
         }
 
         public static SecureCertificatePurpose GetPurpose(X509Certificate2 certificate)
@@ -533,7 +533,7 @@ namespace Shared.Cryptography
                     store.Remove(existingCert);
                 }
 
-                if ( OperatingSystem.IsWindows() )
+                if ( System.OperatingSystem.IsWindows() )
                 {
                     // Setting FriendlyName on Windows before Add changes the persisted name of
                     // that certificate.

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Fido2Error = Shared.FIDO2.Fido2ErrorCode;
 
 namespace Shared.FIDO2;
 

@@ -6,9 +6,7 @@ using System.Threading.Tasks;
 using Shared.Client.Spa;
 using Shared.Debug;
 using Shared.Extensions;
-using Shared.Gateway;
 using Shared.Ssl;
-using Shared.Utility.Http;
 
 using Shared.Utility.Url;
 using Shared.Vpn;
@@ -221,7 +219,7 @@ namespace Shared.Proxy
             // the longest time ago.
             if (minUnhealthy == 0)
             {
-                return Gateways.Aggregate<VpnGateway, VpnGateway?>(null, (best, next) =>
+                return Gateways.Aggregate<VpnGateway, VpnGateway?, VpnGateway?>(null, (best, next) =>
                 {
                     if (best != null && !(best.DeadAt > next?.DeadAt))
                         return best;
@@ -229,7 +227,7 @@ namespace Shared.Proxy
                 }, best => best);
             }
 
-            return Gateways.Aggregate<VpnGateway, VpnGateway?>(null, (best, next) =>
+            return Gateways.Aggregate<VpnGateway, VpnGateway?, VpnGateway?>(null, (best, next) =>
             {
                 if (best != null && !(best.AppsUnhealthy > next?.AppsUnhealthy))
                     return best;
@@ -268,16 +266,16 @@ namespace Shared.Proxy
                 _currentIP!,
                 _currentVpnGateway.Port,
                 30,
-                debug: true,
+                tunnel: true,
                 dtls: _currentVpnGateway.Protocol?.Equals("dtls") ?? false,
                 quic: _currentVpnGateway.Protocol?.Equals("quic") ?? false,
-                p12: p12,
-                ca: ca,
+                clientP12: p12,
+                caCertificate: ca,
                 SpaConfigWithMode?.Mode?.ToLower(),
                 SpaConfigWithMode?.Name,
                 SpaConfigWithMode?.Key,
-                source: null,
-                version: Shared.Utility.Version.ApplicationVersion.Current().Version,
+                overrideSrcIp: null,
+                clientVersion: Shared.Utility.Version.ApplicationVersion.Current().Version,
                 ConnectionBrokers,
                 out vpnDriverError);
 

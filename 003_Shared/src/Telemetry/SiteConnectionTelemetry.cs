@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Debug;
+using Shared.Vpn;
 
 namespace Shared.Telemetry;
 
@@ -109,9 +110,9 @@ public sealed class SiteConnectionTelemetry
             return;
         }
 
-        // A disconnect counts as a failure only when it carries a real error code; ENone means a
+        // A disconnect counts as a failure only when it carries a real error code; None means a
         // deliberate or clean disconnect.
-        var isFailure = status.SiteState == SiteState.Disconnected && status.VpnErrorCode != VpnErrorCode.ENone;
+        var isFailure = status.SiteState == SiteState.Disconnected && status.VpnErrorCode != VpnErrorCode.None;
 
         // Skip benign disconnects and steady-state updates — only genuine connects,
         // real failures, and actual transitions (new gateway traceParent) are emitted.

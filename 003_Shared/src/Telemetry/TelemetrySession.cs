@@ -60,7 +60,7 @@ public sealed class SigninTelemetryScope : IDisposable
         if (_signinActivity == null)
         {
             _siteConnectionTelemetry.Reset();
-            _signinActivity = _activityFactory.StartActivity("evsatix.signin");
+            _signinActivity = _activityFactory.StartActivity("evsatix.signin", default);
             // With no listener the factory returns null; the caller gets a no-op scope and
             // Activity.Current is left alone.
             if (_signinActivity == null)
@@ -370,7 +370,7 @@ public sealed class SigninTelemetryScope : IDisposable
         Activity? signoutActivity = null;
         try
         {
-            signoutActivity = _activityFactory.StartActivity("evsatix.signout");
+            signoutActivity = _activityFactory.StartActivity("evsatix.signout", default);
             AddProviderTags(signoutActivity);
             // If no span could be started, the caller's context stays current instead of being set
             // to null.

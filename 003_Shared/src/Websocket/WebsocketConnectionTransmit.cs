@@ -58,7 +58,7 @@ public static class WebsocketConnectionTransmit
         {
             Opcode = WebsocketOpcode.Close,
             IsFin = true,
-            Payload = new WebsocketPayload(reason.ToByteArray(ByteOrder.LittleEndian))
+            Payload = new WebsocketPayload(reason.ToByteArray(ByteOrder.BigEndian))
         };
 
         if (mask)

@@ -10,7 +10,7 @@ using Stratus.WindowsClient.Plap.RpcService.Contracts;
 using Stratus.WindowsClient.Plap.RpcService.Interfaces;
 using Stratus.WindowsClient.SystemInformation;
 using StreamJsonRpc;
-using static Stratus.WindowsClient.Plap.PlapLoginHandler;
+using static Stratus.WindowsClient.Plap.RpcService.PlapLoginHandler;
 
 namespace Stratus.WindowsClient.Plap.RpcService;
 

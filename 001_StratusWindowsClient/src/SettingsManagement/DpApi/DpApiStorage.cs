@@ -5,6 +5,7 @@ using System.Text;
 using Optional;
 using Shared.Debug;
 using Shared.Utility;
+using Json = Shared.Utility.Json;
 
 namespace Stratus.WindowsClient.SettingsManagement.DpApi
 {

@@ -1,5 +1,6 @@
 using Shared.Debug;
 using Shared.Utility;
+using Json = Shared.Utility.Json;
 using Stratus.WindowsClient.Updater.Contracts;
 
 namespace Stratus.WindowsClient.Updater.Service;

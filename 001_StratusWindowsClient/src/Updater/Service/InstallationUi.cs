@@ -10,7 +10,7 @@ namespace Stratus.WindowsClient.Updater.Service
     using Shared.Debug;
     using StreamJsonRpc;
     using WindowsUtils.Pipe;
-    using WindowsUtils.ProcessExtensions;
+    using WindowsUtils;
     using WindowsUtils.Registry;
     using Resources;
 

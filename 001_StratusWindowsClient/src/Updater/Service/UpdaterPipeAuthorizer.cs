@@ -31,7 +31,7 @@ namespace Stratus.WindowsClient.Updater.Service
         {
             _tryGetClientProcessId = tryGetClientProcessId ?? TryGetClientProcessId;
             _getProcessPath = getProcessPath ?? GetProcessPath;
-            _verifyCert = verifyCert ?? Shared.Utility.Verification.VerifyCert;
+            _verifyCert = verifyCert ?? Verification.VerifyCert;
             // Worked out once at construction: an unsigned service build turns off caller checks
             // for this instance's lifetime.
             _skipCallerVerification = !(isOwnExecutableSigned ?? IsOwnExecutableSigned)();
@@ -107,7 +107,7 @@ namespace Stratus.WindowsClient.Updater.Service
 
             try
             {
-                return Shared.Utility.Verification.VerifyCert(ownExecutablePath);
+                return Verification.VerifyCert(ownExecutablePath);
             }
             catch (Exception e)
             {
@@ -246,7 +246,7 @@ namespace Stratus.WindowsClient.Updater.Service
 
             return new WindowsUtils.Pipe.PipeServerFactory(
                     pipeName,
-                    WindowsUtils.Pipe.PipeServerFactory.UserAccessRule,
+                    [WindowsUtils.Pipe.PipeServerFactory.UserAccessRule],
                     debugName,
                     connectionAuthorizer: connectionAuthorizer)
                 .Create();

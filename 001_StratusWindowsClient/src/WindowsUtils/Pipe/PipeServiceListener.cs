@@ -5,7 +5,6 @@ using Shared.Base.Stream.Interfaces;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
-using Shared.Constants;
 using Shared.Debug;
 using Stratus.WindowsClient.WindowsUtils.Pipe.Interfaces;
 

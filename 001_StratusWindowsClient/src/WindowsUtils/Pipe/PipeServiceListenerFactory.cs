@@ -1,6 +1,5 @@
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
-using Shared.Constants;
 using Stratus.WindowsClient.WindowsUtils.Pipe.Interfaces;
 
 namespace Stratus.WindowsClient.WindowsUtils.Pipe;

@@ -14,6 +14,8 @@ public class RetryTimer
 		Due,
 		Running,
 		Paused,
+		/// <summary>Not started yet; Start makes it Running.</summary>
+		NotRunning,
 	}
 	
 	private TimePassed _interval;

@@ -8,4 +8,5 @@ public enum Toggle
 	Show,
 	Enabled,
 	Disabled,
+	Default,
 }

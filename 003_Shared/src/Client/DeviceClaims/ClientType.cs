@@ -10,6 +10,13 @@ namespace Shared.Client.DeviceClaims
 		Headless,
 		Sso,
 		Connector,
-		Web
+		Web,
+		Service,
+		Plap,
+		Portal,
+		Portal2,
+		RuntimeLocalService,
+		RuntimeSystemService,
+		RuntimePrivilegedSystemService
 	}
 }

@@ -1,4 +1,3 @@
-using Shared.Net.Types;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;

@@ -1,5 +1,4 @@
 using Shared.Base.Types;
-using Shared.Base.Utils;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Implementations;

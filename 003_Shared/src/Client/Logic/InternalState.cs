@@ -3,18 +3,6 @@ using Shared.Base.Types;
 
 namespace Shared.Client.Logic
 {
-    public interface IInternalState
-    {
-        Task ProcessAsync(Time currentTime);
-        Task<bool> DoTransitionAsync(IInternalState newState);
-    }
-
-    public interface IStateLogic
-    {
-        Task PrepareStateAsync(IInternalState internalState);
-        Task DiscardStateAsync(IInternalState internalState);
-    }
-
     /// <summary>
     /// Base for stage objects; each stage decides which stage may follow it.
     /// </summary>

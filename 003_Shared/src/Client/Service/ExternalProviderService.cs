@@ -25,11 +25,12 @@ public abstract class ExternalProviderService(bool autoSaml) : IRestServerServic
     /// The header defaults to HTML in UTF-8, which matches the page that TranslatedHtmlResponse
     /// builds.
     /// </summary>
-    protected static HttpHeaderDictionary GetContentTypeHeaders(string contentType = "text/html; charset=UTF-8") =>
-        new HttpHeaderDictionary()
+    protected static HttpHeaderDictionary GetContentTypeHeaders(string contentType = "text/html; charset=UTF-8")
     {
-        { "Content-Type", contentType }
-    };
+        var headers = new HttpHeaderDictionary();
+        headers.Add("Content-Type", contentType);
+        return headers;
+    }
 
     /// <summary>
     /// The first manifest resource whose name contains "saml" is used, so adding another matching

@@ -221,22 +221,22 @@ public static class TokenParser
         var controllerDefinedClientSettings = ParseClientSettings(authorizationResponse?.ClientSettings);
 
         return new AuthorizationData(
-            Entitlements:entitlements,
-            SiteEntitlements: entitlements.Select(token => token.SiteEntitlements).ToList(),
-            RingfenceRules: ringfenceRules,
-            TamperProofing: authorizationResponse?.TamperProofing ?? false,
-            ClientUpdateUrl: authorizationResponse?.ClientUpdateUrl,
-            ForceClientUpdate: authorizationResponse?.ForceClientUpdate ?? false,
-            ProxyAutoConfigUrl: authorizationResponse?.ProxyAutoConfig?.Url,
-            PersistProxyAutoConfigUrl: authorizationResponse?.ProxyAutoConfig?.Persist ?? false,
-            TrustedNetworkCheckDnsSuffix: authorizationResponse?.TrustedNetworkCheck?.DnsSuffix,
-            MessageOfTheDay: authorizationResponse?.MessageOfTheDay,
-            ClaimsToken: claimsToken,
-            ClientSetting: controllerDefinedClientSettings,
-            HelpUrl: authorizationResponse?.HelpUrl,
-            ProfileSettings: authorizationResponse?.ProfileSettings,
-            DnsSettings: authorizationResponse?.DnsSettings ?? [],
-            BlockLocalDnsRequests: authorizationResponse?.BlockLocalDnsRequests ?? false
+            tokens:entitlements,
+            siteEntitlements: entitlements.Select(token => token.SiteEntitlements).ToList(),
+            ringfenceRules: ringfenceRules,
+            tamperProofing: authorizationResponse?.TamperProofing ?? false,
+            clientUpdateUrl: authorizationResponse?.ClientUpdateUrl,
+            forceClientUpdate: authorizationResponse?.ForceClientUpdate ?? false,
+            proxyAutoConfigUrl: authorizationResponse?.ProxyAutoConfig?.Url,
+            proxyAutoConfigPersist: authorizationResponse?.ProxyAutoConfig?.Persist ?? false,
+            trustedNetworkCheckDnsSuffix: authorizationResponse?.TrustedNetworkCheck?.DnsSuffix,
+            messageOfTheDay: authorizationResponse?.MessageOfTheDay,
+            claimsToken: claimsToken,
+            clientSettings: controllerDefinedClientSettings,
+            helpUrl: authorizationResponse?.HelpUrl,
+            profileSettings: authorizationResponse?.ProfileSettings,
+            dnsSettings: authorizationResponse?.DnsSettings ?? [],
+            blockLocalDnsRequests: authorizationResponse?.BlockLocalDnsRequests ?? false
         );
     }
 

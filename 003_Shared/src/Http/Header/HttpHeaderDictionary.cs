@@ -1,6 +1,8 @@
+using System.Collections;
+
 namespace Shared.Http.Header;
 
-public class HttpHeaderDictionary()
+public class HttpHeaderDictionary() : IEnumerable<KeyValuePair<string, string>>
 {
     private readonly Dictionary<string, string> _headers = new(StringComparer.OrdinalIgnoreCase);
 
@@ -57,4 +59,8 @@ public class HttpHeaderDictionary()
 
         return value;
     }
+
+    public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => _headers.GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -1,5 +1,4 @@
 using Shared.Http.Header;
-using HttpMethod = Shared.Http.Header.HttpMethod;
 
 namespace Shared.Http.Server;
 

@@ -7,6 +7,11 @@ namespace Shared.Ssl.Exceptions
     /// </summary>
     public class CertificateInvalidException : System.IO.IOException
     {
+        public CertificateInvalidException(bool invalidCa)
+        {
+            InvalidCa = invalidCa;
+        }
+
         /// <summary>
         /// Gets or sets if certifications authority isn't valid.
         /// </summary>

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using Shared.Cryptography;
 using Shared.Debug;
+using OperatingSystem = System.OperatingSystem;
 
 namespace Shared.Telemetry.Uplink;
 

@@ -47,7 +47,7 @@ public static class Serializer
     /// <summary>
     /// No FormatException wrapping here; parse errors stay JsonException.
     /// </summary>
-    public static List<T> ToArray<T>(string jsonString)
+    public static List<T> ToArray<T>(this string jsonString)
     {
         return JsonSerializer.Deserialize<List<T>>(jsonString, DefaultSettings);
     }

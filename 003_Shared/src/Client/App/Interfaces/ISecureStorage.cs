@@ -1,4 +1,3 @@
-using Shared.Client.Helpers;
 using Shared.Client.Tokens;
 
 namespace Shared.Client.App.Interfaces;
@@ -50,6 +49,11 @@ public interface ISecureStorage
     Task<string?> FetchClientCertificateAsync(string distinguishedName);
 
     Task RemoveClientCertificateAsync(string distinguishedName);
+
+    /// <summary>
+    /// Certificates the user can sign in with, read from the platform certificate store.
+    /// </summary>
+    Task<List<SecureCertificate>> FetchAuthenticationCertificatesAsync();
 
     Task<List<string>> FetchProfileIdsAsync();
 

@@ -112,7 +112,7 @@ public class WebSystemInformationProvider: ISystemInformationProvider
          }
      }
 
-     public Task<IEnumerable<(string, string)>> GetLogPathsAsync()
+     public Task<IEnumerable<(string Path, string Name)>> GetLogPathsAsync()
      {
          return Task.FromResult<IEnumerable<(string, string)>>(
              [

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using Shared.Base.Extensions;
 using Shared.Base.Types;
 using Shared.Debug;
 
@@ -78,6 +77,11 @@ public interface ISystemInformationProvider
     }
 
     Task<IEnumerable<FileInfo>> GetConfigFilesAsync() => Task.FromResult((IEnumerable<FileInfo>)new List<FileInfo>());
+
+    /// <summary>
+    /// Log folders to pack into a log package, each with the folder name it gets in the zip.
+    /// </summary>
+    Task<IEnumerable<(string Path, string Name)>> GetLogPathsAsync() => Task.FromResult(Enumerable.Empty<(string, string)>());
 
     /// <summary>
     /// Default runs func in the current context; an implementation may run it under another

@@ -75,7 +75,7 @@ public class SessionLogicFactory
         var sink = new TunnelOtlpUplinkSink(getTargets, _telemetrySpool, _telemetryHttpClient);
         // The telemetry scope is keyed by the profile's extracted id; its Signin and
         // SiteConnection parts are handed to the components below.
-        var sessionTelemetry = _telemetryDataSink.CreateSessionScope(profile.ExtractedId, sink, siteName: profile.Name);
+        var sessionTelemetry = _telemetryDataSink.CreateSessionScope(profile.ExtractedId, sink, profileName: profile.Name);
         var sessionDetailsHandler = new SessionDetailsHandler();
         var actionCenter = new ActionCenter(_appConfig.ShortcutHandler);
         var certificateProvider = new CertificateProvider(SecureStorage, tokenProvider);

@@ -22,8 +22,8 @@ using Shared.Utility;
 namespace Shared.Client.Logic.IdentityProviders;
 
 /// <summary>
-/// Signs in with a SAML response stored in SingleUseToken; the username for the cookie key is read
-/// from that response.
+/// Signs in with the SAML response held in Token; the username for the cookie key is the one the
+/// controller named, else the one read from that response.
 /// </summary>
 public class SamlProvider : IdentityProvider
 {
@@ -31,15 +31,32 @@ public class SamlProvider : IdentityProvider
 
     [JsonIgnore] public override string Type => "SamlProvider";
 
-    [JsonIgnore] public string? SingleUseToken { get; set; }
-    [JsonIgnore] public string? AdditionalParameters { get; }
+    /// <summary>
+    /// Set from the controller's on-boarding answer when the SAML response carries no username.
+    /// </summary>
+    [JsonIgnore] public string? Username { get; set; }
+
+    /// <summary>
+    /// The SAML response lives here only in memory and is sent as SAMLResponse in the login
+    /// contract.
+    /// </summary>
+    [JsonIgnore] public string? Token { get; set; }
+
     [JsonIgnore] public string? RedirectUrl { get; set; }
 
     public override bool RequireUiAction => true;
 
-    public SamlProvider(string name, string? additionalParameters, string redirectUrl) : base(name)
+    public SamlProvider()
     {
-        AdditionalParameters = additionalParameters;
+    }
+
+    /// <summary>
+    /// The token passed in is kept until DiscardToken or the next CreateLoginHandler call clears
+    /// it.
+    /// </summary>
+    public SamlProvider(string name, string? token, string? redirectUrl) : base(name)
+    {
+        Token = token;
         RedirectUrl = redirectUrl;
     }
 
@@ -48,7 +65,7 @@ public class SamlProvider : IdentityProvider
         return new LoginContract
         {
             ProviderName = Name,
-            SamlResponse = SingleUseToken,
+            SAMLResponse = Token,
             DeviceId = deviceInfo.DeviceId,
             Platform = deviceInfo.Platform,
             Hostname = deviceInfo.MachineName
@@ -60,22 +77,41 @@ public class SamlProvider : IdentityProvider
         ISettingsManager settingsManager, ISecureStorage secureStorage, LoginData loginData,
         SigninTelemetryScope signinTelemetry)
     {
-        // The redirect target is reset to the best gateway for each login, overwriting the value
-        // from construction; throws when controller info or a best gateway is missing.
-        RedirectUrl = loginData.ControllerInfo!.GatewayList.BestGateway!.Connection;
-        
-        return new ConnectSamlLoginHandler(actionCenter, appSettings, controllerLoginApi, secureStorage,
-            providerHandlerFactory, this, loginData, signinTelemetry);
+        // Clear any previous token that could've been left over from sign-out. The redirect URL
+        // is refreshed from the controller's provider details by the login handler.
+        DiscardToken();
+
+        return new ConnectSamlLoginHandler(actionCenter, appSettings, controllerLoginApi, providerHandlerFactory,
+            loginData, signinTelemetry, this);
     }
 
     public override ProviderHandler CreateHandler(ProviderHandlerFactory factory, AppSettings appSettings, bool isRemedy)
     {
-        return factory.CreateSamlHandler(this, appSettings.BrowserHost, appSettings.AutoSaml);
+        // Auto sign-in for SAML comes from the app-wide AutoSaml setting, not from the provider
+        // itself.
+        return factory.CreateSamlHandler(this, appSettings.AutoSaml, isRemedy);
     }
 
+    /// <summary>
+    /// Only the in-memory token is dropped. The discardOfflineTokens flag has no effect for SAML.
+    /// </summary>
+    public override void DiscardToken(bool discardOfflineTokens = false)
+    {
+        Token = null;
+    }
+
+    /// <summary>
+    /// Null without a token (no signed-in session) or when no username is known or can be read
+    /// from the token. Does not validate the token.
+    /// </summary>
     public override string? CreateDistinguishedOnBoardingCookieKey()
     {
-        var username = ParseUserName();
+        if (Token == null)
+        {
+            return null;
+        }
+
+        var username = !string.IsNullOrEmpty(Username) ? Username : ParseUserName();
         return !string.IsNullOrEmpty(username) ? CreateDistinguishedOnBoardingCookieKey(username) : null;
     }
 
@@ -87,7 +123,7 @@ public class SamlProvider : IdentityProvider
     /// </summary>
     private string? ParseUserName()
     {
-        if (SingleUseToken is null)
+        if (Token is null)
         {
             return null;
         }
@@ -112,7 +148,7 @@ public class SamlProvider : IdentityProvider
 
         // The first pass runs on the URI-escaped token, so email patterns whose quotes become %22
         // will not match there.
-        if (TryParsingUserName(out username, glbRegex, Uri.EscapeDataString(SingleUseToken), samlRegex))
+        if (TryParsingUserName(out username, glbRegex, Uri.EscapeDataString(Token), samlRegex))
         {
             return username;
         }
@@ -122,7 +158,7 @@ public class SamlProvider : IdentityProvider
         {
             // The token is base64 text; invalid input throws and is logged, and the method then
             // returns null.
-            var samlResponse = Convert.FromBase64String(SingleUseToken);
+            var samlResponse = Convert.FromBase64String(Token);
             var decodedSingleUseToken = Encoding.UTF8.GetString(samlResponse);
             if (TryParsingUserName(out username, glbRegex, decodedSingleUseToken, samlRegex))
             {
@@ -169,7 +205,7 @@ public class SamlProvider : IdentityProvider
     {
         ret = null;
         
-        if (SingleUseToken is null)
+        if (Token is null)
         {
             return false;
         }
@@ -181,16 +217,16 @@ public class SamlProvider : IdentityProvider
         }
         
         // glb username(old)
-        ret = GeneralUtils.Parse(SingleUseToken, @"email=""mail:(.*?)""");
+        ret = GeneralUtils.Parse(Token, @"email=""mail:(.*?)""");
         
         // Generic email= in other providers
-        ret ??= GeneralUtils.Parse(SingleUseToken, @"email=""(.*?)""");
+        ret ??= GeneralUtils.Parse(Token, @"email=""(.*?)""");
 
         try
         {
             // Both matches above are overwritten here, so the raw-token results count only when
             // unescaping or decoding throws.
-            var samlResponseEncoded = Uri.UnescapeDataString(SingleUseToken)!;
+            var samlResponseEncoded = Uri.UnescapeDataString(Token)!;
             var samlResponse = Convert.FromBase64String(samlResponseEncoded);
             var singleUseToken = Encoding.UTF8.GetString(samlResponse);
 

@@ -6,7 +6,6 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Provider.Contracts;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Spa;
-using Shared.Client.Stun.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Extensions;

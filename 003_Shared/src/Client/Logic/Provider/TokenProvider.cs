@@ -61,7 +61,35 @@ namespace Shared.Client.Logic.Provider
             }
         }
 
-        public ClaimsToken? ClaimsToken => AuthenticationData?.ClaimsToken;
+        /// <summary>
+        /// Setting replaces the token inside the current authentication data and goes through the
+        /// AuthenticationData setter, so validity is updated and listeners hear of the new token;
+        /// without authentication data there is nothing to hold it and the value is dropped.
+        /// </summary>
+        public ClaimsToken? ClaimsToken
+        {
+            get => AuthenticationData?.ClaimsToken;
+            set
+            {
+                if (_authenticationData == null)
+                {
+                    return;
+                }
+
+                _authenticationData.ClaimsToken = value;
+                AuthenticationData = _authenticationData;
+            }
+        }
+
+        /// <summary>
+        /// Drops the claims and entitlement data on logout; listeners are told the claims data is
+        /// gone.
+        /// </summary>
+        public void CleanUp()
+        {
+            AuthorizationData = null;
+            AuthenticationData = null;
+        }
 
         public AuthorizationData? AuthorizationData
         {

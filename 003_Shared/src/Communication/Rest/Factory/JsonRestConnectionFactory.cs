@@ -87,6 +87,14 @@ namespace Shared.Communication.Rest.Factory
             }
         }
 
+        /// <summary>
+        /// The IP being tried, or null when none is left.
+        /// </summary>
+        public string GetIp()
+        {
+            return HasMoreIps() ? _lookUpIPs[_ipPos].ToString() : null;
+        }
+
         public bool HasMoreIps()
         {
             // A lifted comparison with a null list gives false, so there are no IPs before a
@@ -101,7 +109,7 @@ namespace Shared.Communication.Rest.Factory
             // resolve.
             if (!HasMoreIps())
             {
-                DnsCache.Update(_uri.Host);
+                DnsCache.Update(_uri.Host, []);
             }
         }
 

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.VisualStudio.Threading;
-using Shared.Client.Logic.Utilities;
 using Shared.Debug;
 using Shared.Utility.Version;
 

@@ -22,7 +22,7 @@ public class NullVersionUpdateLogic : IVersionUpdateLogic
 		return false;
 	}
 
-	public Task<(bool Result, ErrorMessage? Error)> StartUpdatingAsync()
+	public Task<(bool, ErrorMessage?)> StartUpdatingAsync()
 	{
 		return Task.FromResult((false, (ErrorMessage?)null));
 	}

@@ -118,7 +118,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             await AsyncEvent.InvokeAsync(UpdateStateChangedAsync, new UpdateClientResult(UpdateClientState.Error)).ConfigureAwait(false);
         }
 
-        public abstract Task<(bool Success, ErrorMessage? Error)> StartUpdatingAsync();
+        public abstract Task<(bool, ErrorMessage?)> StartUpdatingAsync();
 
         /// <summary>
         /// Its return value is ignored by TriggerVersionUpdateAsync.

@@ -23,7 +23,7 @@ namespace Shared.Client.Logic.Components.ClientApps
         /// Brokered SSH and RDP connections are offered only on platforms other than Android and
         /// iOS.
         /// </summary>
-        private static bool BrokeredSupported => !OperatingSystem.IsAndroid() && !OperatingSystem.IsIOS();
+        private static bool BrokeredSupported => !System.OperatingSystem.IsAndroid() && !System.OperatingSystem.IsIOS();
 
         public static List<ClientApp> ParseSiteApps(string siteName, AppsContract? appsContract)
         {

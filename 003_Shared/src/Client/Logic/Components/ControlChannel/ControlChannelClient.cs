@@ -270,6 +270,6 @@ public class ControlChannelClient: IControlChannelClient
                 Log.Warn(message);
         }
 
-        Connection = Interfaces.Connection.Disconnected;
+        Connection = args == null ? Interfaces.Connection.Disconnected : Interfaces.Connection.Failed;
     }
 }

@@ -446,7 +446,7 @@ public class ControllerFetcher : IControllerFetcher
             {
                 ClaimSuffix = info.RemedyProperties.ClaimSuffix,
                 Otp = info.Otp,
-                ProviderId = info.RemedyProperties.ProviderId.ToString(),
+                ProviderId = info.RemedyProperties.ProviderId,
                 State = info.State,
             };
         }
@@ -456,7 +456,7 @@ public class ControllerFetcher : IControllerFetcher
             {
                 ClaimSuffix = info.RemedyProperties.ClaimSuffix,
                 Otp = info.Otp,
-                ProviderId = info.RemedyProperties.ProviderId.ToString(),
+                ProviderId = info.RemedyProperties.ProviderId,
             };
         }
 

@@ -22,6 +22,7 @@ using Shared.Debug;
 using Shared.Http;
 using Shared.Http.Exceptions;
 using Shared.Ssl.Exceptions;
+using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Controller;
 
@@ -363,5 +364,183 @@ public partial class ControllerLogic
                 // update path.
                 _tokenUpdateStatus = TokenUpdateStatus.UpdateClaimsToken;
             }));
+    }
+
+    /// <summary>
+    /// One pass of the controller loop: connect, move to the next CA when the current one was
+    /// rejected, renew or refresh the claims token, fetch entitlement tokens, the VPN certificate
+    /// and the next CA certificate, and send device claims when they are due. Each step runs only
+    /// when its Should* check says so, so a pass with nothing to do costs no request.
+    /// </summary>
+    private async Task InternalProcessAsync(Time currentTime)
+    {
+        if (ShouldInitialize())
+        {
+            Log.Info($"Connecting to controller '{_controllerUrl}'.");
+            await _controllerApi.InitializeAsync(_controllerUrl, _certificateProvider.CaCertificate).ConfigureAwait(false);
+        }
+
+        if (!_controllerApi.IsInitialized)
+        {
+            return;
+        }
+
+        // Set by ProcessAsync when the controller's certificate was not accepted with the current CA.
+        if (_certificateProvider.CertificationForceUpdate == CertificationForceUpdate.NextCaCert)
+        {
+            await _controllerApi.MigrateNextCaCertificateAsync().ConfigureAwait(false);
+        }
+
+        UpdateTokenUpdateStatus();
+
+        switch (_tokenUpdateStatus)
+        {
+            case TokenUpdateStatus.RefreshClaimsToken when ShouldRefreshClaimsToken():
+                await RefreshClaimsTokenAsync().ConfigureAwait(false);
+                break;
+            case TokenUpdateStatus.UpdateClaimsToken when ShouldUpdateClaimsToken():
+                await UpdateClaimsTokenAsync().ConfigureAwait(false);
+                break;
+            case TokenUpdateStatus.StartTokenRenewal:
+                await StartTokenRenewalAsync().ConfigureAwait(false);
+                break;
+        }
+
+        if (ShouldUpdateEntitlementToken())
+        {
+            var authorizationData = await _controllerApi.UpdateEntitlementTokensAsync().ConfigureAwait(false);
+            _tokenUpdateStatus = TokenUpdateStatus.NoUpdate;
+            if (authorizationData?.Tokens is not { Count: > 0 })
+            {
+                // No site granted: asking again on every pass would not change that. A device
+                // claims change or a token notification marks the tokens for update again.
+                Log.Warn($"No entitlement token received from controller '{_controllerUrl}'.");
+                _tokenProvider.EntitlementTokensValidity = TokenValidity.Invalid;
+            }
+        }
+
+        if (ShouldUpdateVpnCertificate() && !await _controllerApi.UpdateVpnCertificateAsync().ConfigureAwait(false))
+        {
+            Log.Warn($"VPN certificate could not be retrieved from controller '{_controllerUrl}'.");
+        }
+
+        if (ShouldCheckNextCaCertificate())
+        {
+            await _certificateProvider.RetrieveNextCaCertificateAsync(_controllerUrl, _controllerApi).ConfigureAwait(false);
+            _checkNextCaCertificate = false;
+        }
+
+        if (ShouldUpdateDeviceClaims(currentTime))
+        {
+            _updateDeviceClaimsRetryTimer.Start(currentTime);
+            await _controllerApi.StartScheduledDeviceClaimUpdateAsync().ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Turns the token validities into the next token step. A renewal, MFA prompt or claims update
+    /// already under way is left alone; claims token work comes before entitlement tokens.
+    /// </summary>
+    private void UpdateTokenUpdateStatus()
+    {
+        if (TokenRenewalOngoingOrWaitingForMfa() ||
+            _tokenUpdateStatus is TokenUpdateStatus.StartTokenRenewal or TokenUpdateStatus.UpdateClaimsToken)
+        {
+            return;
+        }
+
+        switch (_tokenProvider.ClaimsTokenValidity)
+        {
+            case TokenValidity.Expired:
+                UpdateOrRenewClaimsToken();
+                return;
+            case TokenValidity.NeedsRefresh or TokenValidity.Expiring:
+                _tokenUpdateStatus = TokenUpdateStatus.RefreshClaimsToken;
+                return;
+        }
+
+        if (_tokenUpdateStatus == TokenUpdateStatus.NoUpdate &&
+            _tokenProvider.EntitlementTokensValidity is TokenValidity.Expired or TokenValidity.Expiring or TokenValidity.NeedsRefresh)
+        {
+            _tokenUpdateStatus = TokenUpdateStatus.UpdateEntitlement;
+        }
+    }
+
+    /// <summary>
+    /// Gets a new claims token for the current session without signing in again. When the
+    /// controller no longer accepts the session, the claims token is obtained by a new sign-in.
+    /// </summary>
+    private async Task RefreshClaimsTokenAsync()
+    {
+        Log.Info($"Refreshing claims token at '{_controllerUrl}'.");
+        try
+        {
+            var claimsToken = await _controllerApi.RefreshClaimsTokenAsync().ConfigureAwait(false);
+            if (claimsToken == null)
+            {
+                UpdateOrRenewClaimsToken();
+                return;
+            }
+
+            _tokenProvider.ClaimsToken = claimsToken;
+            _tokenUpdateStatus = TokenUpdateStatus.UpdateEntitlement;
+        }
+        catch (HttpUnauthorizedException)
+        {
+            Log.Info("Claims token can no longer be refreshed. Signing in again.");
+            UpdateOrRenewClaimsToken();
+        }
+    }
+
+    /// <summary>
+    /// Signs in again with the provider's current credentials. A 412 asking for an OTP starts the
+    /// MFA prompt; rejected credentials are asked from the user.
+    /// </summary>
+    private async Task UpdateClaimsTokenAsync()
+    {
+        try
+        {
+            var response = await _controllerApi.UpdateClaimsTokenAsync(_identityProvider).ConfigureAwait(false);
+            await HandleNewClaimsTokenAsync(response).ConfigureAwait(false);
+        }
+        catch (HttpPreconditionFailedException e)
+        {
+            var error = Serializer.ToObject<OnBoardingRestErrorContract>(e.Body);
+            if (error is not { OtpRequired: true })
+            {
+                throw;
+            }
+
+            await HandleLoginMfaAsync(error).ConfigureAwait(false);
+        }
+        catch (HttpUnauthorizedException)
+        {
+            Log.Info($"Credentials were rejected while updating claims token at '{_controllerUrl}'. Asking the user.");
+            _tokenUpdateStatus = TokenUpdateStatus.StartTokenRenewal;
+        }
+    }
+
+    /// <summary>
+    /// A session that runs on a fallback profile goes back to its selected profile instead of
+    /// renewing here. Otherwise the provider first tries its refresh token, and only then is the
+    /// user asked to sign in again.
+    /// </summary>
+    private async Task StartTokenRenewalAsync()
+    {
+        if (OnRefreshSelectedProfile?.Invoke() == true)
+        {
+            Log.Info("Claims token renewal is handed over to the selected profile.");
+            _tokenUpdateStatus = TokenUpdateStatus.TokenRenewalOngoing;
+            return;
+        }
+
+        InitializeProviderHandler();
+        if (_providerHandler != null && await _providerHandler.RenewUsingRefreshTokenOnlyAsync().ConfigureAwait(false))
+        {
+            _tokenUpdateStatus = TokenUpdateStatus.UpdateClaimsToken;
+            return;
+        }
+
+        await InitiateTokenRenewalAsync().ConfigureAwait(false);
     }
 }

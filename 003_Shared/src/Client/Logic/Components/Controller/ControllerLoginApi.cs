@@ -21,6 +21,7 @@ using Shared.Utility.Json;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Security.Cryptography;
+using OperatingSystem = System.OperatingSystem;
 
 namespace Shared.Client.Logic.Components.Controller;
 

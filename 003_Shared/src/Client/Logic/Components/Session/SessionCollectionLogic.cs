@@ -1,5 +1,4 @@
 using Shared.Base.Types;
-using Shared.Client.App.Connection.AuthService.EmpowerAuth.Core;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Profiles;
@@ -12,6 +11,7 @@ using Shared.Client.Tokens;
 using Shared.Client.Vpn;
 using Shared.Debug;
 using Shared.Extensions;
+using Action = System.Action;
 
 namespace Shared.Client.Logic.Components.Session;
 

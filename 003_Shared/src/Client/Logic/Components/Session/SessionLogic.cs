@@ -20,7 +20,6 @@ using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Sites.Types;
-using Shared.Client.Logic.Components.Sites.Types.Collective;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -475,7 +474,7 @@ public partial class SessionLogic
                 if (!_controllerLoginApi.IsControllerInitialized())
                 {
                     await _controllerLoginApi.InitializeControllerAsync(_loginData.ControllerUrl, null,
-                        _loginData.IdentityProvider.Name).ConfigureAwait(false);
+                        _loginData.IdentityProvider.Name, null).ConfigureAwait(false);
                 }
                 else
                 {

@@ -38,7 +38,7 @@ public class SetupLogic
         _controllerLoginApiFactory = controllerLoginApiFactory;
         // Retry delay grows from 1 to 30 seconds. The timer starts in the due state, so the first
         // headless retry is not delayed.
-        _headlessRetryRetryTimer = new RetryTimerIncreasing(min: 1, max: 30, RetryTimer.TimerState.Due);
+        _headlessRetryRetryTimer = new RetryTimerIncreasing(interval: 1, threshold: 30, RetryTimer.TimerState.Due);
 
         // This only enqueues the load. Nothing runs until the first ProcessAsync call.
         RetrieveSetupAsync();

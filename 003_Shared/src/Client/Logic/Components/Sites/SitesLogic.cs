@@ -11,8 +11,6 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Extensions;
-using Shared.Extensions.CollectionExtensions;
-using Shared.Helper;
 using Types = Shared.Client.Logic.Components.Sites.Types;
 
 namespace Shared.Client.Logic.Components.Sites;

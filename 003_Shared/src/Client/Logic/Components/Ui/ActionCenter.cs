@@ -2,21 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Core.Client.Meeting.V3;
-using Core.Client.Meeting.V3.Actions;
-using Core.Client.Meeting.V3.Users;
-using Shared.Client.Logic.Auth.Protected.Otp;
-using Shared.Client.Logic.Auth.Protected.Saml;
-using Shared.Client.Logic.Auth.Protected.Weblogin;
 using Shared.Client.Logic.Components.ClientApps.Interfaces;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Controller;
-using Shared.Client.Logic.Start;
 using Shared.Debug;
 using Shared.Extensions;
-using IAction = Core.Client.Meeting.V3.Actions.IAction;
 
 namespace Shared.Client.Logic.Components.Ui;
 

@@ -10,5 +10,10 @@ public enum ConnectionStatus
     PartiallyConnected,
     NoneConnected,
     Connected,
-    Disconnecting
+    Disconnecting,
+    Disconnected,
+    LoggedIn,
+    PendingConnect,
+    Restricted,
+    WaitingOppositeSide
 }

@@ -1,5 +1,3 @@
-using Core.Client.Meeting.V3;
-
 namespace Shared.Client.Logic.Components.Ui;
 
 public static class ConnectionStatusExtensions

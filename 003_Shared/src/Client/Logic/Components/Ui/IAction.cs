@@ -11,7 +11,9 @@ public enum ActionState
     WaitingForUserInput,
     UserInputReceived,
     Cancelled,
-    Done
+    Done,
+    COMPLETED,
+    FAILED
 }
 
 /// <summary>
@@ -50,7 +52,7 @@ public delegate void SuspendOrResumeDelegate();
 /// </summary>
 public interface IAction
 {
-    event Action OnStateUpdated;
+    event System.Action OnStateUpdated;
     /// <summary>
     /// Raised when user input is submitted.
     /// </summary>

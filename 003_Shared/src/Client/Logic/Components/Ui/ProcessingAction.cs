@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Core.Client.Meeting.V3.Actions;
 using Microsoft.VisualStudio.Threading;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
-using Shared.Client.App.Factories;
 using Shared.Client.App.Interfaces;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.AutoUpdate;
@@ -68,7 +67,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         public event LogoutDelegate? OnLogout;
 
-        public event Action? OnWebStatusUpdated;
+        public event System.Action? OnWebStatusUpdated;
 
         private bool _profilesNeedReload;
         private readonly SessionCollection _sessionCollection;
@@ -276,7 +275,7 @@ namespace Shared.Client.Logic.Components.Ui
         {
             Log.Debug("Logging out");
 
-            _sessionCollectionLogic?.Logout(clearCredentials);
+            _sessionCollectionLogic?.Logout(clearCredentials, null);
             // A reload requested while connected is deferred until here, so profiles are not
             // replaced under a live session. The flag is cleared before the reload starts, so each
             // deferred request runs once.

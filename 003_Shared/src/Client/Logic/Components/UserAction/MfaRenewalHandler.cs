@@ -61,8 +61,9 @@ public class MfaRenewalHandler(UserActionLifeCycleLogic logic) : OtpRemedyHandle
             var providerAction = new OtpAction(
                 "mfa-renewal",
                 renewal.Message,
-                new RemedyProperties(),
-                null)
+                new RemedyProperties(null, Guid.Empty),
+                null,
+                true)
             {
                 ShowFullscreen = true,
                 Prioritized = true

@@ -18,7 +18,6 @@ using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Action = Shared.Client.Logic.Components.Ui.Action;
 using System.Linq;
-using Shared.Client.Logic.Sdk.LogHelp.Interfaces;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.FIDO2;

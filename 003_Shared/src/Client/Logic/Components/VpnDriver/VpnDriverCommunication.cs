@@ -38,7 +38,7 @@ public class VpnDriverCommunication
         // single-user install and is not logged, while any other result leaves mapping off but
         // logs a warning.
         var shimMumResult = SslWrapper.shim_mum_enable();
-        if (shimMumResult == SslWrapper.ShimMumResult.SUCCESS)
+        if (shimMumResult == SslWrapper.ShimMumResult.OK)
         {
             _isMultiClient = true;
             Log.Info("Multi-user mode enabled");

@@ -1,15 +1,10 @@
 using System.Net.Http;
 using System.Security;
 using System.Threading.Tasks;
-using Shared.Client.Communication.Rest.Supervised.Contracts;
-using Shared.Client.Communication.Rest.Supervised.Request;
-using Shared.Client.Communication.Rest.Supervised.Response;
-using Shared.Client.Communication.Rest.Supervised.RetryPolicy;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Extensions;
-using Shared.Resources;
 using Shared.Telemetry;
 
 namespace Shared.Client.Logic.IdentityProviders.Handler;

@@ -4,12 +4,10 @@ using System.Threading.Tasks;
 using Shared.Debug;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction.Types;
-using Shared.Client.Logic.Components.UserError;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Service;
 using Shared.Communication.Rest.Server.Factory;
 using Shared.Http.Server;
-using Shared.Resources;
 
 namespace Shared.Client.Logic.IdentityProviders.Handler;
 
@@ -28,11 +26,11 @@ public class ExternalAuthenticationHandler
 
     public static bool IsFlowActive => Volatile.Read(ref _isFlowActive);
 
-    public StatusProvider StatusProvider { protected get; init; }
+    public StatusProvider StatusProvider { protected get; set; }
 
     protected virtual HttpServer CreateHttpServer(ExternalProviderService service)
     {
-        return RestServerFactory.CreateWwwFormRestServer(LocalPort, service);
+        return RestServerFactory.CreateWwwFormRestServer(LocalPort, service, false);
     }
 
     /// <summary>

@@ -1,4 +1,3 @@
-using Shared.Client.App.Automator.Steps.ExternalAuthentication;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Service;

@@ -50,5 +50,6 @@ public enum TokenValidity
     Valid,
     Expiring,
     Expired,
-    NeedsRefresh
+    NeedsRefresh,
+    Invalid
 }

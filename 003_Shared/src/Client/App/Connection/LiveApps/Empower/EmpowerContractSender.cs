@@ -13,9 +13,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower;
 /// </summary>
 public class EmpowerContractSender
 {
-    private readonly JsonRpc _jsonRpc;
+    private readonly StreamJsonRpc.JsonRpc _jsonRpc;
 
-    public EmpowerContractSender(JsonRpc jsonRpc)
+    public EmpowerContractSender(StreamJsonRpc.JsonRpc jsonRpc)
     {
         _jsonRpc = jsonRpc;
     }

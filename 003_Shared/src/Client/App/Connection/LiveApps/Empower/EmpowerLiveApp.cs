@@ -9,13 +9,14 @@ using StreamJsonRpc;
 using StreamJsonRpc.Protocol;
 using System.Diagnostics.CodeAnalysis;
 using Shared.Communication;
+using Action = System.Action;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower;
 
 /// <summary>
 /// Clears the error Data so exception details such as stack traces are not sent to the UI.
 /// </summary>
-public class NoStackTraceJsonRpc : JsonRpc
+public class NoStackTraceJsonRpc : StreamJsonRpc.JsonRpc
 {
     public NoStackTraceJsonRpc(IJsonRpcMessageHandler messageHandler, object? target) : base(messageHandler, target)
     {
@@ -38,7 +39,7 @@ public class EmpowerLiveApp : IDisposable
 {
     public event Action? OnDisconnect;
 
-    private readonly JsonRpc _jsonRpc;
+    private readonly StreamJsonRpc.JsonRpc _jsonRpc;
     private readonly EmpowerIncomingContractLogic _incomingContractLogic;
     private readonly EmpowerOutgoingContractLogic _outgoingContractLogic;
 

@@ -11,7 +11,8 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces;
 public enum Connection
 {
     Disconnected,
-    Connected
+    Connected,
+    Failed // the JSON-RPC link was lost; the owner disposes the client and builds a new one
 }
 
 /// <summary>

@@ -14,10 +14,10 @@ public interface IControllerLoginApi : IDisposable
 {
     bool IsControllerInitialized();
     /// <summary>
-    /// Returns the provider, plus the next CA fingerprint and certificate provider, for the caller
-    /// to keep.
+    /// Returns the provider, plus the CA certificate fetched from the controller and the fingerprint
+    /// it matched, for the caller to keep.
     /// </summary>
-    Task<(IdentityProvider provider, string nextCaFingerprint, string nextCertificateProvider)> InitializeControllerAsync(ControllerUrl controllerUrl, string caFingerprint, string? identityProviderName, string? nextCaFingerprint);
+    Task<(IdentityProvider IdenitityProvider, string? ControllerCertificate, string? ControllerCaFingerprint)> InitializeControllerAsync(ControllerUrl controllerUrl, string caFingerprint, string? identityProviderName, string? nextCaFingerprint);
     Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages);
     /// <summary>
     /// Logs in with an onboarding passcode; isCanceled is polled so the caller can stop waiting.

@@ -3,6 +3,7 @@ using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.ControlChannel.Factory;
+using Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;

@@ -373,7 +373,7 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
             // order is kept.
             certificateList = authenticationCertificates
                 .SortCertificates(_certificatePriorities ?? [])
-                .FilterBySubjectAlternativeName(_certificateSanSelection);
+                .FilterBySubjectAlternativeName(_certificateSanSelection ?? SubjectAlternativeNameSelection.FirstSupported);
         }
         catch (CryptographicException e)
         {

@@ -6,6 +6,7 @@ using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
@@ -105,8 +106,9 @@ public abstract class
 
             await LoginApi.InitializeControllerAsync(
                     loginData.ControllerUrl,
-                    serverUrl: null,
-                    loginData.IdentityProvider.Name)
+                    caFingerprint: null,
+                    loginData.IdentityProvider.Name,
+                    null)
                 .ConfigureAwait(false);
         }
         finally

@@ -1,6 +1,9 @@
 using System;
 using System.Threading.Tasks;
+using Shared.Client.App;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -11,6 +14,7 @@ using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Shared.Telemetry;
 
 namespace Shared.Client.Logic.Components.Login.Handler;
 
@@ -23,6 +27,17 @@ public class ConnectOidcLoginHandler : ConnectLoginHandler<ExternalLoginAction>
     private bool _tryProviderLogin;
     private bool _switchUser;
     private bool _blockRetry;
+
+    public ConnectOidcLoginHandler(IActionCenter actionCenter, AppSettings appSettings,
+        IControllerLoginApi controllerLoginApi, ISecureStorage secureStorage,
+        ProviderHandlerFactory providerHandlerFactory, LoginData loginData,
+        SigninTelemetryScope signinTelemetry, OidcProvider provider)
+        : base(actionCenter, appSettings, controllerLoginApi, loginData, signinTelemetry)
+    {
+        _secureStorage = secureStorage;
+        _providerHandlerFactory = providerHandlerFactory;
+        _provider = provider;
+    }
 
     protected override async Task HandleCancelAsync(ExternalLoginAction action)
     {
@@ -187,7 +202,7 @@ public class ConnectOidcLoginHandler : ConnectLoginHandler<ExternalLoginAction>
                 return;
             }
             action.LoginInProgress = true;
-            _providerHandler = _providerHandlerFactory.CreateProviderHandler(_provider);
+            _providerHandler = _providerHandlerFactory.CreateProviderHandler(_provider, false);
 
             try
             {

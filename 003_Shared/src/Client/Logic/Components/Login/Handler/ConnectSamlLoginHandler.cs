@@ -1,6 +1,9 @@
 using System;
 using System.Threading.Tasks;
+using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -9,6 +12,7 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Debug;
 using Shared.Http.Exceptions;
+using Shared.Telemetry;
 
 namespace Shared.Client.Logic.Components.Login.Handler
 {
@@ -18,6 +22,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private readonly SamlProvider _provider;
         private ProviderHandler? _providerHandler;
         private bool _tryProviderLogin;
+
+        public ConnectSamlLoginHandler(IActionCenter actionCenter, AppSettings appSettings,
+            IControllerLoginApi controllerLoginApi, ProviderHandlerFactory providerHandlerFactory,
+            LoginData loginData, SigninTelemetryScope signinTelemetry, SamlProvider provider)
+            : base(actionCenter, appSettings, controllerLoginApi, loginData, signinTelemetry)
+        {
+            _providerHandlerFactory = providerHandlerFactory;
+            _provider = provider;
+        }
 
         protected override async Task HandleCancelAsync(ExternalLoginAction action)
         {
@@ -35,7 +48,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             CleanProviderHandler();
 
             action.LoginInProgress = false;
-            await RequestNewInputAsync(action, handleCancel: false).ConfigureAwait(false);
+            await RequestNewInputAsync(action, false).ConfigureAwait(false);
         }
 
         protected override Task DefaultActionDataAsync(ExternalLoginAction action)
@@ -72,7 +85,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private async Task HandleExceptionsThatCanBeRetriedAsync(ExternalLoginAction action)
         {
             action.AutoLoginOngoing = true;
-            await RequestNewInputAsync(action, updateError: true).ConfigureAwait(false);
+            await RequestNewInputAsync(action, true).ConfigureAwait(false);
         }
 
         protected override async Task HandleInputAsync(ExternalLoginAction action)
@@ -111,14 +124,14 @@ namespace Shared.Client.Logic.Components.Login.Handler
             catch (ErrorMessageException e)
             {
                 action.ErrorMessage = e.ErrorMessage;
-                await RequestNewInputAsync(action, handleCancel: false).ConfigureAwait(false);
+                await RequestNewInputAsync(action, false).ConfigureAwait(false);
                 return;
             }
             catch (Exception e)
             {
                 Log.Warn($"Failed to download additional provider details: '{e.Message}'");
                 action.ErrorMessage = new ErrorMessage(Resources.DisplayMessages.InternalError);
-                await RequestNewInputAsync(action, handleCancel: false).ConfigureAwait(false);
+                await RequestNewInputAsync(action, false).ConfigureAwait(false);
                 return;
             }
 
@@ -128,7 +141,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             if (_providerHandler != null && action.LoginInProgress && !_tryProviderLogin)
             {
                 // Should show the fetched error message
-                await RequestNewInputAsync(action, handleCancel: false).ConfigureAwait(false);
+                await RequestNewInputAsync(action, false).ConfigureAwait(false);
                 try
                 {
                     BeginExternalProviderWaitingForUserInput();
@@ -138,7 +151,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 {
                     Log.Warn($"SAML retry failed '{e.Message}'");
                     action.ErrorMessage = e.ErrorMessage;
-                    await RequestNewInputAsync(action, handleCancel: false).ConfigureAwait(false);
+                    await RequestNewInputAsync(action, false).ConfigureAwait(false);
                 }
 
                 return;
@@ -164,14 +177,14 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 if (action.ErrorMessage?.HasError() == true)
                 {
-                    await RequestNewInputAsync(action, handleCancel: false).ConfigureAwait(false);
+                    await RequestNewInputAsync(action, false).ConfigureAwait(false);
                     return;
                 }
 
                 action.LoginInProgress = true;
                 // The handler is kept in a field so a later pass can retry it and cancel or
                 // cleanup can dispose of it.
-                _providerHandler = _providerHandlerFactory.CreateProviderHandler(_provider);
+                _providerHandler = _providerHandlerFactory.CreateProviderHandler(_provider, false);
 
                 try
                 {
@@ -191,7 +204,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                     if (AutoLoginOngoing)
                     {
                         action.AutoLoginOngoing = true;
-                        await RequestNewInputAsync(action, updateError: true).ConfigureAwait(false);
+                        await RequestNewInputAsync(action, true).ConfigureAwait(false);
                         // Auto-login keeps LoginInProgress and the handler so the retry path can
                         // reuse them after the rethrow.
                         throw;
@@ -214,7 +227,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                 // Refreshes the input view with either the failure or the waiting state of the
                 // opened provider login.
-                await RequestNewInputAsync(action, handleCancel: false).ConfigureAwait(false);
+                await RequestNewInputAsync(action, false).ConfigureAwait(false);
             }
             else if (_tryProviderLogin)
             {
@@ -231,9 +244,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 CleanProviderHandler();
                 // isFailedToRenew is false because the token was obtained, only the login with it
                 // failed.
-                _provider.DiscardToken(isFailedToRenew: false);
+                _provider.DiscardToken(false);
 
-                await RequestNewInputAsync(action, handleCancel: false).ConfigureAwait(false);
+                await RequestNewInputAsync(action, false).ConfigureAwait(false);
             }
         }
 
@@ -304,7 +317,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 {
                     action.ErrorMessage = e.ErrorMessage;
                     action.AutoLoginOngoing = true;
-                    await RequestNewInputAsync(action, updateError: true).ConfigureAwait(false);
+                    await RequestNewInputAsync(action, true).ConfigureAwait(false);
                     
                     throw;
                 }

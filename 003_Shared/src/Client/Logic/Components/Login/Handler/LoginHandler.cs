@@ -3,21 +3,14 @@ using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Interfaces;
-using Shared.Client.Logic.Components.Ui.Messages;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.ConnectionsLogic;
 using Shared.Client.Resources;
-using Shared.Client.Updater;
 using Shared.Debug;
-using Shared.Exceptions;
 using Shared.Extensions;
 using Shared.FIDO2;
 using Shared.Http;
 using Shared.Http.Exceptions;
-using Shared.PeakAuth;
-using Shared.PeakAuth.Constants;
-using Shared.PeakAuth.Exceptions;
 using Shared.Telemetry;
 using System;
 using System.Numerics;
@@ -32,7 +25,7 @@ namespace Shared.Client.Logic.Components.Login.Handler;
 public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable
     where T : class, ILoginAction, new()
 {
-    public async Task<(bool success, LoginHandlerResult result)> AutoLoginAsync(bool allowAutoLogin)
+    public async Task<(bool autoLoginInitiated, LoginHandlerResult result)> AutoLoginAsync(bool allowAutoLogin)
     {
         LoginHandlerResult? loginResult = null;
         if (!await CanAutoLoginAsync(allowAutoLogin).ConfigureAwait(false))

@@ -14,7 +14,6 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.Http.Exceptions;
-using Shared.PeakAuth.Exceptions;
 using Shared.Telemetry;
 
 namespace Shared.Client.Logic.Components.Login.Handler;

@@ -5,8 +5,6 @@ using Shared.Extensions;
 
 namespace Shared.Client.Logic.Components.Ui.Interfaces;
 
-public delegate void WeblinkActivatedDelegate(string url);
-
 // Shortcut handler which does nothing and always returns true
 public class DummyShortcutHandler : IShortcutHandler
 {

@@ -6,6 +6,12 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class EnterPasswordCertificateAction : UserAction
 {
+    public EnterPasswordCertificateAction(string id, string signingMessage, RemedyProperties remedyProperties, Func<SignedData> createSignedDataFunction, string groupId) : base(id, signingMessage, remedyProperties.DisplayName, groupId)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public RemedyProperties RemedyProperties { get; }
 
     /// <summary>

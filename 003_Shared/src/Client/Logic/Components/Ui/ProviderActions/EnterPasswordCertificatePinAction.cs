@@ -6,6 +6,12 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class EnterPasswordCertificatePinAction : UserAction
 {
+    public EnterPasswordCertificatePinAction(string id, string signingMessage, RemedyProperties remedyProperties, Func<string, SignedData> createSignedDataFunction, string groupId) : base(id, signingMessage, remedyProperties.DisplayName, groupId)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public RemedyProperties RemedyProperties { get; }
 
     /// <summary>

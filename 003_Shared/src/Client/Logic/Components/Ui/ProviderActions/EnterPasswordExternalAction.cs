@@ -4,6 +4,12 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class EnterPasswordExternalAction : UserAction
 {
+    public EnterPasswordExternalAction(string id, string name, string message, RemedyProperties remedyProperties, string groupId) : base(id, message, remedyProperties.DisplayName, groupId)
+    {
+        Name = name;
+        RemedyProperties = remedyProperties;
+    }
+
     public RemedyProperties RemedyProperties { get; }
     public string Name { get; }
 

@@ -1,5 +1,4 @@
 using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Logic.IdentityProviders.Attributes;
 
 namespace Shared.Client.Logic.Components.UserAction.Types;
 

@@ -1,6 +1,5 @@
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
-using Shared.Client.Logic.Components.Tunnel;
 using Shared.Debug;
 using System;
 using System.Collections.Generic;

@@ -16,4 +16,8 @@ public enum AppShortcutType
 
 	[JsonStringEnumMemberName("rdp")]
 	Rdp,
+	[JsonStringEnumMemberName("remoteSessionInBrowser")]
+	RemoteSessionInBrowser,
+	[JsonStringEnumMemberName("remoteSessionInClient")]
+	RemoteSessionInClient,
 }

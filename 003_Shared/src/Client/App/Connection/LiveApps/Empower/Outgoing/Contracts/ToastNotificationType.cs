@@ -9,5 +9,9 @@ public enum ToastNotificationType
 	
 	ProfileSwitchSuccess,
 	
-	ProfileSwitchFailed
+	ProfileSwitchFailed,
+	
+	FallbackHasBeenTriggered,
+	
+	FallbackHasBeenTriggeredLoginRequired
 }

@@ -1,0 +1,18 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+/// <summary>
+/// A group of remedy actions of which the user satisfies one.
+/// </summary>
+public class OneOfContract
+{
+    [JsonPropertyName("groupId")]
+    public string? GroupId { get; set; }
+
+    [JsonPropertyName("displayName")]
+    public string? DisplayName { get; set; }
+
+    [JsonPropertyName("actions")]
+    public List<RemedyContract>? Actions { get; set; }
+}

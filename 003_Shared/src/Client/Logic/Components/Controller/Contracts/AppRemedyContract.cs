@@ -1,0 +1,21 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+/// <summary>
+/// A remedy that makes an app available; Method names its kind, GroupId groups alternatives.
+/// </summary>
+public class AppRemedyContract
+{
+    [JsonPropertyName("method")]
+    public string Method { get; set; } = "";
+
+    [JsonPropertyName("active")]
+    public bool Active { get; set; }
+
+    [JsonPropertyName("groupId")]
+    public string? GroupId { get; set; }
+
+    [JsonPropertyName("params")]
+    public AppRemedyParamsContract? Params { get; set; }
+}

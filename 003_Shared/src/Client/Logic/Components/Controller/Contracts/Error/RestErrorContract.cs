@@ -1,0 +1,15 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts.Error;
+
+/// <summary>
+/// Common body of the controller's error replies.
+/// </summary>
+public class RestErrorContract
+{
+    [JsonPropertyName("id")]
+    public string? Id { get; set; }
+
+    [JsonPropertyName("message")]
+    public string? Message { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Http.Exceptions;
+
+/// <summary>
+/// 403 Forbidden.
+/// </summary>
+public class HttpForbiddenException(string message, string body) : HttpException(403, message, body);

@@ -1,0 +1,52 @@
+// Stand-in for CredentialManagement.CredentialSet of the CredentialManagement NuGet package (not
+// served here): the credentials whose target matches a filter, listed through CredEnumerate.
+using System.Runtime.InteropServices;
+
+namespace CredentialManagement;
+
+public class CredentialSet : List<Credential>, IDisposable
+{
+    public CredentialSet(string filter)
+    {
+        Filter = filter;
+    }
+
+    /// <summary>
+    /// Target filter; a trailing '*' matches any ending.
+    /// </summary>
+    public string Filter { get; set; }
+
+    /// <summary>
+    /// Adds every matching credential; none match when the store has none.
+    /// </summary>
+    public CredentialSet Load()
+    {
+        if (!NativeMethods.CredEnumerate(string.IsNullOrEmpty(Filter) ? null : Filter, 0, out int count, out IntPtr credentials))
+        {
+            return this;
+        }
+
+        try
+        {
+            for (int i = 0; i < count; i++)
+            {
+                IntPtr credentialPtr = Marshal.ReadIntPtr(credentials, i * IntPtr.Size);
+                Credential credential = new Credential();
+                credential.LoadFrom(Marshal.PtrToStructure<NativeMethods.CREDENTIAL>(credentialPtr));
+                Add(credential);
+            }
+        }
+        finally
+        {
+            NativeMethods.CredFree(credentials);
+        }
+
+        return this;
+    }
+
+    public void Dispose()
+    {
+        ForEach(credential => credential.Dispose());
+        Clear();
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for CredentialManagement.PersistanceType of the CredentialManagement NuGet package (not
+// served here): the Win32 CRED_PERSIST_* values.
+namespace CredentialManagement;
+
+public enum PersistanceType : uint
+{
+    Session = 1,
+    LocalComputer = 2,
+    Enterprise = 3
+}

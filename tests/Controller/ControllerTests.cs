@@ -1,0 +1,116 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Shared.Client;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Contracts.Error;
+using Shared.Client.Logic.Components.Controller.Exceptions;
+using Shared.Client.Logic.Components.Controller.Factory;
+using Shared.Client.Tokens;
+using Shared.Client.Url;
+using Shared.Http.Exceptions;
+using Shared.Utility.Json;
+using Xunit;
+
+namespace Tests.Controller;
+
+/// <summary>
+/// Profile links, controller tokens and the controller's error answers, read by the project's own
+/// classes; the controller is played by the test over loopback.
+/// </summary>
+public class ControllerTests
+{
+    private static string Base64Url(string json) =>
+        Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    [Theory]
+    [InlineData("evsatix://Ctl.Example.com:8443/")]
+    [InlineData("https://ctl.example.com:8443/")]
+    public void ProfileLinkGivesControllerUrlWithSpa(string prefix)
+    {
+        var config = Base64Url("""{"caFingerprint":"ab12","identityProviderName":"local","profileName":"Work","spa":{"name":"k1","key":"secret"}}""");
+
+        var url = UrlFormatter.ValidateControllerUrl(prefix + config, null, out var urlConfig);
+        var controllerUrl = new ControllerUrl(url!, urlConfig.Spa);
+
+        Assert.Equal("https://ctl.example.com:8443/", controllerUrl.Url.ToString());
+        Assert.Equal("local", urlConfig.IdentityProviderName);
+        Assert.Equal("k1", controllerUrl.Spa!.Name);
+        Assert.Equal("udp-tcp", controllerUrl.Spa.ToSpaConfig().Mode);
+    }
+
+    [Fact]
+    public void EntitlementTokenGivesSitesGatewaysAndApps()
+    {
+        var payload = """
+            {"tokenId":"t1","expires":"2030-01-01T00:00:00Z","allocatedIp":{"v4":"10.0.0.5"},
+             "entitlements":[{"name":"wiki","actions":[{"action":"allow","hosts":["10.1.0.0/16"],"ports":["443"]}],
+                              "appShortcut":{"name":"Wiki","url":"https://wiki.corp","colorCode":3}}]}
+            """;
+        var jwt = $"{Base64Url("""{"alg":"RS256"}""")}.{Base64Url(payload)}.sig";
+        var reply = Serializer.ToObject<AuthorizationResponseContract>($$"""
+            {"sites":[{"id":"s1","name":"Corp","vpnProtocol":"DTLS","entitlementToken":"{{jwt}}",
+                       "gateways":[{"name":"gw1","host":"gw1.corp","weight":5}],"routing":{"routes":["10.1.0.0/16"]} } ] }
+            """);
+
+        var data = TokenParser.ParseAuthorizationData(reply);
+
+        var token = Assert.Single(data.Tokens);
+        Assert.Equal("Corp", token.SiteInfo.Name);
+        Assert.Equal("10.0.0.5", token.TokenInfo.AllocatedIpv4);
+        var gateway = Assert.Single(token.SiteInfo.Gateways);
+        Assert.Equal(("gw1.corp", 5), (gateway.Host, gateway.Weight));
+        var app = Assert.Single(Assert.Single(data.SiteEntitlements).Entitlements.Single().AppShortcuts);
+        Assert.Equal(("Wiki", "https://wiki.corp"), (app.Name, app.Url));
+    }
+
+    [Fact]
+    public async Task ControllerErrorAnswersBecomeTheLoginExceptions()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var answers = new[]
+        {
+            ("401 Unauthorized", """{"message":"bad credentials"}"""),
+            ("406 Not Acceptable", """{"minSupportedVersion":2,"maxSupportedVersion":3}"""),
+            ("412 Precondition Failed", """{"otpRequired":true,"otpMessage":"Enter code","username":"ann"}"""),
+        };
+        var requests = new List<string>();
+        var controller = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            foreach (var (status, body) in answers)
+            {
+                var head = new StringBuilder();
+                while (!head.ToString().EndsWith("\r\n\r\n"))
+                {
+                    var b = stream.ReadByte();
+                    if (b < 0) return;
+                    head.Append((char)b);
+                }
+                requests.Add(head.ToString());
+                var bytes = Encoding.UTF8.GetBytes(body);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\n\r\n"));
+                await stream.WriteAsync(bytes);
+            }
+        });
+
+        using var fetcher = new ControllerFetcherFactory()
+            .CreateControllerFetcher(4, new ControllerUrl(new Uri($"http://127.0.0.1:{port}"), null), null!, null!, 5000);
+        await fetcher.ConnectAsync();
+
+        await Assert.ThrowsAsync<HttpUnauthorizedException>(() => fetcher.GetCaCertificateAsync());
+        var incompatible = await Assert.ThrowsAsync<ControllerApiVersionIncompatibleException>(() => fetcher.GetCaCertificateAsync());
+        Assert.Equal(3, incompatible.MaxVersion);
+        var onBoarding = await Assert.ThrowsAsync<HttpPreconditionFailedException>(() => fetcher.GetCaCertificateAsync());
+        var error = Serializer.ToObject<OnBoardingRestErrorContract>(onBoarding.Body);
+        Assert.True(error.OtpRequired);
+        Assert.Equal(("Enter code", "ann"), (error.OtpMessage, error.Username));
+
+        await controller.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.StartsWith("GET /certificate-authority/ca/ HTTP/1.1", requests[0]);
+        Assert.Contains("v4", requests[0].Split("\r\n").Single(line => line.StartsWith("Accept:") && line.Contains("vnd")));
+    }
+}

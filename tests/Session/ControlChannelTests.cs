@@ -1,0 +1,56 @@
+using System.Text.Json.Nodes;
+using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Communication.Rpc.Factory;
+using Xunit;
+
+namespace Tests.Session;
+
+/// <summary>
+/// The control channel client as ControlChannelFactory builds it (JsonRpcFactory over a text
+/// link); the test plays the gateway.
+/// </summary>
+public class ControlChannelTests
+{
+    private static ControlChannelClient Connect(TextLinePair gateway)
+    {
+        var jsonRpc = JsonRpcFactory.CreateJsonRpc(gateway, "ControlChannelRpc");
+        var client = new ControlChannelClient(jsonRpc, 3, "test");
+        jsonRpc.StartListening();
+        return client;
+    }
+
+    [Fact]
+    public async Task RevokedEntitlementTokenReplyAsksForANewToken()
+    {
+        var gateway = new TextLinePair();
+        using var client = Connect(gateway);
+
+        var handler = client.BeginUpdateTokens(null, null, null!);
+        var request = JsonNode.Parse(await gateway.ReceiveAsync())!;
+        Assert.Equal("update-tokens", (string?)request["method"]);
+        Assert.Equal(3, (int?)request["params"]!["version"]);
+        gateway.Send($$$"""{"jsonrpc":"2.0","id":{{{request["id"]!.ToJsonString()}}},"error":{"code":7,"message":"revoked"}}""");
+
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!handler.ResultCollected() && DateTime.UtcNow < deadline)
+            await Task.Delay(20);
+        Assert.Throws<NewEntitlementTokenRequiredException>(() => handler.GetResult());
+    }
+
+    [Fact]
+    public async Task LostLinkMarksTheConnectionFailed()
+    {
+        var gateway = new TextLinePair();
+        using var client = Connect(gateway);
+        Assert.Equal(Connection.Connected, client.Connection);
+
+        gateway.Close();
+
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (client.Connection == Connection.Connected && DateTime.UtcNow < deadline)
+            await Task.Delay(20);
+        Assert.Equal(Connection.Failed, client.Connection);
+    }
+}
