@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Tests.Entry;
 
+[Collection("Console")]
 public class WindowsApplicationTests
 {
     private static WindowsParser<object> Parse(params string[] args) =>
@@ -63,7 +64,7 @@ public class WindowsApplicationTests
     public async Task FailingRequirementEndsBeforeStart()
     {
         var application = new RequirementFailingApplication();
-        Assert.Equal(ExitCodes.DeviceIdMissing, await WindowsApplication.RunAsync(application, LogLevel.Info));
+        Assert.Equal(ExitCodes.DeviceIdMissing, await WindowsApplication.RunAsync(() => application, LogLevel.Info));
         Assert.Equal(new[] { "SetupLog", "UpgradeRequired", "MigrateAsync", "CreateConfigurationAsync" }, application.Calls);
     }
 

@@ -34,7 +34,7 @@ public static class WindowsApplication
         var parsed = WindowsCommandLineParser.Parse<ProxyOptions, ConfiguratorOptions, HeadlessOptions, PlapOptions,
             PlapBackwardCompatibilityOptions, UpdaterOptions, UtilityOptions>(args, Console.Out);
         return await parsed.MapResultAsync(
-                options => RunAsync(CreateApplication((BaseClientOptions)options),
+                options => RunAsync(() => CreateApplication((BaseClientOptions)options),
                     ((BaseClientOptions)options).LogLevel?.ToLogLevel() ?? LogLevel.Info),
                 _ => Task.FromResult(ExitCodes.Failure))
             .ConfigureAwait(false);
@@ -54,13 +54,14 @@ public static class WindowsApplication
     };
 
     /// <summary>
-    /// Runs an application through the steps of IWindowsApplication; a failing requirement or a
-    /// started update ends the run before StartAsync.
+    /// Creates the application and runs it through the steps of IWindowsApplication; a failing
+    /// requirement or a started update ends the run before StartAsync.
     /// </summary>
-    public static async Task<int> RunAsync(IWindowsApplication application, LogLevel logLevel)
+    public static async Task<int> RunAsync(Func<IWindowsApplication> createApplication, LogLevel logLevel)
     {
         try
         {
+            var application = createApplication();
             application.SetupLog(logLevel);
             if (application.UpgradeRequired())
             {
@@ -84,7 +85,7 @@ public static class WindowsApplication
         }
         catch (Exception exception)
         {
-            Log.Error($"{application.GetType().Name} failed: {exception}");
+            Log.Error($"Application failed: {exception}");
             return ExitCodes.Failure;
         }
     }
