@@ -249,12 +249,12 @@ namespace Shared.Client.Logic.Components.ControlChannel
 				// NotImplementedException means this client has no log support. It is reported
 				// under CollectLogsFailure so the gateway can tell it apart from a general
 				// TransactionFailed.
-				throw new RemoteInvocationException("Log collection is not supported on this Client.", (int)ControlChannelError.CollectLogsFailure, null);
+				throw new RemoteInvocationException("Log collection is not supported on this Client.", (int)ControlChannelError.CollectLogsFailure, (object?)null);
 			}
 			catch (Exception ex)
 			{
 				Debug.Log.Error("Failed to collect logs. " + ex);
-				throw new RemoteInvocationException("Failed to collect logs. " + ex.Message, (int)ControlChannelError.TransactionFailed, null);
+				throw new RemoteInvocationException("Failed to collect logs. " + ex.Message, (int)ControlChannelError.TransactionFailed, (object?)null);
 			}
 		}
 
@@ -275,7 +275,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
 			Log.Warn("Failed to convert control channel contract.");
 			// A RemoteInvocationException carries the InvalidRequest code back to the gateway as a
 			// JSON-RPC error, instead of failing only on this side.
-			throw new RemoteInvocationException("Invalid request", (int)JsonRpcErrorCode.InvalidRequest, null);
+			throw new RemoteInvocationException("Invalid request", (int)JsonRpcErrorCode.InvalidRequest, (object?)null);
 		}
 	}
 }

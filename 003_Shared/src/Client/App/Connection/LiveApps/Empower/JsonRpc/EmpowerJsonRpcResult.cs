@@ -32,7 +32,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc
 
             // Guard for a failure built without an error object; -3000 marks that case apart from
             // the defined codes.
-            throw _jsonError ?? new RemoteInvocationException("JSON error not set after failure", -3000, null);
+            throw _jsonError ?? new RemoteInvocationException("JSON error not set after failure", -3000, (object?)null);
         }
 
         private EmpowerJsonRpcResult(RemoteInvocationException error)
@@ -55,7 +55,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc
         /// </summary>
         public static EmpowerJsonRpcResult CreateError(int code, string error)
         {
-            return new EmpowerJsonRpcResult(new RemoteInvocationException(error, code, null));
+            return new EmpowerJsonRpcResult(new RemoteInvocationException(error, code, (object?)null));
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc
         /// </summary>
         public static EmpowerJsonRpcResult CreateErrorWithCustomMessage(string error)
         {
-            return new EmpowerJsonRpcResult(new RemoteInvocationException(error, EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode, null));
+            return new EmpowerJsonRpcResult(new RemoteInvocationException(error, EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode, (object?)null));
         }
     }
 }

@@ -35,7 +35,7 @@ public class EmpowerRpcServiceHandshake
         if (client65.Length != 65 || client65[0] != 0x04)
         {
             Debug.Log.Error("Invalid client ECDH public key");
-            throw new StreamJsonRpc.RemoteInvocationException("Invalid client ECDH public key", -10, null);
+            throw new StreamJsonRpc.RemoteInvocationException("Invalid client ECDH public key", -10, (object?)null);
         }
 
         // A fresh server key pair is made on every call, so a repeated start replaces any earlier
@@ -80,7 +80,7 @@ public class EmpowerRpcServiceHandshake
     {
         if (_dhWrappingKey == null || _ecdh == null)
         {
-            throw new StreamJsonRpc.RemoteInvocationException("DH not initiated", -10, null);
+            throw new StreamJsonRpc.RemoteInvocationException("DH not initiated", -10, (object?)null);
         }
 
         byte[]? payload = Convert.FromBase64String(encrypted);
@@ -88,7 +88,7 @@ public class EmpowerRpcServiceHandshake
         // there is nothing to split.
         if (payload.Length < 12 + 16)
         {
-            throw new StreamJsonRpc.RemoteInvocationException("Invalid payload", -10, null);
+            throw new StreamJsonRpc.RemoteInvocationException("Invalid payload", -10, (object?)null);
         }
 
         byte[]? nonce = payload[..12];
@@ -107,7 +107,7 @@ public class EmpowerRpcServiceHandshake
         }
         catch (CryptographicException)
         {
-            throw new StreamJsonRpc.RemoteInvocationException("DH finalize failed", -10, null);
+            throw new StreamJsonRpc.RemoteInvocationException("DH finalize failed", -10, (object?)null);
         }
 
         _statusProvider.AppSettings.CryptoKey = Convert.ToBase64String(pt);
