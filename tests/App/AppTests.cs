@@ -8,6 +8,7 @@ using Shared.Client.App.Connection;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Factory;
+using Shared.Utility;
 using Xunit;
 
 namespace Tests.App;
@@ -93,8 +94,7 @@ public class AppTests
         using var liveApp = liveApps.CreateLiveApp(new TextLineStreamToMessageCommunication(new StreamCommunication(serverEnd)));
         var client = new LineClient(clientEnd);
 
-        var config = Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new { caFingerprint = "AB12CD", identityProviderName = "local" }))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var config = Base64UrlEncoder.Encode(JsonSerializer.SerializeToUtf8Bytes(new { caFingerprint = "AB12CD", identityProviderName = "local" }));
         var good = await client.CallAsync("validateUrl", new[] { $"https://controller.example.test/{config}" });
         Assert.True(good.GetProperty("result").GetBoolean());
 

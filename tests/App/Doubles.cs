@@ -1,6 +1,10 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Shared.Base.Stream.Interfaces;
 using Shared.Client;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Tokens;
 using Shared.Service.Interfaces;
 
@@ -80,6 +84,20 @@ internal class MemorySecureStorage : ISecureStorage
         return Task.FromResult(result);
     }
     public Task WipeAsync() { _values.Clear(); OnReload?.Invoke(); return Task.CompletedTask; }
+
+    /// <summary>
+    /// Stores a credential profile for the controller with its CA already pinned, so that no
+    /// certificate is fetched; returns the profile's id.
+    /// </summary>
+    public string StoreProfileWithPinnedCa(Uri controllerUrl)
+    {
+        var profile = new Profile("test", new ControllerUrl(controllerUrl, null), null!, new CredentialProvider("local", false, new Credentials()));
+        StoreProfileAsync(profile.ExtractedId, profile.ToJsonString());
+        using var caKey = ECDsa.Create();
+        var ca = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+        StoreCaCertificateAsync(controllerUrl.Host, Convert.ToBase64String(ca.RawData));
+        return profile.ExtractedId;
+    }
 }
 
 /// <summary>

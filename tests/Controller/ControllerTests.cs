@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Shared.Client;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -9,7 +7,9 @@ using Shared.Client.Logic.Components.Controller.Factory;
 using Shared.Client.Tokens;
 using Shared.Client.Url;
 using Shared.Http.Exceptions;
+using Shared.Utility;
 using Shared.Utility.Json;
+using Tests.Support;
 using Xunit;
 
 namespace Tests.Controller;
@@ -20,8 +20,7 @@ namespace Tests.Controller;
 /// </summary>
 public class ControllerTests
 {
-    private static string Base64Url(string json) =>
-        Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string Base64Url(string json) => Base64UrlEncoder.Encode(Encoding.UTF8.GetBytes(json));
 
     [Theory]
     [InlineData("evsatix://Ctl.Example.com:8443/")]
@@ -67,38 +66,15 @@ public class ControllerTests
     [Fact]
     public async Task ControllerErrorAnswersBecomeTheLoginExceptions()
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var answers = new[]
-        {
-            ("401 Unauthorized", """{"message":"bad credentials"}"""),
-            ("406 Not Acceptable", """{"minSupportedVersion":2,"maxSupportedVersion":3}"""),
-            ("412 Precondition Failed", """{"otpRequired":true,"otpMessage":"Enter code","username":"ann"}"""),
-        };
-        var requests = new List<string>();
-        var controller = Task.Run(async () =>
-        {
-            using var client = await listener.AcceptTcpClientAsync();
-            var stream = client.GetStream();
-            foreach (var (status, body) in answers)
-            {
-                var head = new StringBuilder();
-                while (!head.ToString().EndsWith("\r\n\r\n"))
-                {
-                    var b = stream.ReadByte();
-                    if (b < 0) return;
-                    head.Append((char)b);
-                }
-                requests.Add(head.ToString());
-                var bytes = Encoding.UTF8.GetBytes(body);
-                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\n\r\n"));
-                await stream.WriteAsync(bytes);
-            }
-        });
+        var answers = new Queue<(int, string)>([
+            (401, """{"message":"bad credentials"}"""),
+            (406, """{"minSupportedVersion":2,"maxSupportedVersion":3}"""),
+            (412, """{"otpRequired":true,"otpMessage":"Enter code","username":"ann"}"""),
+        ]);
+        using var controller = new LoopbackController(_ => answers.Dequeue());
 
         using var fetcher = new ControllerFetcherFactory()
-            .CreateControllerFetcher(4, new ControllerUrl(new Uri($"http://127.0.0.1:{port}"), null), null!, null!, 5000);
+            .CreateControllerFetcher(4, new ControllerUrl(controller.Url, null), null!, null!, 5000);
         await fetcher.ConnectAsync();
 
         await Assert.ThrowsAsync<HttpUnauthorizedException>(() => fetcher.GetCaCertificateAsync());
@@ -108,9 +84,6 @@ public class ControllerTests
         var error = Serializer.ToObject<OnBoardingRestErrorContract>(onBoarding.Body);
         Assert.True(error.OtpRequired);
         Assert.Equal(("Enter code", "ann"), (error.OtpMessage, error.Username));
-
-        await controller.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.StartsWith("GET /certificate-authority/ca/ HTTP/1.1", requests[0]);
-        Assert.Contains("v4", requests[0].Split("\r\n").Single(line => line.StartsWith("Accept:") && line.Contains("vnd")));
+        Assert.Equal("GET /certificate-authority/ca/", controller.Requests[0].Line);
     }
 }

@@ -3,6 +3,7 @@ using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Communication.Rpc.Factory;
+using Tests.Support;
 using Xunit;
 
 namespace Tests.Session;
@@ -33,9 +34,7 @@ public class ControlChannelTests
         Assert.Equal(3, (int?)request["params"]!["version"]);
         gateway.Send($$$"""{"jsonrpc":"2.0","id":{{{request["id"]!.ToJsonString()}}},"error":{"code":7,"message":"revoked"}}""");
 
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!handler.ResultCollected() && DateTime.UtcNow < deadline)
-            await Task.Delay(20);
+        await Wait.UntilAsync(handler.ResultCollected);
         Assert.Throws<NewEntitlementTokenRequiredException>(() => handler.GetResult());
     }
 
@@ -48,9 +47,7 @@ public class ControlChannelTests
 
         gateway.Close();
 
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (client.Connection == Connection.Connected && DateTime.UtcNow < deadline)
-            await Task.Delay(20);
+        await Wait.UntilAsync(() => client.Connection != Connection.Connected);
         Assert.Equal(Connection.Failed, client.Connection);
     }
 }

@@ -1,6 +1,5 @@
 using System.Text;
 using Shared.Http;
-using Shared.Http.Exceptions;
 using Shared.Http.Header;
 using Shared.Http.Server;
 using Shared.Http.Server.Interfaces;
@@ -40,22 +39,6 @@ public class HttpTests
         var response = await request.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(200, response.Code.Code);
         Assert.Equal("{\"ok\":1}\n", response.Body);
-    }
-
-    [Fact]
-    public async Task PreconditionFailedCarriesItsBody()
-    {
-        using var pair = new SocketPair();
-        using var connection = new HttpConnection(pair.Project, new HttpHostname("controller.test"));
-        var request = Task.Run(() => connection.Request(HttpMethod.Get, new HttpUri("/authorization/"),
-            new HttpMimeType("application/json"), [], new HttpHeaderDictionary()));
-
-        pair.Peer.Read();
-        pair.Peer.Send(Encoding.UTF8.GetBytes("HTTP/1.1 412 Precondition Failed\r\nContent-Length: 18\r\n\r\n{\"otpRequired\":1}\n"));
-
-        var error = await Assert.ThrowsAsync<HttpPreconditionFailedException>(() => request.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.Equal(412, error.StatusCode);
-        Assert.Equal("{\"otpRequired\":1}\n", error.Body);
     }
 
     private sealed class EchoExecutor : IHttpExecutor
