@@ -6,8 +6,8 @@ using CommandLine.Text;
 namespace WindowsShared.CommandLine
 {
     /// <summary>
-    /// Sentence builder for the Windows help screen: Windows-style headings, every other sentence
-    /// taken from the library's default builder.
+    /// Sentence builder for the Windows help screen: the headings that WindowsCommandLineParser.NewLineFix
+    /// looks for, every other sentence taken from the library's default builder.
     /// </summary>
     public class WindowsSentenceBuilder : SentenceBuilder
     {
@@ -15,8 +15,8 @@ namespace WindowsShared.CommandLine
 
         public override Func<string> RequiredWord => Default.RequiredWord;
         public override Func<string> OptionGroupWord => Default.OptionGroupWord;
-        public override Func<string> ErrorsHeadingText => () => "Errors:";
-        public override Func<string> UsageHeadingText => () => "Usage:";
+        public override Func<string> ErrorsHeadingText => () => "ERRORS(S):";
+        public override Func<string> UsageHeadingText => () => "USAGE:";
         public override Func<bool, string> HelpCommandText => Default.HelpCommandText;
         public override Func<bool, string> VersionCommandText => Default.VersionCommandText;
         public override Func<Error, string> FormatError => Default.FormatError;
