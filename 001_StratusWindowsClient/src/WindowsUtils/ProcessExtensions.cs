@@ -149,7 +149,8 @@ public static class ProcessExtensions
     }
 
     /// <summary>
-    /// Waits up to <paramref name="milliseconds"/> for the process to end; true if it ended.
+    /// Waits up to <paramref name="milliseconds"/> for the process to end, then closes its handle;
+    /// true if it ended.
     /// </summary>
     public static bool WaitForProcess(ProcessInformation? process, int milliseconds)
     {
@@ -158,7 +159,9 @@ public static class ProcessExtensions
             return false;
         }
 
-        return WaitForSingleObject(process.Value.hProcess, milliseconds) == WaitObject0;
+        var ended = WaitForSingleObject(process.Value.hProcess, milliseconds) == WaitObject0;
+        CloseHandle(process.Value.hProcess);
+        return ended;
     }
 
     /// <summary>
