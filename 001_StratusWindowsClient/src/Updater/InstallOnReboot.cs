@@ -24,6 +24,12 @@ public static class InstallOnReboot
             return;
         }
 
+        if (!Verification.VerifyCert(patchPath))
+        {
+            Log.Error("Could not verify certificate of the pending update");
+            return;
+        }
+
         string msiExec = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "msiexec.exe");
         Log.Info($"Installing pending update '{patchPath}'.");
         if (InstallerUtils.RunInstaller(msiExec, string.Format(PatchArguments, patchPath), out int exitCode) &&
