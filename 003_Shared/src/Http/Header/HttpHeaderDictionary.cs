@@ -1,8 +1,6 @@
-using System.Collections;
-
 namespace Shared.Http.Header;
 
-public class HttpHeaderDictionary() : IEnumerable<KeyValuePair<string, string>>
+public class HttpHeaderDictionary()
 {
     private readonly Dictionary<string, string> _headers = new(StringComparer.OrdinalIgnoreCase);
 
@@ -59,8 +57,4 @@ public class HttpHeaderDictionary() : IEnumerable<KeyValuePair<string, string>>
 
         return value;
     }
-
-    public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => _headers.GetEnumerator();
-
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
