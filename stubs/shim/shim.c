@@ -10,7 +10,6 @@
 typedef void (*shim_log_callback)(const char *output);
 
 static shim_log_callback log_callback;
-static int log_level;
 
 /* The runtime frees a returned string, so it gets its own copy. */
 const char *shim_get_ssl_version(void)
@@ -27,9 +26,4 @@ int shim_mum_enable(void)
 void shim_set_log_callback(shim_log_callback callback, int level)
 {
     log_callback = callback;
-    log_level = level;
-    if (log_callback != NULL && log_level > 0)
-    {
-        log_callback("shim stand-in: logging enabled");
-    }
 }
