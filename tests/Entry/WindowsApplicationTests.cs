@@ -5,7 +5,6 @@ using Shared.Extensions;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Options;
-using Stratus.WindowsClient.Options.Parser;
 using Stratus.WindowsClient.Resources;
 using WindowsShared.CommandLine;
 using Xunit;
@@ -15,9 +14,7 @@ namespace Tests.Entry;
 [Collection("Console")]
 public class WindowsApplicationTests
 {
-    private static WindowsParser<object> Parse(params string[] args) =>
-        WindowsCommandLineParser.Parse<ProxyOptions, ConfiguratorOptions, HeadlessOptions, PlapOptions,
-            PlapBackwardCompatibilityOptions, UpdaterOptions, UtilityOptions>(args, new StringWriter());
+    private static WindowsParser<object> Parse(params string[] args) => WindowsApplication.Parse(args, new StringWriter());
 
     [Fact]
     public void VerbsReachTheirApplicationsWithTheirOptions()
@@ -57,6 +54,7 @@ public class WindowsApplicationTests
         var help = output.ToString();
         Assert.Contains("headless", help);
         Assert.Contains("nosuchoption", help);
+        Assert.Contains(Environment.NewLine + Environment.NewLine + "ERRORS(S):", help);
         Assert.DoesNotContain("--plap", help);
     }
 

@@ -12,6 +12,7 @@ using Shared.Debug;
 using Shared.Extensions;
 using Updater;
 using SystemInformation.DeviceId.Interfaces;
+using WindowsShared.CommandLine;
 
 /// <summary>
 /// Entry point: parses the verb and runs the application that belongs to it.
@@ -31,14 +32,19 @@ public static class WindowsApplication
             return await Configurator.Configurator.RunAsync(args.Skip(1).ToArray()).ConfigureAwait(false);
         }
 
-        var parsed = WindowsCommandLineParser.Parse<ProxyOptions, ConfiguratorOptions, HeadlessOptions, PlapOptions,
-            PlapBackwardCompatibilityOptions, UpdaterOptions, UtilityOptions>(args, Console.Out);
-        return await parsed.MapResultAsync(
+        return await Parse(args, Console.Out).MapResultAsync(
                 options => RunAsync(() => CreateApplication((BaseClientOptions)options),
                     ((BaseClientOptions)options).LogLevel?.ToLogLevel() ?? LogLevel.Info),
                 _ => Task.FromResult(ExitCodes.Failure))
             .ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// Parses the command line against every verb; help and errors go to <paramref name="output"/>.
+    /// </summary>
+    internal static WindowsParser<object> Parse(string[] args, TextWriter output) =>
+        WindowsCommandLineParser.Parse<ProxyOptions, ConfiguratorOptions, HeadlessOptions, PlapOptions,
+            PlapBackwardCompatibilityOptions, UpdaterOptions, UtilityOptions>(args, output);
 
     /// <summary>
     /// The application of a parsed verb; the hidden "--plap" verb derives from PlapOptions.
