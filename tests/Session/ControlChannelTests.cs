@@ -31,7 +31,7 @@ public class ControlChannelTests
         var handler = client.BeginUpdateTokens(null, null, null!);
         var request = JsonNode.Parse(await gateway.ReceiveAsync())!;
         Assert.Equal("update-tokens", (string?)request["method"]);
-        Assert.Equal(3, (int?)request["params"]!["version"]);
+        Assert.Equal(3, (int?)request["params"]!["Version"]);
         gateway.Send($$$"""{"jsonrpc":"2.0","id":{{{request["id"]!.ToJsonString()}}},"error":{"code":7,"message":"revoked"}}""");
 
         await Wait.UntilAsync(handler.ResultCollected);

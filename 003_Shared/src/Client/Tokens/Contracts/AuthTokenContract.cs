@@ -5,19 +5,20 @@ namespace Shared.Client.Tokens.Contracts;
 
 /// <summary>
 /// Tokens sent to the controller (base64 in the bearer header) and to a gateway (login and
-/// update-tokens); the untrusted claims token carries the device claims.
+/// update-tokens), e.g. {"ClaimsToken":"x"}: the declared names, unset members left out; the untrusted
+/// claims token carries the device claims.
 /// </summary>
 public class AuthTokenContract : IGatewayContract
 {
-    [JsonPropertyName("version")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public int? Version { get; set; }
 
-    [JsonPropertyName("claimsToken")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? ClaimsToken { get; init; }
 
-    [JsonPropertyName("untrustedClaimsToken")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? UntrustedClaimsToken { get; init; }
 
-    [JsonPropertyName("entitlementToken")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? EntitlementToken { get; init; }
 }
