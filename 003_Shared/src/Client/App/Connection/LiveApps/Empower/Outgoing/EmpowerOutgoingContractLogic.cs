@@ -7,6 +7,7 @@ using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Debug;
+using Shared.Extensions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing;
 
@@ -81,7 +82,7 @@ public class EmpowerOutgoingContractLogic : IDisposable
         var sessionDetailsHandler = _statusProvider.SessionDetailsHandler;
         var model = new ModelData(_statusProvider)
         {
-            View = GetView(),
+            View = _statusProvider.GetView(),
             SessionDetails = sessionDetailsHandler.SessionDetails,
             UserActions = pendingActions.GetUserActions(),
             Sites = sessionDetailsHandler.Sites,
@@ -110,24 +111,6 @@ public class EmpowerOutgoingContractLogic : IDisposable
             ControllerSettings = UiControllerSettingsContract.FromControllerSettings(model.ClientSettings),
             HelpUrl = model.HelpUrl,
             SessionDetails = model.SessionDetails
-        };
-    }
-
-    /// <summary>
-    /// A session that is underway picks its view from the connection status; an idle client shows
-    /// the login view once a profile is set up and selected, and the setup view otherwise.
-    /// </summary>
-    private ModelViewType GetView()
-    {
-        var setup = _statusProvider.AppSettings.Setup;
-        return _statusProvider.ConnectionStatus switch
-        {
-            ConnectionStatus.Connecting => ModelViewType.Connecting,
-            ConnectionStatus.Connected => ModelViewType.Connected,
-            ConnectionStatus.NoneConnected => ModelViewType.NoneConnected,
-            ConnectionStatus.PartiallyConnected => ModelViewType.PartiallyConnected,
-            ConnectionStatus.Disconnecting => ModelViewType.Disconnecting,
-            _ => setup.Created && !setup.SetupIsLoading && setup.SelectedProfile != null ? ModelViewType.Login : ModelViewType.Setup
         };
     }
 
