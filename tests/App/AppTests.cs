@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Nerdbank.Streams;
@@ -8,7 +9,9 @@ using Shared.Client.App.Connection;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Factory;
+using Shared.Client.Resources;
 using Shared.Utility;
+using Tests.Support;
 using Xunit;
 
 namespace Tests.App;
@@ -105,5 +108,67 @@ public class AppTests
         await client.CallAsync("ready", new object[] { false });
         var model = await client.WaitForNotificationAsync("setModel");
         Assert.Equal("setup", model.GetProperty("params").GetProperty("view").GetString());
+    }
+
+    /// <summary>
+    /// AES-GCM as the UI seals a value: nonce | ciphertext | tag, base64.
+    /// </summary>
+    private static string Seal(byte[] plain, byte[] key)
+    {
+        var nonce = RandomNumberGenerator.GetBytes(12);
+        var cipher = new byte[plain.Length];
+        var tag = new byte[16];
+        using var aes = new AesGcm(key, 16);
+        aes.Encrypt(nonce, plain, cipher, tag);
+        return Convert.ToBase64String([.. nonce, .. cipher, .. tag]);
+    }
+
+    [Fact]
+    public async Task UiSignsInWithThePasswordSealedUnderTheExchangedKeyAndGetsTheRejection()
+    {
+        using var controller = new LoopbackController(request => request switch
+        {
+            "GET /identity-providers/local" => (200, """{"name":"local","type":"credentials"}"""),
+            _ => (401, """{"message":"bad credentials"}"""),
+        });
+        var storage = new MemorySecureStorage();
+        storage.StoreProfileWithPinnedCa(controller.Url);
+        var logic = new LogicFactory(new AppConfiguration(new MemorySettings { HasUserApproval = true }, storage),
+            new NoDriverCommunicationFactory(), new NullVersionUpdateLogic(), ClientType.Lite);
+        await using var business = logic.CreateBusinessLogic();
+        _ = Task.Run(business.StartAsync);
+        var (serverEnd, clientEnd) = FullDuplexStream.CreatePair();
+        var liveApps = new LiveAppHandler(logic.EmpowerLiveAppFactory, false, () => { });
+        using var liveApp = liveApps.CreateLiveApp(new TextLineStreamToMessageCommunication(new StreamCommunication(serverEnd)));
+        var client = new LineClient(clientEnd);
+        async Task<JsonElement> LoginViewAsync(Func<JsonElement, bool> match)
+        {
+            while (true)
+            {
+                var data = (await client.WaitForNotificationAsync("setModel")).GetProperty("params").GetProperty("viewData");
+                if (data.ValueKind == JsonValueKind.Object && data.TryGetProperty("loginView", out var view) && match(view))
+                    return view;
+            }
+        }
+
+        await client.CallAsync("ready", new object[] { false });
+        await LoginViewAsync(view => view.GetProperty("type").GetString() == "credentials");
+
+        // The UI's half of the exchange: its P-256 point, then its key sealed under SHA-256 of the shared secret.
+        using var ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        var point = ecdh.ExportParameters(false).Q;
+        var reply = await client.CallAsync("startKeyExchange", new[] { Convert.ToBase64String([0x04, .. point.X!, .. point.Y!]) });
+        var server = Convert.FromBase64String(reply.GetProperty("result").GetString()!);
+        using var serverKey = ECDiffieHellman.Create(new ECParameters
+            { Curve = ECCurve.NamedCurves.nistP256, Q = new ECPoint { X = server[1..33], Y = server[33..] } });
+        var key = RandomNumberGenerator.GetBytes(32);
+        await client.CallAsync("finalizeKeyExchange", new[] { Seal(key, ecdh.DeriveKeyFromHash(serverKey.PublicKey, HashAlgorithmName.SHA256)) });
+        await client.CallAsync("loginCredentials", new[] { "alice", Seal("pä$$word"u8.ToArray(), key) });
+
+        var login = await Wait.ForAsync(() => controller.Requests.FirstOrDefault(r => r.Line == "POST /authentication/").Body);
+        var body = JsonDocument.Parse(login).RootElement;
+        Assert.Equal(("alice", "pä$$word"), (body.GetProperty("username").GetString(), body.GetProperty("password").GetString()));
+        var rejected = await LoginViewAsync(view => view.GetProperty("externalError").ValueKind == JsonValueKind.Object);
+        Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, rejected.GetProperty("externalError").GetProperty("message").GetString());
     }
 }

@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
-using Shared.Cryptography;
 using Shared.Telemetry.Uplink;
 using Xunit;
 
@@ -33,25 +30,5 @@ public class CryptoTests
         {
             Directory.Delete(directory, true);
         }
-    }
-
-    [Fact]
-    public void PasswordEncryptedByTheUiWithTheExchangedKeyIsDecrypted()
-    {
-        // The UI side: the key it hands over in finalizeKeyExchange, and a password sealed with it
-        // as nonce | ciphertext | tag, the layout finalizeKeyExchange itself reads.
-        var key = RandomNumberGenerator.GetBytes(32);
-        var nonce = RandomNumberGenerator.GetBytes(12);
-        var plain = Encoding.UTF8.GetBytes("pä$$word");
-        var cipher = new byte[plain.Length];
-        var tag = new byte[16];
-        using (var aes = new AesGcm(key, 16))
-        {
-            aes.Encrypt(nonce, plain, cipher, tag);
-        }
-
-        var sealedPassword = Convert.ToBase64String([.. nonce, .. cipher, .. tag]);
-        Assert.Equal("pä$$word", Crypto.DecryptUsingKey(sealedPassword, Convert.ToBase64String(key)));
-        Assert.ThrowsAny<CryptographicException>(() => Crypto.DecryptUsingKey(sealedPassword, Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))));
     }
 }
