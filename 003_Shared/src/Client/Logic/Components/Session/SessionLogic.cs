@@ -681,9 +681,9 @@ public partial class SessionLogic
         _deviceNetworkLogic?.ResetTimeout();
 
         if (_clientType != ClientType.Web && _clientType != ClientType.Connector &&
-            _clientType != ClientType.Sso)
+            _clientType is not (ClientType.Sso or ClientType.Plap))
         {
-            var forceProfileSettings = _clientType == ClientType.Headless ||
+            var forceProfileSettings = _clientType is ClientType.Headless or ClientType.Service ||
                                        (authorizationData?.ProfileSettings is { Force: true });
             await _statusProvider.NotifyOnProfileConfigurationsUpdatedAsync(
                 authorizationData?.ProfileSettings,
@@ -1027,7 +1027,7 @@ public partial class SessionLogic
         {
             case LoggingInState:
                 _loginLogic = _loginLogicFactory.Create(_loginData, () => _statusProvider.ShouldAutoLogin,
-                    _clientType == ClientType.Sso);
+                    _clientType is ClientType.Sso or ClientType.Plap);
                 break;
             case LoggedInState:
                 var siteStatusProvider = await _connectedLogicFactory
