@@ -21,7 +21,8 @@ public static class ConnectionStatusExtensions
 
     public static bool IsDisconnected(this ConnectionStatus connectionStatus)
     {
-        // Disconnecting counts as disconnected. Connecting is neither connected nor disconnected.
-        return connectionStatus is ConnectionStatus.Disconnected or ConnectionStatus.Disconnecting;
+        // Idle (no session, or one waiting for its sign-in) and Disconnecting count as disconnected.
+        // Connecting is neither connected nor disconnected.
+        return connectionStatus is ConnectionStatus.Idle or ConnectionStatus.Disconnected or ConnectionStatus.Disconnecting;
     }
 }
