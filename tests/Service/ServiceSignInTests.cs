@@ -1,3 +1,6 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
@@ -10,6 +13,7 @@ using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Communication.Rpc.Factory;
 using Shared.Service.Configurator.Contracts;
+using Shared.Utility;
 using Stratus.WindowsClient.Configurator;
 using Stratus.WindowsClient.Plap;
 using Stratus.WindowsClient.Plap.RpcService.Contracts;
@@ -56,15 +60,40 @@ public class ServiceSignInTests
         public void LoggedOutPlapUser() { }
     }
 
-    private static LoopbackController CreateController() => new(request => request == "GET /identity-providers/local"
-        ? (200, """{"name":"local","type":"credentials"}""")
-        : (401, """{"message":"bad credentials"}"""));
+    /// <summary>
+    /// Given a CA and a server certificate it issued, the controller speaks https and hands out the CA.
+    /// </summary>
+    private static LoopbackController CreateController(X509Certificate2? ca = null, X509Certificate2? serverCertificate = null) => new(request => request switch
+    {
+        "GET /identity-providers/local" => (200, """{"name":"local","type":"credentials"}"""),
+        "GET /certificate-authority/ca/" when ca != null => (200, JsonSerializer.Serialize(new { certificate = Convert.ToBase64String(ca.RawData) })),
+        _ => (401, """{"message":"bad credentials"}"""),
+    }, serverCertificate);
 
-    private static (LogicFactory Logic, ServiceSettings Settings, AppConfiguration AppConfig) CreateLogic(Uri controllerUrl, ClientType clientType)
+    /// <summary>
+    /// A controller CA and the certificate it issues to the controller at 127.0.0.1.
+    /// </summary>
+    private static (X509Certificate2 Ca, X509Certificate2 Server) CreateCertificates()
+    {
+        using var caKey = ECDsa.Create();
+        var caRequest = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddDays(1));
+        using var serverKey = ECDsa.Create();
+        var serverRequest = new CertificateRequest("CN=127.0.0.1", serverKey, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        serverRequest.CertificateExtensions.Add(names.Build());
+        using var server = serverRequest.Create(ca, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddDays(1), [1, 2, 3, 4]);
+        return (ca, server.CopyWithPrivateKey(serverKey));
+    }
+
+    private static (LogicFactory Logic, ServiceSettings Settings, AppConfiguration AppConfig) CreateLogic(Uri? storedProfileUrl, ClientType clientType)
     {
         var settings = new ServiceSettings { HasUserApproval = true };
         var storage = new ServiceStorage(settings);
-        storage.StoreProfileWithPinnedCa(controllerUrl);
+        if (storedProfileUrl != null)
+            storage.StoreProfileWithPinnedCa(storedProfileUrl);
         var appConfig = new AppConfiguration(settings, storage);
         var driver = new PipeClientFactory("evsatixdriver." + Guid.NewGuid(), settings.TimeoutSettings.ConnectionTimeout);
         return (new LogicFactory(appConfig, driver, new NullVersionUpdateLogic(), clientType), settings, appConfig);
@@ -94,15 +123,19 @@ public class ServiceSignInTests
     }
 
     /// <summary>
-    /// The service waits for credentials at the stored profile's sign-in. Taking them, it renews its
-    /// configuration from the profile link, and none is configured here: profile links are https
-    /// only, and https goes through the native TLS library, whose stand-in has no TLS.
+    /// The service makes its profile from the configured profile link over https: it fetches the CA
+    /// unchecked, pins it by the link's fingerprint and checks the controller against it. Taking the
+    /// sign-in screen's credentials, it renews the profile from the link with the stored CA and signs
+    /// in with them.
     /// </summary>
     [Fact]
     public async Task PreLogonServiceTakesTheSignInScreensCredentialsOnceInitialized()
     {
-        using var controller = CreateController();
-        var (logic, settings, _) = CreateLogic(controller.Url, ClientType.Plap);
+        var (ca, serverCertificate) = CreateCertificates();
+        using var controller = CreateController(ca, serverCertificate);
+        var (logic, settings, _) = CreateLogic(null, ClientType.Plap);
+        var config = JsonSerializer.SerializeToUtf8Bytes(new { caFingerprint = Convert.ToHexStringLower(SHA256.HashData(ca.RawData)), identityProviderName = "local" });
+        settings.ControllerUrl = new Uri(controller.Url + Base64UrlEncoder.Encode(config));
         var pipe = "evsatix.plap.service." + Guid.NewGuid();
         await using var service = new PlapService(logic.StatusProvider, settings, new TestPipeServerFactory(pipe), logic, new NoLogonSession());
         await service.StartServiceAsync();
@@ -110,40 +143,15 @@ public class ServiceSignInTests
         using var screen = JsonRpcFactory.CreateJsonRpc(new PipeClientFactory(pipe, 5).Create(), "SignInScreen");
         screen.StartListening();
 
-        var renewed = new TaskCompletionSource();
-        logic.StatusProvider.SetupLogic.OnInitializeSetupResult += _ => renewed.TrySetResult();
-
         var user = new { username = "bob", domain = "CORP" };
         var initialize = await screen.InvokeWithParameterObjectAsync<StatusResponseContract>("request-initialize", user);
         var initialized = await screen.InvokeWithParameterObjectAsync<StatusResponseContract>("check-initialize", user);
         var login = await screen.InvokeWithParameterObjectAsync<GenericContract>("request-login", new { username = "bob", domain = "CORP", password = "hunter2" });
-        await renewed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Wait.UntilAsync(() => logic.StatusProvider.GetPendingConsumerActions().FindFirstLoginAction() is { Authenticating: false, ErrorMessage: not null });
         var outcome = await screen.InvokeWithParameterObjectAsync<LoginContract>("get-login-status");
 
         Assert.Equal(("Initialized", "Initialized", true), (initialize.Status, initialized.Status, login.Success));
-        Assert.Equal(("bob", "hunter2"), (settings.Credentials?.Username, settings.Credentials?.Password));
-        Assert.Equal("Error", outcome.Status);
-        Assert.StartsWith("No profiles configured.", outcome.Error);
-    }
-
-    /// <summary>
-    /// What PlapLoginHandler does with the sign-in screen's credentials, short of renewing the
-    /// configuration: it configures them and sends the waiting sign-in back to the login, where the
-    /// pre-logon session tries them at once.
-    /// </summary>
-    [Fact]
-    public async Task PreLogonSessionTriesTheHandedOverCredentialsAtOnce()
-    {
-        using var controller = CreateController();
-        var (logic, settings, _) = CreateLogic(controller.Url, ClientType.Plap);
-        await using var app = new PlapApp(logic);
-        await app.Run();
-        var waiting = await Wait.ForAsync(() => logic.StatusProvider.GetPendingConsumerActions().FindFirstLoginAction());
-
-        await settings.StoreCredentialsAsync(new Credentials("bob", "hunter2"));
-        await waiting.SubmitWithLinksAsync(true);
-
-        await Wait.UntilAsync(() => controller.Requests.Any(r => r.Line == "POST /authentication/"));
         Assert.Equal(("bob", "hunter2"), SentCredentials(controller));
+        Assert.Equal(("Error", new AuthenticationDisplayMessages().AuthenticationFailed + "."), (outcome.Status, outcome.Error));
     }
 }

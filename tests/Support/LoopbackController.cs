@@ -1,5 +1,7 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 namespace Tests.Support;
@@ -7,22 +9,24 @@ namespace Tests.Support;
 /// <summary>
 /// A minimal HTTP/1.1 controller on 127.0.0.1: answers each request with what the answer function
 /// computes from its method and path (e.g. "POST /authentication/"), on kept-alive connections, and
-/// records each request line with its body.
+/// records each request line with its body. Given a server certificate, it speaks https.
 /// </summary>
 internal sealed class LoopbackController : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly Func<string, (int Status, string Body)> _answer;
     private readonly List<(string Line, string Body)> _requests = [];
+    private readonly X509Certificate2? _certificate;
 
-    public LoopbackController(Func<string, (int, string)> answer)
+    public LoopbackController(Func<string, (int, string)> answer, X509Certificate2? certificate = null)
     {
         _answer = answer;
+        _certificate = certificate;
         _listener.Start();
         _ = AcceptAsync();
     }
 
-    public Uri Url => new($"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/");
+    public Uri Url => new($"{(_certificate == null ? "http" : "https")}://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/");
 
     public List<(string Line, string Body)> Requests
     {
@@ -41,7 +45,13 @@ internal sealed class LoopbackController : IDisposable
     private async Task ServeAsync(TcpClient client)
     {
         using var _ = client;
-        var stream = client.GetStream();
+        Stream stream = client.GetStream();
+        if (_certificate != null)
+        {
+            var tls = new SslStream(stream);
+            await tls.AuthenticateAsServerAsync(_certificate);
+            stream = tls;
+        }
         var received = new List<byte>();
         var chunk = new byte[4096];
         while (true)
