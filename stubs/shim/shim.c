@@ -28,7 +28,7 @@ static shim_log_callback log_callback;
 /* The runtime frees a returned string, so it gets its own copy. */
 const char *shim_get_ssl_version(void)
 {
-    return strdup("shim stand-in");
+    return strdup(OpenSSL_version(OPENSSL_VERSION));
 }
 
 /* Multi-user mode needs WinpkFilter.dll, which no machine but Windows has: NO_DLL. */
