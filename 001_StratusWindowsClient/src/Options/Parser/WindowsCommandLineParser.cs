@@ -59,10 +59,10 @@ public static class WindowsCommandLineParser
         params System.Type[] types)
     {
         var parsed = Parser.ParseArguments(args, types);
-        return ParseGeneric(parsed, output);
+        return ParseGeneric(parsed, output, types);
     }
 
-    private static WindowsParser<T> ParseGeneric<T>(ParserResult<T> parsed, TextWriter output)
+    private static WindowsParser<T> ParseGeneric<T>(ParserResult<T> parsed, TextWriter output, System.Type[] types)
     {
         var result = WindowsParsedResult.Success;
         parsed.WithNotParsed(errors =>
@@ -82,7 +82,7 @@ public static class WindowsCommandLineParser
                     break;
             }
         });
-        return new WindowsParser<T>(result, parsed, CreateHelp(parsed, result), output);
+        return new WindowsParser<T>(result, parsed, CreateHelp(parsed, result), output, types);
     }
 
     private static string CreateHelp<T>(ParserResult<T> parsed, WindowsParsedResult res)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 using CommandLine;
 
@@ -16,13 +15,15 @@ namespace WindowsShared.CommandLine
     {
         private readonly string _helpText;
         private readonly TextWriter _output;
+        private readonly Type[] _verbTypes;
 
-        public WindowsParser(WindowsParsedResult result, ParserResult<T> innerParsed, string helpText, TextWriter output)
+        public WindowsParser(WindowsParsedResult result, ParserResult<T> innerParsed, string helpText, TextWriter output, Type[] verbTypes)
         {
             Result = result;
             InnerParsed = innerParsed;
             _helpText = helpText;
             _output = output;
+            _verbTypes = verbTypes;
         }
 
         public WindowsParsedResult Result { get; }
@@ -49,8 +50,7 @@ namespace WindowsShared.CommandLine
             Func<IEnumerable<Error>, Task<TResult>> notParsedFunc)
         {
             var parsedFuncs = new[] { parsedFunc1, parsedFunc2, parsedFunc3 };
-            var verbIndex = InnerParsed.TypeInfo.Choices.ToList().IndexOf(InnerParsed.TypeInfo.Current);
-            return MapResultAsync(value => parsedFuncs[verbIndex](value), notParsedFunc);
+            return MapResultAsync(value => parsedFuncs[Array.IndexOf(_verbTypes, value.GetType())](value), notParsedFunc);
         }
     }
 }
