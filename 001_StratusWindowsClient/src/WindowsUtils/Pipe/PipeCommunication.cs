@@ -41,11 +41,16 @@ public class PipeCommunication : ICommunication
     }
 
     /// <summary>
-    /// Not guarded against repeat calls, so OnDisconnected can fire more than once, for example
-    /// after a failed read.
+    /// Only the first call disposes and raises OnDisconnected: a server pipe is connected to the
+    /// next client once this one has disconnected.
     /// </summary>
     public void Dispose()
     {
+        if (IsDisposed)
+        {
+            return;
+        }
+
         IsDisposed = true;
         _pipeStream.Dispose();
         OnDisconnected?.Invoke();

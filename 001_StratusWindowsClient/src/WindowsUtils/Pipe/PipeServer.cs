@@ -70,12 +70,13 @@ internal class PipeServer : ICommunicationServer
 
                     await _pipeServer.WaitForConnectionAsync(_cancellationTokenSource.Token);
 
-                    // A rejected connection only continues the loop; the same stream instance is
-                    // waited on again.
+                    // A rejected connection is disconnected; the same stream instance is waited on
+                    // again.
                     var (isValidConnection, errMsg) = CheckIfValidConnection();
                     if (!isValidConnection)
                     {
                         Log.Warn(_debugName.CreateCallerLog($"Connection closed: {errMsg}"));
+                        _pipeServer.Disconnect();
                         continue;
                     }
 
@@ -87,15 +88,20 @@ internal class PipeServer : ICommunicationServer
                     if (!isValidUser)
                     {
                         Log.Warn(_debugName.CreateCallerLog("Unable to check impersonated user. Closing connection."));
+                        _pipeServer.Disconnect();
                         continue;
                     }
 
                     try
                     {
                         // The byte consumed by the user check is handed on so the reader sees the
-                        // full message.
+                        // full message. The next client is waited for once this one has
+                        // disconnected.
                         var pipeCommunication = new PipeCommunication(new PipeServerCommunication(_pipeServer), firstReadByte: firstReadByte);
+                        var disconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                        pipeCommunication.OnDisconnected += () => disconnected.TrySetResult();
                         OnConnectionOpen(pipeCommunication);
+                        await disconnected.Task.WaitAsync(_cancellationTokenSource.Token);
                     }
                     catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException)
                     {

@@ -25,12 +25,10 @@ internal class PipeServerCommunication : IPipeStream, IDisposable
     {
         try
         {
-            // Disconnect on a pipe that is not connected throws, so it is only called while a
-            // client is attached.
-            if (_stream.IsConnected)
-            {
-                _stream.Disconnect();
-            }
+            // A pipe whose client has gone is broken, not connected, and must be disconnected too
+            // before the server can wait for the next client; on a pipe already disconnected it
+            // throws.
+            _stream.Disconnect();
         }
         catch (InvalidOperationException e)
         {
