@@ -249,7 +249,7 @@ namespace Stratus.WindowsClient.Updater.Service
                     [WindowsUtils.Pipe.PipeServerFactory.UserAccessRule],
                     debugName,
                     connectionAuthorizer: connectionAuthorizer)
-                .Create();
+                .Create(start: false);
         }
     }
 }
