@@ -61,8 +61,8 @@ namespace Stratus.WindowsClient.Configurator
             {
                 if (IsPlap)
                 {
-                    // PLAP mode only accepts profile and log level for set; they are copied into a
-                    // SetOptions so one set path serves both modes.
+                    // PLAP mode only accepts profile and log level for set; they and the Json flag are
+                    // copied into a SetOptions so one set path serves both modes.
                     var winParsed = WindowsCommandLineParser.Parse<GetOptions, SetPlapOptions, ResetPlapOptions>(args, Console.Out);
                     winParsed.InnerParsed.WithParsed<SharedOptions>(ParseDebugLogging);
 
@@ -71,7 +71,8 @@ namespace Stratus.WindowsClient.Configurator
                             opts => RunSetOptionsAsync(new SetOptions
                             {
                                 Profile = opts.Profile,
-                                LogLevel = opts.LogLevel
+                                LogLevel = opts.LogLevel,
+                                Json = opts.Json
                             }),
                             opts => RunResetOptionsAsync(opts),
                             _ => Task.FromResult(-1))
