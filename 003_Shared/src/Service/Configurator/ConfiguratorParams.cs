@@ -1,4 +1,5 @@
 using Shared.Debug;
+using Shared.Extensions;
 using Shared.Service.Configurator.Contracts;
 
 namespace Shared.Service.Configurator;
@@ -30,7 +31,7 @@ public class ConfiguratorParams
             AuthenticationCertificatePath = contract.AuthenticationCertificatePath,
             AuthenticationCertificatePassword = contract.AuthenticationCertificatePassword,
             LocalComputerCertificateName = contract.LocalComputerCertificateName,
-            LogLevel = Enum.TryParse<LogLevel>(contract.LogLevel, true, out var level) && Enum.IsDefined(level) ? level : null
+            LogLevel = contract.LogLevel?.ToLogLevel()
         };
     }
 }
