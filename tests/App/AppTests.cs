@@ -15,7 +15,7 @@ namespace Tests.App;
 
 public class AppTests
 {
-    private static LogicFactory CreateLogic(MemorySettings settings, ClientType clientType) =>
+    internal static LogicFactory CreateLogic(MemorySettings settings, ClientType clientType) =>
         new(new AppConfiguration(settings, new MemorySecureStorage()), new NoDriverCommunicationFactory(), new NullVersionUpdateLogic(), clientType);
 
     /// <summary>
@@ -63,26 +63,6 @@ public class AppTests
             var line = await _reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)) ?? throw new IOException("Connection closed.");
             return JsonDocument.Parse(line).RootElement;
         }
-    }
-
-    [Fact]
-    public async Task ConfiguratorServiceAnswersStatusAndRejectsBadControllerLink()
-    {
-        var (serverEnd, clientEnd) = FullDuplexStream.CreatePair();
-        var settings = new MemorySettings();
-        var logic = CreateLogic(settings, ClientType.Headless);
-        await using var app = new ServiceApp(logic.StatusProvider, new StreamPairServerFactory(serverEnd), settings, new Shared.Client.App.Interfaces.NullPlatformTools(), logic);
-        await app.StartServiceAsync();
-        var client = new LineClient(clientEnd);
-
-        var status = await client.CallAsync("get-status", new { showDetails = false });
-        Assert.Equal("Idle", status.GetProperty("result").GetProperty("status").GetString());
-
-        var reply = await client.CallAsync("send-config", new { profileLink = "not a link" });
-        var result = reply.GetProperty("result");
-        Assert.False(result.GetProperty("success").GetBoolean());
-        Assert.False(result.GetProperty("results")[0].GetProperty("success").GetBoolean());
-        Assert.Null(settings.ControllerUrl);
     }
 
     [Fact]

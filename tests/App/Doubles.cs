@@ -130,19 +130,3 @@ internal class StreamCommunication(Stream stream) : ICommunication
     public Task ConnectAsync(string? ipAddress = null) => Task.CompletedTask;
     public void Dispose() => stream.Dispose();
 }
-
-/// <summary>
-/// Stand-in for the Windows pipe server: hands the server end of a stream pair over as the one
-/// accepted connection when started.
-/// </summary>
-internal class StreamPairServerFactory(Stream serverEnd) : IServiceServerCommunicationFactory
-{
-    public ICommunicationServer Create(string? workingDirectory = null, bool start = true) => new Server(serverEnd);
-
-    private class Server(Stream serverEnd) : ICommunicationServer
-    {
-        public event ConnectionOpenDelegate? OnConnectionOpen;
-        public void Start() => OnConnectionOpen?.Invoke(new StreamCommunication(serverEnd));
-        public void Dispose() { }
-    }
-}

@@ -7,7 +7,7 @@ namespace Tests.Windows;
 [Collection("Console")]
 public class ConfiguratorPrintTests
 {
-    private static string Print(ConsoleOutput output)
+    internal static string Print(ConsoleOutput output)
     {
         var writer = new StringWriter();
         var original = Console.Out;
