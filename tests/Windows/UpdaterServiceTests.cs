@@ -1,3 +1,4 @@
+using Stratus.WindowsClient.Resources;
 using Stratus.WindowsClient.Updater;
 using Stratus.WindowsClient.Updater.Service;
 using Tests.Support;
@@ -19,14 +20,13 @@ public class UpdaterServiceTests
     [Fact]
     public async Task UpdaterServiceRunsTwoUpdatesInARow()
     {
-        var pipeName = "evsatix.updater.service." + Guid.NewGuid();
         var installer = new RecordingInstaller();
-        using var server = new UpdaterPipeServer(installer, new TestPipeServerFactory(pipeName).Create(start: false));
+        using var server = new UpdaterPipeServer(installer, new TestPipeServerFactory(ServiceConstants.UpdateServicePipeName).Create(start: false));
         server.Start();
 
         foreach (var path in new[] { "first.msi", "second.msi" })
         {
-            using var client = new UpdaterClient(pipeName);
+            using var client = new UpdaterClient();
             client.Start();
             Assert.True(await client.TryUpdateAsync(path).WaitAsync(TimeSpan.FromSeconds(10)));
         }

@@ -12,11 +12,11 @@ namespace Stratus.WindowsClient.Updater;
 /// <summary>
 /// The desktop side of the update service pipe: asks the service to run a downloaded installer.
 /// </summary>
-public class UpdaterClient(string pipeName = ServiceConstants.UpdateServicePipeName) : IDisposable
+public class UpdaterClient : IDisposable
 {
     private const int ConnectTimeoutSeconds = 5;
 
-    private readonly PipeClientFactory _pipeFactory = new PipeClientFactory(pipeName, ConnectTimeoutSeconds);
+    private readonly PipeClientFactory _pipeFactory = new PipeClientFactory(ServiceConstants.UpdateServicePipeName, ConnectTimeoutSeconds);
     private ITextMessageCommunication _communication;
     private JsonRpc _jsonRpc;
 
