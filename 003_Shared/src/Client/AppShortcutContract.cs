@@ -72,6 +72,4 @@ public class AppShortcutContract
 
     [JsonPropertyName("remoteConnectionInfo")]
     public RemoteConnectionInfoContract? RemoteConnectionInfo { get; init; }
-
-    public override string ToString() => $"Name: {Name}, GroupName: {GroupName}, Url: {Url}";
 }
