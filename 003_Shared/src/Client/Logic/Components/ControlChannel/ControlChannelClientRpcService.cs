@@ -8,6 +8,7 @@ using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Debug;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 
 namespace Shared.Client.Logic.Components.ControlChannel
 {

@@ -7,9 +7,6 @@ namespace Shared.Client.Logic.Components.Controller.Contracts.Error;
 /// </summary>
 public class RestErrorContract
 {
-    [JsonPropertyName("id")]
-    public string? Id { get; set; }
-
     [JsonPropertyName("message")]
     public string? Message { get; set; }
 }
