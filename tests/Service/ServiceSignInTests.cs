@@ -84,7 +84,7 @@ public class ServiceSignInTests
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
         serverRequest.CertificateExtensions.Add(names.Build());
-        using var server = serverRequest.Create(ca, DateTimeOffset.Now.AddHours(-1), DateTimeOffset.Now.AddDays(1), [1, 2, 3, 4]);
+        using var server = serverRequest.Create(ca, DateTimeOffset.Now.AddHours(-1), ca.NotAfter, [1, 2, 3, 4]);
         return (ca, server.CopyWithPrivateKey(serverKey));
     }
 
