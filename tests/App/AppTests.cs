@@ -11,15 +11,15 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Resources;
 using Shared.Utility;
-using Tests.Support;
+using Tests.Service;
 using Xunit;
 
 namespace Tests.App;
 
 public class AppTests
 {
-    internal static LogicFactory CreateLogic(MemorySettings settings, ClientType clientType) =>
-        new(new AppConfiguration(settings, new MemorySecureStorage()), new NoDriverCommunicationFactory(), new NullVersionUpdateLogic(), clientType);
+    internal static LogicFactory CreateLogic(MemorySettings settings, ClientType clientType, MemorySecureStorage? storage = null) =>
+        new(new AppConfiguration(settings, storage ?? new MemorySecureStorage()), new NoDriverCommunicationFactory(), new NullVersionUpdateLogic(), clientType);
 
     /// <summary>
     /// The caller's side: newline-delimited JSON-RPC 2.0 written and read as text.
@@ -106,15 +106,10 @@ public class AppTests
     [Fact]
     public async Task UiSignsInWithThePasswordSealedUnderTheExchangedKeyAndGetsTheRejection()
     {
-        using var controller = new LoopbackController(request => request switch
-        {
-            "GET /identity-providers/local" => (200, """{"name":"local","type":"credentials"}"""),
-            _ => (401, """{"message":"bad credentials"}"""),
-        });
+        using var controller = ServiceSignInTests.CreateController();
         var storage = new MemorySecureStorage();
         storage.StoreProfileWithPinnedCa(controller.Url);
-        var logic = new LogicFactory(new AppConfiguration(new MemorySettings { HasUserApproval = true }, storage),
-            new NoDriverCommunicationFactory(), new NullVersionUpdateLogic(), ClientType.Lite);
+        var logic = CreateLogic(new MemorySettings { HasUserApproval = true }, ClientType.Lite, storage);
         await using var business = logic.CreateBusinessLogic();
         _ = Task.Run(business.StartAsync);
         var (serverEnd, clientEnd) = FullDuplexStream.CreatePair();
@@ -145,10 +140,8 @@ public class AppTests
         await client.CallAsync("finalizeKeyExchange", new[] { Seal(key, ecdh.DeriveKeyFromHash(serverKey.PublicKey, HashAlgorithmName.SHA256)) });
         await client.CallAsync("loginCredentials", new[] { "alice", Seal("pä$$word"u8.ToArray(), key) });
 
-        var login = await Wait.ForAsync(() => controller.Requests.FirstOrDefault(r => r.Line == "POST /authentication/").Body);
-        var body = JsonDocument.Parse(login).RootElement;
-        Assert.Equal(("alice", "pä$$word"), (body.GetProperty("username").GetString(), body.GetProperty("password").GetString()));
         var rejected = await LoginViewAsync(view => view.GetProperty("externalError").ValueKind == JsonValueKind.Object);
+        Assert.Equal(("alice", "pä$$word"), ServiceSignInTests.SentCredentials(controller));
         Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, rejected.GetProperty("externalError").GetProperty("message").GetString());
     }
 }

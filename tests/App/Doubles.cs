@@ -87,16 +87,15 @@ internal class MemorySecureStorage : ISecureStorage
 
     /// <summary>
     /// Stores a credential profile for the controller with its CA already pinned, so that no
-    /// certificate is fetched; returns the profile's id.
+    /// certificate is fetched.
     /// </summary>
-    public string StoreProfileWithPinnedCa(Uri controllerUrl)
+    public void StoreProfileWithPinnedCa(Uri controllerUrl)
     {
         var profile = new Profile("test", new ControllerUrl(controllerUrl, null), null!, new CredentialProvider("local", false, new Credentials()));
         StoreProfileAsync(profile.ExtractedId, profile.ToJsonString());
         using var caKey = ECDsa.Create();
         var ca = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
         StoreCaCertificateAsync(controllerUrl.Host, Convert.ToBase64String(ca.RawData));
-        return profile.ExtractedId;
     }
 }
 

@@ -6,6 +6,7 @@ using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Resources;
+using Tests.Support;
 using WindowsShared.CommandLine;
 using Xunit;
 
@@ -38,20 +39,11 @@ public class WindowsApplicationTests
     [Fact]
     public async Task NoVerbOrUnknownOptionPrintsHelpAndFails()
     {
-        var output = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(output);
-        try
+        var help = await ConsoleCapture.RunAsync(async () =>
         {
             Assert.Equal(ExitCodes.Failure, await WindowsApplication.Main(Array.Empty<string>()));
             Assert.Equal(ExitCodes.Failure, await WindowsApplication.Main(new[] { "headless", "--nosuchoption" }));
-        }
-        finally
-        {
-            Console.SetOut(original);
-        }
-
-        var help = output.ToString();
+        });
         Assert.Contains("headless", help);
         Assert.Contains("nosuchoption", help);
         Assert.Contains(Environment.NewLine + Environment.NewLine + "ERRORS(S):", help);

@@ -63,7 +63,7 @@ public class ServiceSignInTests
     /// <summary>
     /// Given a CA and a server certificate it issued, the controller speaks https and hands out the CA.
     /// </summary>
-    private static LoopbackController CreateController(X509Certificate2? ca = null, X509Certificate2? serverCertificate = null) => new(request => request switch
+    internal static LoopbackController CreateController(X509Certificate2? ca = null, X509Certificate2? serverCertificate = null) => new(request => request switch
     {
         "GET /identity-providers/local" => (200, """{"name":"local","type":"credentials"}"""),
         "GET /certificate-authority/ca/" when ca != null => (200, JsonSerializer.Serialize(new { certificate = Convert.ToBase64String(ca.RawData) })),
@@ -99,7 +99,7 @@ public class ServiceSignInTests
         return (new LogicFactory(appConfig, driver, new NullVersionUpdateLogic(), clientType), settings, appConfig);
     }
 
-    private static (string, string) SentCredentials(LoopbackController controller)
+    internal static (string, string) SentCredentials(LoopbackController controller)
     {
         var body = JsonDocument.Parse(Assert.Single(controller.Requests, r => r.Line == "POST /authentication/").Body).RootElement;
         return (body.GetProperty("username").GetString()!, body.GetProperty("password").GetString()!);

@@ -1,5 +1,6 @@
 using Shared.Service.Configurator.Contracts;
 using Stratus.WindowsClient.Configurator.Print;
+using Tests.Support;
 using Xunit;
 
 namespace Tests.Windows;
@@ -7,22 +8,8 @@ namespace Tests.Windows;
 [Collection("Console")]
 public class ConfiguratorPrintTests
 {
-    internal static string Print(ConsoleOutput output)
-    {
-        var writer = new StringWriter();
-        var original = Console.Out;
-        Console.SetOut(writer);
-        try
-        {
-            ContractPrinter.Print(output);
-        }
-        finally
-        {
-            Console.SetOut(original);
-        }
-
-        return writer.ToString();
-    }
+    internal static string Print(ConsoleOutput output) =>
+        ConsoleCapture.RunAsync(() => { ContractPrinter.Print(output); return Task.CompletedTask; }).GetAwaiter().GetResult();
 
     [Fact]
     public void StatusWithErrorsPrintsAnErrorsSection()
