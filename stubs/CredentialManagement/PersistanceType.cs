@@ -1,10 +1,9 @@
 // Stand-in for CredentialManagement.PersistanceType of the CredentialManagement NuGet package (not
-// served here): the Win32 CRED_PERSIST_* values.
+// served here): the Win32 CRED_PERSIST_* values in use.
 namespace CredentialManagement;
 
 public enum PersistanceType : uint
 {
     Session = 1,
-    LocalComputer = 2,
-    Enterprise = 3
+    LocalComputer = 2
 }

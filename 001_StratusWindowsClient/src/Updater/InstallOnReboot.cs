@@ -18,12 +18,6 @@ public static class InstallOnReboot
     public static void Install()
     {
         string patchPath = RegistryManager.ReadRegValue(RegistryQueries.RegistryAutoUpdateRebootFileLocationQuery, RegistryView.Default);
-        if (string.IsNullOrEmpty(patchPath) || !File.Exists(patchPath))
-        {
-            Log.Info("No pending reboot installation.");
-            return;
-        }
-
         if (!Verification.VerifyCert(patchPath))
         {
             Log.Error("Could not verify certificate of the pending update");

@@ -22,9 +22,6 @@ public static class SshUri
     private static readonly Regex HostRegex =
         new Regex(@"^(?:[A-Za-z0-9][A-Za-z0-9.\-]*|\[[0-9A-Fa-f:.]+\])$", RegexOptions.Compiled);
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
-
     /// <summary>
     /// Shows the console and runs ssh in it until the session ends. Throws FormatException for a
     /// malformed link and FileNotFoundException when OpenSSH is not installed.
@@ -37,7 +34,7 @@ public static class SshUri
             throw new FileNotFoundException("OpenSSH client is not installed", WindowsPaths.SshPath);
         }
 
-        ShowWindow(cmdHandle, SwShow);
+        Application.UtilityApplication.ShowWindow(cmdHandle, SwShow);
         ProcessStartInfo startInfo = new ProcessStartInfo
         {
             FileName = WindowsPaths.SshPath,

@@ -9,7 +9,7 @@ namespace Stratus.WindowsClient.WindowsUtils;
 public static class NativeMethods
 {
     /// <summary>
-    /// WTS_INFO_CLASS values, in Win32 order.
+    /// WTS_INFO_CLASS values, in Win32 order, up to the last one Session reads.
     /// </summary>
     public enum WtsInfoClass
     {
@@ -21,15 +21,7 @@ public static class NativeMethods
         WtsUserName,
         WtsWinStationName,
         WtsDomainName,
-        WtsConnectState,
-        WtsClientBuildNumber,
-        WtsClientName,
-        WtsClientDirectory,
-        WtsClientProductId,
-        WtsClientHardwareId,
-        WtsClientAddress,
-        WtsClientDisplay,
-        WtsClientProtocolType
+        WtsConnectState
     }
 
     /// <summary>
