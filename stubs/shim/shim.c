@@ -23,6 +23,8 @@
 
 typedef void (*shim_log_callback)(const char *output);
 
+static shim_log_callback log_callback;
+
 /* The runtime frees a returned string, so it gets its own copy. */
 const char *shim_get_ssl_version(void)
 {
@@ -35,9 +37,9 @@ int shim_mum_enable(void)
     return -2;
 }
 
-/* The stand-in writes no log, so it keeps no callback. */
 void shim_set_log_callback(shim_log_callback callback, int level)
 {
+    log_callback = callback;
 }
 
 /* SslWrapper.ConnectArgs as the runtime marshals it: strings as char *, bools as 4-byte BOOL. */
