@@ -3,6 +3,7 @@ using Shared.Debug;
 using Shared.Http.Exceptions;
 using Shared.Http.Header;
 using Shared.Ssl.Exceptions;
+using HttpMethod = Shared.Http.Header.HttpMethod;
 
 namespace Shared.Http;
 

@@ -1,4 +1,5 @@
 using Shared.Http.Header;
+using HttpMethod = Shared.Http.Header.HttpMethod;
 
 namespace Shared.Http.Server;
 

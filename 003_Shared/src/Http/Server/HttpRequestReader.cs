@@ -1,6 +1,7 @@
 using System.Text;
 using Shared.Debug;
 using Shared.Http.Header;
+using HttpMethod = Shared.Http.Header.HttpMethod;
 
 namespace Shared.Http.Server;
 
