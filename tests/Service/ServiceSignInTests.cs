@@ -54,7 +54,7 @@ public class ServiceSignInTests
     /// </summary>
     private sealed class NoLogonSession : IPlapSessionConsumer
     {
-        public string? PlapUser => null;
+        public string PlapUser => null!;
         public bool UserPlapSessionIsActive => false;
         public void LoggedInPlapUser(string username, string domain) { }
         public void LoggedOutPlapUser() { }
