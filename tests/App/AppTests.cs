@@ -82,7 +82,8 @@ public class AppTests
         Assert.True(good.GetProperty("result").GetBoolean());
 
         var bad = await client.CallAsync("validateUrl", new[] { "https://controller.example.test" });
-        Assert.True(bad.TryGetProperty("error", out _));
+        Assert.Equal(-10, bad.GetProperty("error").GetProperty("code").GetInt32());
+        Assert.Equal("The profile link could not be validated.", bad.GetProperty("error").GetProperty("message").GetString());
         Assert.False(bad.TryGetProperty("result", out _));
 
         await client.CallAsync("ready", new object[] { false });

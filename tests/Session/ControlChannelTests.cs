@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
@@ -16,7 +17,8 @@ public class ControlChannelTests
 {
     private static ControlChannelClient Connect(TextLinePair gateway)
     {
-        var jsonRpc = JsonRpcFactory.CreateJsonRpc(gateway, "ControlChannelRpc");
+        var receiver = DispatchProxy.Create<IControlChannelRemedyEvents, NoLogCollection>();
+        var jsonRpc = JsonRpcFactory.CreateJsonRpc(gateway, "ControlChannelRpc", new ControlChannelClientRpcService(receiver));
         var client = new ControlChannelClient(jsonRpc, 3, "test");
         jsonRpc.StartListening();
         return client;
@@ -36,6 +38,26 @@ public class ControlChannelTests
 
         await Wait.UntilAsync(handler.ResultCollected);
         Assert.Throws<NewEntitlementTokenRequiredException>(() => handler.GetResult());
+    }
+
+    /// <summary>
+    /// A client without log collection: its receiver supports no remedy event.
+    /// </summary>
+    public class NoLogCollection : DispatchProxy
+    {
+        protected override object Invoke(MethodInfo? targetMethod, object?[]? args) => throw new NotImplementedException();
+    }
+
+    [Fact]
+    public async Task SendLogsWithoutLogCollectionIsRefusedWithItsOwnCode()
+    {
+        var gateway = new TextLinePair();
+        using var client = Connect(gateway);
+
+        gateway.Send("""{"jsonrpc":"2.0","id":1,"method":"send-logs","params":{"id":"7","hostname":"pc"}}""");
+
+        var reply = JsonNode.Parse(await gateway.ReceiveAsync())!;
+        Assert.Equal((int)ControlChannelError.CollectLogsFailure, (int?)reply["error"]!["code"]);
     }
 
     [Fact]

@@ -2,8 +2,28 @@ using Shared.Base.Stream;
 using Shared.Base.Stream.Interfaces;
 using Shared.Debug;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 
 namespace Shared.Communication.Rpc.Factory;
+
+/// <summary>
+/// Answers a RemoteInvocationException thrown by a served method with that exception's error
+/// code; StreamJsonRpc itself takes a code only from LocalRpcException.
+/// </summary>
+public class ErrorCodeJsonRpc : JsonRpc
+{
+    public ErrorCodeJsonRpc(IJsonRpcMessageHandler messageHandler, object? target = null) : base(messageHandler, target)
+    {
+    }
+
+    protected override JsonRpcError.ErrorDetail CreateErrorDetails(JsonRpcRequest request, Exception exception)
+    {
+        var errorDetails = base.CreateErrorDetails(request, exception);
+        if (exception is RemoteInvocationException remoteInvocationException)
+            errorDetails.Code = (JsonRpcErrorCode)remoteInvocationException.ErrorCode;
+        return errorDetails;
+    }
+}
 
 public static class JsonRpcFactory
 {
@@ -17,7 +37,7 @@ public static class JsonRpcFactory
     {
         var stream = communication.AsStream(debugName);
         var messageHandler = new NewLineDelimitedMessageHandlerWrapper(stream, stream, new SystemTextJsonFormatter());
-        var jsonRpc = new JsonRpc(messageHandler)
+        var jsonRpc = new ErrorCodeJsonRpc(messageHandler)
         {
             TraceSource = LogTraceSourceCreator.CreateDefaultTraceSource(debugName)
         };

@@ -16,7 +16,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower;
 /// <summary>
 /// Clears the error Data so exception details such as stack traces are not sent to the UI.
 /// </summary>
-public class NoStackTraceJsonRpc : StreamJsonRpc.JsonRpc
+public class NoStackTraceJsonRpc : ErrorCodeJsonRpc
 {
     public NoStackTraceJsonRpc(IJsonRpcMessageHandler messageHandler, object? target) : base(messageHandler, target)
     {
