@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
+using Shared.Debug;
 using Shared.Utility;
 using Shared.Communication.Rest.Server.Factory.Interfaces;
 using Shared.Client.Resources;
 using System.Linq;
+using Shared.Http;
 using Shared.Http.Header;
 using Shared.Http.Server;
 
@@ -61,6 +63,31 @@ public abstract class ExternalProviderService(bool autoSaml) : IRestServerServic
                 .Replace(SamlHtmlResponseCloseStringTag, DisplayMessages.SamlHttpResponseClose);
         }
     }
+
+    /// <summary>
+    /// Builds the answer page, then hands the value on without waiting, since the receiver ends
+    /// the flow by disposing the server that carries this request.
+    /// </summary>
+    protected Task<object?> HandOn<T>(Func<T, Task>? handlers, T value, string what)
+    {
+        var response = new HttpResponse(GetContentTypeHeaders(), new HttpResponseCode(200), "OK", TranslatedHtmlResponse());
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await AsyncEvent.InvokeAsync(handlers, value).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                Log.Error($"Handling the {what} failed: {e.Message}");
+            }
+        });
+
+        return Task.FromResult<object?>(response);
+    }
+
+    protected static Task<object?> BadRequest() =>
+        Task.FromResult<object?>(new HttpResponse(GetContentTypeHeaders("text/plain"), new HttpResponseCode(400), "Bad Request", "Bad Request"));
 
     public abstract bool PathIsAllowed(HttpUri path);
     public abstract Task<object?> Execute(string methodName, HttpRequest request);

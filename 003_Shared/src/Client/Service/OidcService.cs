@@ -1,6 +1,5 @@
 using System.Web;
 using Shared.Debug;
-using Shared.Http;
 using Shared.Http.Header;
 using Shared.Http.Server;
 
@@ -23,10 +22,6 @@ public class OidcService(bool autoSaml, string expectedState) : ExternalProvider
 
     public override bool PathIsAllowed(HttpUri path) => path.Uri.Split('?')[0] == OidcPath;
 
-    /// <summary>
-    /// The code is handed on after the answer is built and without waiting, since the receiver
-    /// ends the flow by disposing the server that carries this request.
-    /// </summary>
     public override Task<object?> Execute(string methodName, HttpRequest request)
     {
         var uri = request.Path.Uri;
@@ -37,22 +32,9 @@ public class OidcService(bool autoSaml, string expectedState) : ExternalProvider
         if (!methodName.StartsWith("get_") || string.IsNullOrEmpty(code) || query["state"] != ExpectedState)
         {
             Log.Warn($"OIDC redirect rejected: no code or unexpected state. Error: '{query["error"]}'.");
-            return Task.FromResult<object?>(new HttpResponse(GetContentTypeHeaders("text/plain"), new HttpResponseCode(400), "Bad Request", "Bad Request"));
+            return BadRequest();
         }
 
-        var handlers = OnAuthCodeReceivedAsync;
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                await AsyncEvent.InvokeAsync(handlers, code).ConfigureAwait(false);
-            }
-            catch (Exception e)
-            {
-                Log.Error($"Handling the OIDC auth code failed: {e.Message}");
-            }
-        });
-
-        return Task.FromResult<object?>(new HttpResponse(GetContentTypeHeaders(), new HttpResponseCode(200), "OK", TranslatedHtmlResponse()));
+        return HandOn(OnAuthCodeReceivedAsync, code, "OIDC auth code");
     }
 }

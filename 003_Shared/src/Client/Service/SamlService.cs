@@ -1,6 +1,5 @@
 using System.Web;
 using Shared.Debug;
-using Shared.Http;
 using Shared.Http.Header;
 using Shared.Http.Server;
 
@@ -18,33 +17,15 @@ public class SamlService(bool autoSaml) : ExternalProviderService(autoSaml)
 
     public override bool PathIsAllowed(HttpUri path) => path.Uri.Split('?')[0] == SamlPath;
 
-    /// <summary>
-    /// The response is handed on after the answer is built and without waiting, since the
-    /// receiver ends the flow by disposing the server that carries this request.
-    /// </summary>
     public override Task<object?> Execute(string methodName, HttpRequest request)
     {
         var samlResponse = HttpUtility.ParseQueryString(request.Body ?? "")["SAMLResponse"];
         if (!methodName.StartsWith("post_") || string.IsNullOrEmpty(samlResponse))
         {
             Log.Warn("SAML post-back rejected: no SAMLResponse field.");
-            return Task.FromResult<object?>(new HttpResponse(GetContentTypeHeaders("text/plain"), new HttpResponseCode(400), "Bad Request", "Bad Request"));
+            return BadRequest();
         }
 
-        var handlers = OnSamlTokenReceivedAsync;
-        var token = new SamlPostBack { SAMLResponse = samlResponse };
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                await AsyncEvent.InvokeAsync(handlers, token).ConfigureAwait(false);
-            }
-            catch (Exception e)
-            {
-                Log.Error($"Handling the SAML response failed: {e.Message}");
-            }
-        });
-
-        return Task.FromResult<object?>(new HttpResponse(GetContentTypeHeaders(), new HttpResponseCode(200), "OK", TranslatedHtmlResponse()));
+        return HandOn(OnSamlTokenReceivedAsync, new SamlPostBack { SAMLResponse = samlResponse }, "SAML response");
     }
 }
