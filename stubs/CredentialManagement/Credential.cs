@@ -13,7 +13,7 @@ public class Credential : IDisposable
 {
     public CredentialType Type { get; set; } = CredentialType.Generic;
 
-    public PersistanceType PersistanceType { get; set; } = PersistanceType.Session;
+    public PersistanceType PersistanceType { get; set; }
 
     public string? Target { get; set; }
 

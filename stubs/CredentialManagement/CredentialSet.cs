@@ -6,22 +6,22 @@ namespace CredentialManagement;
 
 public class CredentialSet : List<Credential>, IDisposable
 {
-    public CredentialSet(string filter)
-    {
-        Filter = filter;
-    }
-
     /// <summary>
     /// Target filter; a trailing '*' matches any ending.
     /// </summary>
-    public string Filter { get; set; }
+    private readonly string _filter;
+
+    public CredentialSet(string filter)
+    {
+        _filter = filter;
+    }
 
     /// <summary>
     /// Adds every matching credential; none match when the store has none.
     /// </summary>
     public CredentialSet Load()
     {
-        if (!NativeMethods.CredEnumerate(string.IsNullOrEmpty(Filter) ? null : Filter, 0, out int count, out IntPtr credentials))
+        if (!NativeMethods.CredEnumerate(string.IsNullOrEmpty(_filter) ? null : _filter, 0, out int count, out IntPtr credentials))
         {
             return this;
         }

@@ -4,6 +4,5 @@ namespace CredentialManagement;
 
 public enum PersistanceType : uint
 {
-    Session = 1,
     LocalComputer = 2
 }

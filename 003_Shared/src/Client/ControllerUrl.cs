@@ -4,7 +4,6 @@ namespace Shared.Client;
 
 /// <summary>
 /// Address of a controller (scheme, host and port) together with the SPA key used to reach it.
-/// Two instances are equal when URL and SPA match.
 /// </summary>
 public class ControllerUrl
 {
@@ -20,9 +19,6 @@ public class ControllerUrl
     /// Settable, so a profile update can swap the SPA key without a new URL.
     /// </summary>
     public SpaConfig? Spa { get; set; }
-
-    public override bool Equals(object? obj) =>
-        obj is ControllerUrl other && Equals(Url, other.Url) && Equals(Spa, other.Spa);
 
     /// <summary>
     /// Hashes the URL only, since Spa can change while the instance is in use.

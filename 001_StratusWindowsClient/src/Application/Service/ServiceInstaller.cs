@@ -16,7 +16,6 @@ namespace Stratus.WindowsClient.Application.Service
         private const int ScManagerConnect = 0x0001;
         private const int ServiceAllAccess = 0xF01FF;
         private const int ServiceQueryStatus = 0x0004;
-        private const int StandardRightsDelete = 0x10000;
         private const int ServiceWin32OwnProcess = 0x00000010;
         private const int ErrorServiceDoesNotExist = 1060;
 
@@ -133,7 +132,7 @@ namespace Stratus.WindowsClient.Application.Service
             IntPtr scm = OpenScManager(ScManagerAllAccess);
             try
             {
-                IntPtr service = OpenService(scm, serviceName, ServiceAllAccess | StandardRightsDelete);
+                IntPtr service = OpenService(scm, serviceName, ServiceAllAccess);
                 if (service == IntPtr.Zero)
                 {
                     throw new ApplicationException($"Service '{serviceName}' is not installed.");
