@@ -92,7 +92,10 @@ public class UserLoginContext : IDisposable
 
         try
         {
-            await Task.Run(StartClient, _clientCancellationToken.Token);
+            if (!await Task.Run(StartClient, _clientCancellationToken.Token))
+            {
+                return false;
+            }
         }
         catch (Exception e)
         {
