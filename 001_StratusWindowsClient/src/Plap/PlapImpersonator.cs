@@ -37,6 +37,9 @@ public class PlapImpersonator
     private void OnPipeStreamOpen(PipeCommunication pipeCommunication)
     {
         Log.Debug("ImpersonateStreamOpen");
+        var previousPipe = _pipeCommunication;
+        if (previousPipe is not null)
+            previousPipe.OnDisconnected -= PipeCommunicationOnDisconnected;
         _pipeCommunication = pipeCommunication;
         _pipeCommunication.OnDisconnected += PipeCommunicationOnDisconnected;
         OnNewImpersonatorAvailable?.Invoke();
