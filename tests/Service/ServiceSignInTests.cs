@@ -146,11 +146,13 @@ public class ServiceSignInTests
         var user = new { username = "bob", domain = "CORP" };
         var initialize = await screen.InvokeWithParameterObjectAsync<StatusResponseContract>("request-initialize", user);
         var initialized = await screen.InvokeWithParameterObjectAsync<StatusResponseContract>("check-initialize", user);
+        var waiting = await screen.InvokeWithParameterObjectAsync<LoginContract>("get-login-status");
         var login = await screen.InvokeWithParameterObjectAsync<GenericContract>("request-login", new { username = "bob", domain = "CORP", password = "hunter2" });
         await Wait.UntilAsync(() => logic.StatusProvider.GetPendingConsumerActions().FindFirstLoginAction() is { Authenticating: false, ErrorMessage: not null });
         var outcome = await screen.InvokeWithParameterObjectAsync<LoginContract>("get-login-status");
 
         Assert.Equal(("Initialized", "Initialized", true), (initialize.Status, initialized.Status, login.Success));
+        Assert.Equal(("Waiting", null), (waiting.Status, waiting.Error));
         Assert.Equal(("bob", "hunter2"), SentCredentials(controller));
         Assert.Equal(("Error", new AuthenticationDisplayMessages().AuthenticationFailed + "."), (outcome.Status, outcome.Error));
     }

@@ -335,8 +335,8 @@ public class PlapLoginHandler : ServiceConfigHandler, IDisposable
 
     private LoginContract GetLoginContract()
     {
-        // With no error and no Connected state, Success is still reported.
-        var status = LoginState.Success;
+        // With no error and no Connected state, Waiting is reported.
+        var status = LoginState.Waiting;
         var waitSeconds = "";
 
         if (_statusProvider.ConnectionStatus == ConnectionStatus.Connected)
