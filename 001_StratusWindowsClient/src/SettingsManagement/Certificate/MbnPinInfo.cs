@@ -17,10 +17,10 @@ namespace Stratus.WindowsClient.SettingsManagement.Certificate
             public readonly uint pinState;
             public readonly uint pinType;
             /// <summary>
-            /// This field is ulong, making it 8 bytes. Changing its type would shift the size of
+            /// This field is uint, making it 4 bytes. Changing its type would shift the size of
             /// the structure.
             /// </summary>
-            public readonly ulong attemptsRemaining;
+            public readonly uint attemptsRemaining;
         };
 
         /// <summary>
