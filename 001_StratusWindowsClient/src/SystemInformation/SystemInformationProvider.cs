@@ -444,7 +444,7 @@ public class SystemInformationProvider : ISystemInformationProvider
 		// Only ConversionStatus 1 (fully encrypted) counts as true. When no volume matches, this
 		// gives false, not null.
 		return scope.CreateQuery("SELECT * FROM Win32_Encryptablevolume")
-			.Where(obj => obj.GetPropertyValue("DriveLetter").ToString() == drive)
+			.Where(obj => obj.GetPropertyValue("DriveLetter")?.ToString() == drive)
 			.Select(obj => obj.GetPropertyValue<uint>("ConversionStatus"))
 			.Select(status => status == 1)
 			.FirstOrDefault();
