@@ -89,7 +89,18 @@ namespace Stratus.WindowsClient.Updater.Service
                 }
 
                 _installationInProgress = true;
-                if (!RunAndVerifyInstaller(path, tempInstallerPath))
+                bool verified;
+                try
+                {
+                    verified = RunAndVerifyInstaller(path, tempInstallerPath);
+                }
+                catch
+                {
+                    _installationInProgress = false;
+                    throw;
+                }
+
+                if (!verified)
                 {
                     // We only remove the temp installer if verification failed.
                     // If it succeeded we remove the file on the installer process.
