@@ -6,8 +6,9 @@ using System.Diagnostics;
 namespace Stratus.WindowsClient.Updater;
 
 /// <summary>
-/// Service mode that also accepts install requests from the desktop app over the named pipe. Pipe
-/// requests and automatic updates share one _installReady flag, so only one install runs at a time.
+/// Service mode that also accepts install requests from the desktop app over the named pipe. An
+/// automatic update holds _installReady and a pipe request holds the installer's in-progress flag;
+/// each refuses the other, so only one install runs at a time.
 /// </summary>
 public class WindowsAlwaysOnVersionUpdateLogic : WindowsServiceVersionUpdateLogic, IInstaller
 {
@@ -30,8 +31,8 @@ public class WindowsAlwaysOnVersionUpdateLogic : WindowsServiceVersionUpdateLogi
     }
 
     /// <summary>
-    /// A pipe request clears _installReady and never sets it again in this class, so later
-    /// automatic updates stay blocked unless a base-class callback sets it back.
+    /// Refused while an automatic update runs; one Installer serves every pipe request, so its
+    /// in-progress flag refuses another request until the running install ends.
     /// </summary>
     public bool RunFromPath(string filePath)
     {
@@ -40,14 +41,13 @@ public class WindowsAlwaysOnVersionUpdateLogic : WindowsServiceVersionUpdateLogi
             return false;
         }
 
-        _installReady = false;
-        _installer = new Installer(InstallerArgs + InstallerAutoStartArg);
+        _installer ??= new Installer(InstallerArgs + InstallerAutoStartArg);
         return _installer.RunFromPath(filePath);
     }
 
     protected override bool CanTriggerUpdate()
     {
-        if (!_installReady)
+        if (!_installReady || _installer?.InstallationInProgress == true)
         {
             return false;
         }

@@ -44,6 +44,8 @@ namespace Stratus.WindowsClient.Updater.Service
         private readonly object _installationLock;
         private bool _installationInProgress;
 
+        public bool InstallationInProgress => _installationInProgress;
+
         public Installer(string installerArgs) : this(
             installerArgs,
             new InstallationUiFactory(),
