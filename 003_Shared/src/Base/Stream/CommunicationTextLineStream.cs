@@ -73,16 +73,24 @@ namespace Shared.Base.Stream
 			}
 			else
 			{
-				message = encoding.GetString(_readBuffer);
+				int copied = Math.Min(count, _readBuffer.Length);
+				Array.Copy(_readBuffer, 0, buffer, offset, copied);
+				byte[] remaining = new byte[_readBuffer.Length - copied];
+				Array.Copy(_readBuffer, copied, remaining, 0, remaining.Length);
+				_readBuffer = remaining;
+				return copied;
 			}
 
-			return TransformMessage(buffer, count, message, encoding);
+			byte[] target = new byte[count];
+			int written = TransformMessage(target, count, message, encoding);
+			Array.Copy(target, 0, buffer, offset, written);
+			return written;
 		}
 
 		private int TransformMessage(byte[] buffer, int count, string? message, System.Text.UTF8Encoding encoding)
 		{
 			Debug.Log.Trace(_debugName + " received '" + message + "'");
-			int bufferSize = buffer.Length;
+			int bufferSize = count;
 
 			// The fast GetMaxByteCount check avoids counting bytes exactly when the message surely
 			// fits.
