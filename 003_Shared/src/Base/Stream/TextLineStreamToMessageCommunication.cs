@@ -13,6 +13,7 @@ namespace Shared.Base.Stream
 	{
 		private readonly ICommunication _communication;
 		private string _textBuffer;
+		private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
 		public TextLineStreamToMessageCommunication(ICommunication communication)
 		{
@@ -38,7 +39,9 @@ namespace Shared.Base.Stream
 			while (_textBuffer.IndexOf('\n') == -1)
 			{
 				var segment = await _communication.ReadAsync();
-				_textBuffer += Encoding.UTF8.GetString(segment, 0, segment.Length);
+				var chars = new char[_decoder.GetCharCount(segment, 0, segment.Length)];
+				_decoder.GetChars(segment, 0, segment.Length, chars, 0);
+				_textBuffer += new string(chars);
 			}
 			return CommandFromBuffer();
 		}
