@@ -25,6 +25,9 @@ public class ComparableDictionary : Dictionary<string, object> {
 	}
 
 	public override int GetHashCode() {
-		return base.GetHashCode();
+		int hash = Count;
+		foreach (string key in Keys)
+			hash ^= key.GetHashCode();
+		return hash;
 	}
 }
