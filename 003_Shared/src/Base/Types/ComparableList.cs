@@ -35,6 +35,9 @@ public class ComparableList : List<string>
 
 	public override int GetHashCode()
 	{
-		return base.GetHashCode();
+		int hash = 0;
+		foreach (var item in new HashSet<string>(this))
+			hash ^= item?.GetHashCode() ?? 0;
+		return hash;
 	}
 }
