@@ -197,13 +197,13 @@ public class ConnectedView
 
     /// <summary>
     /// Picks one shortcut per Id: the only one; else the only connected one; else the only one on
-    /// its primary site; else the first.
+    /// the site its duplicates name as primary; else the first.
     /// </summary>
     private static AppShortcutContract RemoveDuplicates(IGrouping<string, AppShortcutContract> appShortcuts)
     {
         AppShortcutContract? appShortcutContract = GetIfSingle(appShortcuts.Select((AppShortcutContract x) => x));
 
-        appShortcutContract ??= GetIfSingle(appShortcuts.Where((AppShortcutContract x) => !x.IsConnecting)) ?? GetIfSingle(appShortcuts.Where((AppShortcutContract x) => x.SiteName == x.PrimarySiteName)) ?? appShortcuts.First();
+        appShortcutContract ??= GetIfSingle(appShortcuts.Where((AppShortcutContract x) => !x.IsConnecting)) ?? GetIfSingle(appShortcuts.Where((AppShortcutContract x) => x.SiteName != null && appShortcuts.Any((AppShortcutContract y) => y.PrimarySiteName == x.SiteName))) ?? appShortcuts.First();
 
         return appShortcutContract;
     }
