@@ -90,9 +90,10 @@ public class TimingMonitor : IDisposable
     // Stops the monitoring thread gracefully
     public void Stop()
     {
-        // If thread is not running or already finished, return
+        // If thread is not running or already finished, clear reference and return
         if (_monitoringThread == null || !_monitoringThread.IsAlive)
         {
+            _monitoringThread = null;
             return;
         }
 
