@@ -81,6 +81,7 @@ public class AppInteractionHandler : IUserActionEndListener
 			return;
 		}
 
+		var appInteraction = _existingAppInteraction;
 		try
 		{
 			if (_existingAppInteraction.InteractionsExists())
@@ -100,7 +101,10 @@ public class AppInteractionHandler : IUserActionEndListener
 
 		// Reached after a launch attempt or a missing-id failure; other exceptions propagate and
 		// leave the interaction in place.
-		DisposeAppInteraction();
+		if (_existingAppInteraction == appInteraction)
+		{
+			DisposeAppInteraction();
+		}
 	}
 
 	public void UserActionFinished()
@@ -120,6 +124,7 @@ public class AppInteractionHandler : IUserActionEndListener
 
 		var appUri = _existingAppInteraction.GetAppUri();
 		var appDisplayName = _existingAppInteraction.GetAppDisplayName();
+		var appInteraction = _existingAppInteraction;
 
 		if (!_existingAppInteraction.InteractionBlocked())
 		{
@@ -147,7 +152,10 @@ public class AppInteractionHandler : IUserActionEndListener
 			Log.Info("AppShortcut URL was prevented from opening. URL: '" + appUri + "'");
 		}
 
-		DisposeAppInteraction();
+		if (_existingAppInteraction == appInteraction)
+		{
+			DisposeAppInteraction();
+		}
 	}
 
 	private void DisposeAppInteraction()
