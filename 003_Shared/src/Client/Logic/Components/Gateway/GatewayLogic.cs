@@ -428,7 +428,7 @@ public class GatewayLogic : IGatewayLogic
         }
 
         if (_loginRequestHandler == null)
-            return ProcessResult.Success;
+            return ProcessResult.Continue;
 
         if (!_loginRequestHandler.ResultCollected())
         {
