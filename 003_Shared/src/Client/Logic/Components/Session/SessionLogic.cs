@@ -291,6 +291,21 @@ public partial class SessionLogic
             await _controllerLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        if (_userActionLifeCycleLogic != null)
+        {
+            await _userActionLifeCycleLogic.DisposeAsync().ConfigureAwait(false);
+        }
+
+        if (_deviceNetworkLogic != null)
+        {
+            _deviceNetworkLogic.OnSuspendAsync -= HandleNetworkSuspendAsync;
+            _deviceNetworkLogic.OnResume -= HandleNetworkResume;
+            _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
+            _deviceNetworkLogic.Dispose();
+        }
+
+        _clientAppLogic?.Dispose();
+
         if (_loginLogic != null)
         {
             await _loginLogic.DisposeAsync().ConfigureAwait(false);
