@@ -22,6 +22,7 @@ public class SetupLogic
     private readonly ISettingsManager _settingsManager;
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
     private readonly ConcurrentQueue<Func<Task>> _taskProcessingQueue = new();
+    private readonly ConcurrentDictionary<Func<Task>, Action> _pendingCancellations = new();
     private readonly RetryTimer _headlessRetryRetryTimer;
 
     public delegate void SetupUpdated();
@@ -185,11 +186,11 @@ public class SetupLogic
     {
         // The returned task completes only after ProcessAsync runs this item.
         var completionSource = new TaskCompletionSource();
-        _taskProcessingQueue.Enqueue(() => {
+        EnqueueCancellable(() => {
             _currentSetup.AcceptUserApproval();
             completionSource.SetResult();
             return Task.CompletedTask;
-        });
+        }, () => completionSource.TrySetCanceled());
 
         return completionSource.Task;
     }
@@ -210,7 +211,7 @@ public class SetupLogic
         OnSetupWillBeUpdated?.Invoke();
 
         var taskCompletionSource = new TaskCompletionSource<Profile>();
-        _taskProcessingQueue.Enqueue(async () =>
+        EnqueueCancellable(async () =>
         {
             try
             {
@@ -224,7 +225,7 @@ public class SetupLogic
             {
                 taskCompletionSource.SetException(ex);
             }
-        });
+        }, () => taskCompletionSource.TrySetCanceled());
         return taskCompletionSource.Task;
     }
 
@@ -294,7 +295,7 @@ public class SetupLogic
     {
         var completionSource = new TaskCompletionSource();
 
-        _taskProcessingQueue.Enqueue(async () =>
+        EnqueueCancellable(async () =>
         {
             try
             {
@@ -306,7 +307,7 @@ public class SetupLogic
                 Log.Error("Failed to apply profile configuration: " + exception.Message);
                 completionSource.SetException(exception);
             }
-        });
+        }, () => completionSource.TrySetCanceled());
 
         OnSetupWillBeUpdated?.Invoke();
         return completionSource.Task;
@@ -397,7 +398,7 @@ public class SetupLogic
         OnSetupWillBeUpdated?.Invoke();
 
         var completionSource = new TaskCompletionSource();
-        _taskProcessingQueue.Enqueue(async () => {
+        EnqueueCancellable(async () => {
             try
             {
                 // The completion source is completed inside the Completable method, so the
@@ -413,7 +414,7 @@ public class SetupLogic
                 // observed the exception through the task.
                 throw;
             }
-        });
+        }, () => completionSource.TrySetCanceled());
 
         return completionSource.Task;
     }
@@ -622,6 +623,7 @@ public class SetupLogic
             // out and leaves the remaining items queued for the next call.
             while (_taskProcessingQueue.TryDequeue(out var task))
             {
+                _pendingCancellations.TryRemove(task, out _);
                 await task().ConfigureAwait(false);
                 OnSetupUpdated?.Invoke();
             }
@@ -647,6 +649,12 @@ public class SetupLogic
         return _taskProcessingQueue.IsEmpty && _currentSetup.Created;
     }
 
+    private void EnqueueCancellable(Func<Task> item, Action cancel)
+    {
+        _pendingCancellations[item] = cancel;
+        _taskProcessingQueue.Enqueue(item);
+    }
+
     public void ReloadProfilesForWebAsync()
     {
         // A reload is skipped while the setup is still loading.
@@ -655,9 +663,15 @@ public class SetupLogic
             return;
         }
 
-        // Pending items are dropped, and callers awaiting their task-completion sources never
-        // complete.
-        _taskProcessingQueue.Clear();
+        // Pending items are dropped, and callers awaiting their task-completion sources see them
+        // cancelled.
+        while (_taskProcessingQueue.TryDequeue(out var dropped))
+        {
+            if (_pendingCancellations.TryRemove(dropped, out var cancel))
+            {
+                cancel();
+            }
+        }
         OnSetupWillBeUpdated?.Invoke();
 
         _taskProcessingQueue.Enqueue(async () =>
