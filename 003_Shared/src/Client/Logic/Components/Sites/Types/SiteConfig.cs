@@ -133,13 +133,13 @@ public class SiteConfig
     public static bool operator !=(SiteConfig a, SiteConfig b) { return !(a == b); }
 
     /// <summary>
-    /// Both sides must have non-null RingfenceRules, or the configs are unequal. List.Equals
-    /// compares references, so two separately built rule lists also count as unequal.
+    /// Compares every serialized field; a null list compares like an empty one, and lists are
+    /// compared element by element.
     /// </summary>
     protected bool Equals(SiteConfig other)
     {
         return BlockLocalDnsRequests.Equals(other.BlockLocalDnsRequests) &&
-               (RingfenceRules?.Equals(other.RingfenceRules) ?? false) &&
+               (RingfenceRules ?? new List<RingfenceContract>()).SequenceEqual(other.RingfenceRules ?? new List<RingfenceContract>()) &&
                ClientCertificateP12 == other.ClientCertificateP12              &&
                CaCert               == other.CaCert               &&
                Sites.SequenceEqual(other.Sites)                   &&
@@ -147,7 +147,15 @@ public class SiteConfig
                (DnsServers ?? new List<string>()).SequenceEqual(other.DnsServers ?? new List<string>()) &&
                (DnsSearchDomains                                                      ?? new List<string>()).SequenceEqual(
                    other.DnsSearchDomains ?? new List<string>()) &&
-               Controllers.SequenceEqual(other.Controllers) &&
+               (Controllers ?? new List<string>()).SequenceEqual(other.Controllers ?? new List<string>()) &&
+               (PolicyDnsDomains ?? new List<string>()).SequenceEqual(other.PolicyDnsDomains ?? new List<string>()) &&
+               (DnsIpRegistrations ?? new List<DnsIpRegistration>()).SequenceEqual(other.DnsIpRegistrations ?? new List<DnsIpRegistration>()) &&
+               EnforceWindowsNetworkProfileAsDomain == other.EnforceWindowsNetworkProfileAsDomain &&
+               Background == other.Background &&
+               ProxyAutoConfigUrl == other.ProxyAutoConfigUrl &&
+               ProxyAutoConfigUrlPersist == other.ProxyAutoConfigUrlPersist &&
+               OverrideSrcIp == other.OverrideSrcIp &&
+               NetworkIdleTimeout == other.NetworkIdleTimeout &&
                VerifyFirewall.Equals(other.VerifyFirewall) &&
                VerifyRoutes.Equals(other.VerifyRoutes)     &&
                VerifyAutoConfigUrl.Equals(other.VerifyAutoConfigUrl)    &&
@@ -164,8 +172,7 @@ public class SiteConfig
     }
 
     /// <summary>
-    /// Sites, DnsServers, DnsSearchDomains, Controllers and RingfenceRules hash by list reference,
-    /// while Background, the proxy fields and the other fields outside Equals are also folded in.
+    /// Hashes every serialized field; lists hash by content, a null list hashing like an empty one.
     /// The 397 multiplier spreads the fields, and unchecked lets the product wrap on overflow.
     /// </summary>
     public override int GetHashCode()
@@ -174,22 +181,39 @@ public class SiteConfig
         {
             var hashCode = ClientCertificateP12 != null ? ClientCertificateP12.GetHashCode() : 0;
             hashCode = (hashCode * 397) ^ (CaCert != null ? CaCert.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ Sites.GetHashCode();
+            hashCode = (hashCode * 397) ^ SequenceHash(Sites);
             hashCode = (hashCode * 397) ^ Id.GetHashCode();
-            hashCode = (hashCode * 397) ^ (DnsServers != null ? DnsServers.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (DnsSearchDomains != null ? DnsSearchDomains.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ Controllers.GetHashCode();
+            hashCode = (hashCode * 397) ^ SequenceHash(DnsServers);
+            hashCode = (hashCode * 397) ^ SequenceHash(DnsSearchDomains);
+            hashCode = (hashCode * 397) ^ SequenceHash(Controllers);
             hashCode = (hashCode * 397) ^ BlockLocalDnsRequests.GetHashCode();
-            hashCode = (hashCode * 397) ^ (RingfenceRules != null ? RingfenceRules.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ SequenceHash(RingfenceRules);
             hashCode = (hashCode * 397) ^ VerifyFirewall.GetHashCode();
             hashCode = (hashCode * 397) ^ VerifyRoutes.GetHashCode();
             hashCode = (hashCode * 397) ^ VerifyAutoConfigUrl.GetHashCode();
             hashCode = (hashCode * 397) ^ Background.GetHashCode();
             hashCode = (hashCode * 397) ^ (ProxyAutoConfigUrl != null ? ProxyAutoConfigUrl.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ ProxyAutoConfigUrlPersist.GetHashCode();
+            hashCode = (hashCode * 397) ^ SequenceHash(PolicyDnsDomains);
+            hashCode = (hashCode * 397) ^ SequenceHash(DnsIpRegistrations);
+            hashCode = (hashCode * 397) ^ EnforceWindowsNetworkProfileAsDomain.GetHashCode();
+            hashCode = (hashCode * 397) ^ (OverrideSrcIp != null ? OverrideSrcIp.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ NetworkIdleTimeout;
             hashCode = (hashCode * 397) ^ (TraceParent != null ? TraceParent.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ (SigninId != null ? SigninId.GetHashCode() : 0);
             return hashCode;
+        }
+    }
+
+    private static int SequenceHash<T>(IEnumerable<T>? items)
+    {
+        unchecked
+        {
+            var hash = 0;
+            if (items == null) return hash;
+            foreach (var item in items)
+                hash = (hash * 397) ^ (item is null ? 0 : item.GetHashCode());
+            return hash;
         }
     }
 }
