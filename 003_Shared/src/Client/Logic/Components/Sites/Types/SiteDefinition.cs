@@ -78,7 +78,7 @@ public readonly struct SiteDefinition(
     public static bool operator !=(SiteDefinition a, SiteDefinition b) => !(a == b);
 
     /// <summary>
-    /// Compares all members except SpaConfigWithMode.
+    /// Compares all members.
     /// </summary>
     private bool Equals(SiteDefinition other) =>
         string.Equals(Id, other.Id) &&
@@ -89,6 +89,7 @@ public readonly struct SiteDefinition(
         SequenceEqualOrBothNull(ConnectionBrokers, other.ConnectionBrokers) &&
         EntitlementBasedRouting == other.EntitlementBasedRouting &&
         SequenceEqualOrBothNull(Routes, other.Routes) &&
+        SpaConfigWithMode == other.SpaConfigWithMode &&
         ParentSpanId == other.ParentSpanId;
 
     /// <summary>
@@ -104,6 +105,21 @@ public readonly struct SiteDefinition(
 
     public override bool Equals(object? obj) => obj is SiteDefinition other && Equals(other);
 
+    private static int SequenceHashCode<T>(IEnumerable<T>? sequence)
+    {
+        if (sequence is null) return 0;
+
+        unchecked
+        {
+            var hash = 17;
+            foreach (var item in sequence)
+            {
+                hash = (hash * 31) ^ (item is null ? 0 : EqualityComparer<T>.Default.GetHashCode(item));
+            }
+            return hash;
+        }
+    }
+
     public override int GetHashCode()
     {
         // Multiply by 397 and XOR per member; unchecked lets the product wrap around instead of
@@ -113,11 +129,11 @@ public readonly struct SiteDefinition(
             var hashCode = Id != null ? Id.GetHashCode() : 0;
             hashCode = (hashCode * 397) ^ (AllocatedIpv4 != null ? AllocatedIpv4.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ (AllocatedIpv6 != null ? AllocatedIpv6.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (Gateways != null ? Gateways.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (ConnectionBrokers != null ? ConnectionBrokers.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ SequenceHashCode(Gateways);
+            hashCode = (hashCode * 397) ^ SequenceHashCode(ConnectionBrokers);
             hashCode = (hashCode * 397) ^ EntitlementBasedRouting.GetHashCode();
-            hashCode = (hashCode * 397) ^ (Routes != null ? Routes.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ (ExcludedRoutes != null ? ExcludedRoutes.GetHashCode() : 0);
+            hashCode = (hashCode * 397) ^ SequenceHashCode(Routes);
+            hashCode = (hashCode * 397) ^ SequenceHashCode(ExcludedRoutes);
             hashCode = (hashCode * 397) ^ (SpaConfigWithMode != null ? SpaConfigWithMode.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ (ParentSpanId != null ? ParentSpanId.GetHashCode() : 0);
             return hashCode;
