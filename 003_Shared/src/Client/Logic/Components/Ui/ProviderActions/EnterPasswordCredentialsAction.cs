@@ -15,7 +15,7 @@ public class EnterPasswordCredentialsAction : UserAction
 
     public override string ToString()
     {
-        return $"RemedyProperties: {RemedyProperties}, Message: {Message ?? "null"}, Password: {Password}";
+        return $"RemedyProperties: {RemedyProperties}, Message: {Message ?? "null"}, Password: {(Password == null ? "null" : "***")}";
     }
 
     public override string Type => "enterPasswordCredentials";
