@@ -81,7 +81,7 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
                     var oidcProvider = _providerHandler?.Provider as OidcProvider;
                     // Runs when the external flow ended without a token, so the user sees an
                     // internal error and can try again.
-                    if (samlProvider?.Token == null && oidcProvider?.HasTokens == false)
+                    if ((samlProvider != null && samlProvider.Token == null) || (oidcProvider != null && !oidcProvider.HasTokens))
                     {
                         await CleanUpProviderHandlerAsync().ConfigureAwait(false);
                         action.ErrorMessage = new Ui.Types.ErrorMessage(DisplayMessages.InternalError);
