@@ -19,6 +19,7 @@ public class ProfileConfigurationUpdateHandler : UserActionLifeCycleHandler
 {
     private ProfileConfigurationUpdateConsumable? _profileConfigurationUpdate;
     private Task? _applyConfigurationTask;
+    private ProfileConfigurationUpdateConsumable? _applyingConfigurationUpdate;
 
     public ProfileConfigurationUpdateHandler(UserActionLifeCycleLogic logic) : base(logic)
     {
@@ -56,19 +57,29 @@ public class ProfileConfigurationUpdateHandler : UserActionLifeCycleHandler
         // Starts the update once; later calls only poll the same task.
         if (_applyConfigurationTask == null)
         {
+            var update = _profileConfigurationUpdate;
+            _applyingConfigurationUpdate = update;
             // Runs off the caller so processing can re-queue itself and poll instead of blocking.
             _applyConfigurationTask = Task.Run(async () =>
             {
                 Log.Info("Trigger profile configuration update");
-                // Reads the field when the task runs, so an update consumed before then is the one
-                // applied.
-                await _profileConfigurationUpdate.ApplyProfileConfigurationAsync();
+                // Applies the payload held when this attempt started; a newer one is applied after
+                // it.
+                await update.ApplyProfileConfigurationAsync();
                 profileConfigurationUpdateAction.ErrorMessage = null;
             });
         }
 
         if (_applyConfigurationTask.IsCompletedSuccessfully)
         {
+            if (_profileConfigurationUpdate != _applyingConfigurationUpdate)
+            {
+                // A newer payload arrived while applying; apply it under the same prompt.
+                _applyConfigurationTask = null;
+                Logic.EnqueueAction(profileConfigurationUpdateAction);
+                return;
+            }
+
             Log.Info("Profile configuration update successfully applied");
 
             // Clearing the payload lets the next update create a new prompt.
