@@ -273,8 +273,7 @@ public class OidcHandler : ProviderHandler, IAutoAuth
 
         if (switchUser)
         {
-            // With both switchUser and GoogleWantsRefreshToken set, the second Add of "prompt"
-            // throws ArgumentException.
+            // With GoogleWantsRefreshToken also set, "prompt" is extended below with "consent".
             urlParams.Add("prompt", "select_account");
         }
 
@@ -282,7 +281,7 @@ public class OidcHandler : ProviderHandler, IAutoAuth
         if (_oidcProvider.GoogleWantsRefreshToken)
         {
             urlParams.Add("access_type", "offline");
-            urlParams.Add("prompt", "consent");
+            urlParams["prompt"] = switchUser ? "select_account consent" : "consent";
         }
 
         // Each value is form-encoded. Example: scope "openid email" becomes openid+email.
