@@ -94,9 +94,9 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
         public void Retry(SamlProvider provider, Guid? liveAppInstance)
         {
             var redirectUrl = provider.RedirectUrl;
-            if (redirectUrl == null)
+            if (!Uri.TryCreate(redirectUrl, UriKind.Absolute, out var redirectUri) || (redirectUri.Scheme != Uri.UriSchemeHttp && redirectUri.Scheme != Uri.UriSchemeHttps))
             {
-                Debug.Log.Error("Cannot retry SAML: provider RedirectUrl is null.");
+                Debug.Log.Error("Cannot retry SAML: provider RedirectUrl is not an absolute http or https URL. Url: " + (redirectUrl ?? "null"));
                 return;
             }
             Debug.Log.Info("Opening SAML auth URL on default browser.");
