@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text.Json.Serialization;
 namespace Shared.Client.Logic.Provider.Contracts;
 
@@ -18,14 +19,14 @@ public class RingfenceContract
 
     private bool Equals(RingfenceContract other)
     {
-        // Hosts and Ports are compared by list reference, so two contracts with the same host and
-        // port entries in separate lists are not equal.
+        // Hosts and Ports are compared item by item, in order, so two contracts with the same host and
+        // port entries in separate lists are equal.
         return string.Equals(Name, other.Name) &&
                string.Equals(Action, other.Action) &&
                string.Equals(Protocol, other.Protocol) &&
                string.Equals(Direction, other.Direction) &&
-               Equals(Hosts, other.Hosts) &&
-               Equals(Ports, other.Ports);
+               (Hosts == other.Hosts || (Hosts != null && other.Hosts != null && Hosts.SequenceEqual(other.Hosts))) &&
+               (Ports == other.Ports || (Ports != null && other.Ports != null && Ports.SequenceEqual(other.Ports)));
     }
     
     public override bool Equals(object? obj)
@@ -46,11 +47,23 @@ public class RingfenceContract
             hashCode = (hashCode * 397) ^ Action.GetHashCode();
             hashCode = (hashCode * 397) ^ Protocol.GetHashCode();
             hashCode = (hashCode * 397) ^ Direction.GetHashCode();
-            // Uses the list's reference hash, which agrees with the reference comparison in
+            // Hashes the list items in order, which agrees with the item comparison in
             // Equals.
-            hashCode = (hashCode * 397) ^ Hosts.GetHashCode();
-            hashCode = (hashCode * 397) ^ Ports.GetHashCode();
+            hashCode = (hashCode * 397) ^ ListHash(Hosts);
+            hashCode = (hashCode * 397) ^ ListHash(Ports);
             return hashCode;
+        }
+    }
+
+    private static int ListHash(List<string>? list)
+    {
+        unchecked
+        {
+            var hash = 0;
+            if (list is null) return hash;
+            foreach (var item in list)
+                hash = (hash * 397) ^ item.GetHashCode();
+            return hash;
         }
     }
     
