@@ -159,7 +159,7 @@ namespace Shared.Client.Logic.Provider
         {
             // Returns the first token whose site name matches, or null when there is no match or
             // no entitlement data.
-            return AuthorizationData?.Tokens.Find(token => token.SiteInfo.Name == site);
+            return AuthorizationData?.Tokens?.Find(token => token.SiteInfo.Name == site);
         }
 
         private bool CheckIfTokenIdMatchClaimsToken(string tokenId)
