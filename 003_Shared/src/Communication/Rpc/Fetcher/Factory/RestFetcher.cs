@@ -174,10 +174,9 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
                 }
                 finally
                 {
-                    // Set only after the reconnect, because ConnectAsync clears the flag at its
-                    // start; this marks a reconnect as done so a nested failure does not start
-                    // another one.
-                    _resetting |= resetting;
+                    // Cleared after this call's own reconnect, so a later failure can start a new
+                    // reconnect instead of retrying a dead or missing connection.
+                    _resetting &= !resetting;
                 }
             }
         }
@@ -209,7 +208,7 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
                 }
                 finally
                 {
-                    _resetting |= resetting;
+                    _resetting &= !resetting;
                 }
             }
         }
