@@ -90,8 +90,8 @@ namespace Shared.Cryptography
             var
                 store = new X509Store(StoreName.My,
                     useLocalComputer ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
-            // Opened read-write although only read; opening needs write access in that location.
-            store.Open(OpenFlags.ReadWrite);
+            // Opened read-only; the certificates are only listed.
+            store.Open(OpenFlags.ReadOnly);
             var certificates = store.Certificates
                 .Where(IsValid)
                 .ToList();
@@ -211,9 +211,9 @@ namespace Shared.Cryptography
                 return null;
             }
 
-            // A plain name always wins over a '$' name; the '$' name is returned only when no
-            // other candidate was read.
-            return first ?? preferred;
+            // A '$' name always wins over a plain name; the plain name is returned only when no
+            // '$' candidate was read.
+            return preferred ?? first;
         }
 
         public static Dictionary<SubjectAlternativeNameSelection, string>
