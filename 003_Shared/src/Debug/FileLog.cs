@@ -74,16 +74,19 @@ namespace Shared.Debug
             if (!LogFileExists || IsEditedToday)
                 return;
 
+            Mutex mutex = null;
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 // The named mutex is created already owned, so only the process that creates it
                 // performs the rotation. The others wait up to 5 seconds and then skip the
                 // cleanup, writing on without rotating.
-                using var mutex = new Mutex(true, $"Evsatix-log-{_basename}", out var createdNew);
+                mutex = new Mutex(true, $"Evsatix-log-{_basename}", out var createdNew);
 
                 if (!createdNew)
                 {
-                    mutex.WaitOne(5000);
+                    if (mutex.WaitOne(5000))
+                        mutex.ReleaseMutex();
+                    mutex.Dispose();
                     return;
                 }
             }
@@ -114,6 +117,11 @@ namespace Shared.Debug
             {
                 Console.Error.WriteLine("Error during cleanup of old files " + e.Message);
             }
+            finally
+            {
+                mutex?.ReleaseMutex();
+                mutex?.Dispose();
+            }
         }
 
         private void RenameAndCompressLogFile()
@@ -124,22 +132,22 @@ namespace Shared.Debug
             string fullBaseName = Path.Combine(_logFolder, $"{_basename}-{dateTime}");
             try
             {
-                // This checks the bare name without an extension, while the archive is written
-                // with ".zip" appended.
-                if (File.Exists(fullBaseName))
+                // This checks the archive name with ".zip" appended, as it is written.
+                if (File.Exists(fullBaseName + ".zip"))
                 {
-                    File.Delete(fullBaseName + ".bak");
-                    File.Move(fullBaseName, fullBaseName + ".bak");
+                    File.Delete(fullBaseName + ".zip.bak");
+                    File.Move(fullBaseName + ".zip", fullBaseName + ".zip.bak");
                 }
 
                 CompressFile(_logFilePath, fullBaseName);
-                // The live file is deleted even when compression has failed, because CompressFile
-                // catches its own errors.
+                // The live file is deleted only when compression has succeeded, because CompressFile
+                // rethrows its errors.
                 File.Delete(_logFilePath);
             }
             catch (Exception e)
             {
                 Console.WriteLine("Error during compressing log files. " + e.Message);
+                throw;
             }
         }
 
@@ -249,6 +257,7 @@ namespace Shared.Debug
             catch (Exception e)
             {
                 Console.Error.WriteLine("Failed to compress old logfile: " + e.Message);
+                throw;
             }
         }
     }
