@@ -290,9 +290,9 @@ namespace Shared.Extensions
             var nameMatches = currentProfile.Name != null && configuredProfile.Name != null && (currentProfile.Name == configuredProfile.Name || Regex.IsMatch(currentProfile.Name, $"{Regex.Escape(configuredProfile.Name)}-[0-9]+"));
             // A missing saved spa gives null and is treated as a match here.
             bool? spaMatches = currentProfile.ControllerUrl?.Spa?.Equals(configuredProfile.ControllerUrl?.Spa);
-            // Grouping counts as a match only when both sides have one; if either is null the
-            // profile is reloaded.
-            var groupMatches = currentProfile.Grouping != null && configuredProfile.Grouping != null && currentProfile.Grouping == configuredProfile.Grouping;
+            // Grouping counts as a match when both sides have none or both have an equal one; if
+            // only one is null the profile is reloaded.
+            var groupMatches = (currentProfile.Grouping == null && configuredProfile.Grouping == null) || (currentProfile.Grouping != null && configuredProfile.Grouping != null && currentProfile.Grouping == configuredProfile.Grouping);
 
             if (controllerMatches && caMatches && priorityMatches && nameMatches && (spaMatches == null || spaMatches == true) && groupMatches)
             {
