@@ -53,6 +53,11 @@ namespace Shared.Extensions
 
         public static string? ToSystemString(this SecureString? value)
         {
+            if (value == null)
+            {
+                return null;
+            }
+
             var valuePtr = IntPtr.Zero;
             try
             {
