@@ -247,7 +247,7 @@ public class HttpResponseReader
             _lastResponse = VerifyHeader(headerString);
 
             if (_lastResponse.Version != "HTTP/1.1")
-                return null;
+                throw new IOException($"Unsupported HTTP version '{_lastResponse.Version}'.");
 
             _payloadIsChunked = false;
 
