@@ -159,8 +159,7 @@ public class HttpRequestReader
         var localBuffer = new byte[_bufferPosition];
         Array.Copy(_buffer, localBuffer, _bufferPosition);
 
-        var strBuffer = Encoding.UTF8.GetString(localBuffer, 0, localBuffer.Length);
-        var endOfHeaderIndex = strBuffer.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+        var endOfHeaderIndex = localBuffer.AsSpan().IndexOf("\r\n\r\n"u8);
 
         if (endOfHeaderIndex != -1)
         {
