@@ -26,7 +26,11 @@ public class HttpServer : IDisposable
     {
         _server.Dispose();
         
-        foreach (var connection in _connections)
+        HttpServerConnection[] connections;
+        lock (_connections)
+            connections = _connections.ToArray();
+        
+        foreach (var connection in connections)
             connection.Dispose();
     }
 
@@ -37,7 +41,8 @@ public class HttpServer : IDisposable
             using var httpConnection = new HttpServerConnection(connection, _executor);
             Log.Info("A new HTTP connection has been made to the client.");
             
-            _connections.Add(httpConnection);
+            lock (_connections)
+                _connections.Add(httpConnection);
             await httpConnection.Process();
         });
     }
