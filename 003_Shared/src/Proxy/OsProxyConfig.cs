@@ -196,7 +196,8 @@ namespace Shared.Proxy
                     Debug.Log.Warn($"Couldn't get the current PAC script content - {e.Message}");
                 }
             }
-            else if (TotalProxies > 1)
+            // A lone HTTP proxy gets no script; ProxyVpnDevice sets it as the default proxy.
+            else if (TotalProxies > 1 || (TotalProxies == 1 && !_httpProxy.IsEnabled))
             {
                 script += "function FindProxyForURL(url, host) {\n";
 
