@@ -47,6 +47,7 @@ namespace Shared.Proxy
         private bool _proxyRunning;
 
         private volatile bool _keepConnecting = true;
+        private int _pendingConnects;
 
         private const string _debugName = "VPN Proxy Device";
         private const string _dnsPolicyFallbackServer = "169.254.254.169";
@@ -380,6 +381,9 @@ namespace Shared.Proxy
             // A different JSON string that parses to an equal deployment also needs no redeploy.
             if (tmpVpnDeployment != null && tmpVpnDeployment.Equals(_vpnDeployment))
             {
+                _p12 = p12;
+                _ca = ca;
+                _jsonDeployment = deploymentJson;
                 return;
             }
 
@@ -428,12 +432,14 @@ namespace Shared.Proxy
             }
             else
             {
-                lock (_vpnDeployment.Sites)
+                lock (_vpnProxySites)
                 {
                     // Send message to corresponding VpnProxySite
-                    VpnProxySite vpnProxySite = _vpnProxySites[contract.SiteId];
-                    Log.Debug($"SendToServer / {vpnProxySite.Name} : " + msg);
-                    send = vpnProxySite.SendTo(contract.Message.ToJson());
+                    if (_vpnProxySites.TryGetValue(contract.SiteId, out var vpnProxySite))
+                    {
+                        Log.Debug($"SendToServer / {vpnProxySite.Name} : " + msg);
+                        send = vpnProxySite.SendTo(contract.Message.ToJson());
+                    }
                 }
             }
 
@@ -635,6 +641,12 @@ namespace Shared.Proxy
                 if (_vpnProxySites.Count > 0)
                 {
                     SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    Thread.Sleep(500);
+                    foreach (var oldSite in _vpnProxySites.Values)
+                    {
+                        oldSite.Logout();
+                        oldSite.CloseTunnel(false);
+                    }
                     _vpnProxySites.Clear();
                 }
             }
@@ -664,7 +676,7 @@ namespace Shared.Proxy
             _proxyPacUpdateDisabled = true;
                     
             ///
-            /// wait for all sites connected
+            /// wait until a site is registered, no connect is pending, or logout
             ///
             bool anyEmpty = true;
             
@@ -676,7 +688,14 @@ namespace Shared.Proxy
                 }
                 Thread.Sleep(500);
             
-            } while (anyEmpty);
+            } while (anyEmpty && _keepConnecting && Volatile.Read(ref _pendingConnects) > 0);
+
+            // Logout has already restored the proxy settings and cleaned up.
+            if (!_keepConnecting)
+            {
+                _proxyPacUpdateDisabled = false;
+                return;
+            }
 
             var  dnsRewriteEnabled = false;
             var  dnsSearchDomains = false;
@@ -840,11 +859,19 @@ namespace Shared.Proxy
 
             // The connect loop can retry for a long time, so it runs on its own background thread
             // and never blocks the caller or process exit.
+            Interlocked.Increment(ref _pendingConnects);
             var thread = new Thread(() =>
             {
+                try
+                {
 #pragma warning disable VSTHRD002 // avoid sync-over-async
-                ConnectSiteAsync(site).ConfigureAwait(false).GetAwaiter().GetResult();
+                    ConnectSiteAsync(site).ConfigureAwait(false).GetAwaiter().GetResult();
 #pragma warning restore VSTHRD002 // avoid sync-over-async
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _pendingConnects);
+                }
             })
             {
                 IsBackground = true
