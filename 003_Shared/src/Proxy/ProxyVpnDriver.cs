@@ -91,8 +91,7 @@ public class ProxyVpnDriver : IVpnDriver, IAsyncDisposable, IVpnDriverControlCha
     }
 
     /// <summary>
-    /// Skipped while not connected or when the same config instance is already deployed; == on
-    /// SiteConfig compares references unless the type overloads it.
+    /// Skipped while not connected or when an equal config is already deployed.
     /// </summary>
     public async Task SynchronizeSiteConfigAsync(SiteConfig siteConfig)
     {
@@ -110,9 +109,21 @@ public class ProxyVpnDriver : IVpnDriver, IAsyncDisposable, IVpnDriverControlCha
         var deploy = siteConfigToDeploy.ToJson();
         Log.Debug($"Deploying '{deploy}'.");
 
-        await _proxyVpnDevice.DeployAsync(deploy,
-                                          _siteConfig.ClientCertificateP12,
-                                          _siteConfig.CaCert).ConfigureAwait(false);
+        try
+        {
+            await _proxyVpnDevice.DeployAsync(deploy,
+                                              siteConfig.ClientCertificateP12,
+                                              siteConfig.CaCert).ConfigureAwait(false);
+        }
+        catch
+        {
+            if (_siteConfig == siteConfig)
+            {
+                _siteConfig = null;
+            }
+
+            throw;
+        }
 
         // Only cleared after the deploy call completes, so a deploy that throws leaves the driver
         // out of sync.
