@@ -361,7 +361,9 @@ namespace Shared.Proxy
             (addr[0] == (byte)0xFE && // Link Local
               (addr[1] & 0xC0) == (byte)0x80) ||
             (addr[0] == (byte)0x20 && // Teredo prefix
-              (addr[1] == (byte)0x01 || addr[1] == (byte)0x02)))
+              addr[1] == (byte)0x01 && addr[2] == (byte)0x00 && addr[3] == (byte)0x00) ||
+            (addr[0] == (byte)0x20 && // ORCHIDv2 prefix
+              addr[1] == (byte)0x01 && addr[2] == (byte)0x00 && (addr[3] & 0xF0) == 0x20))
             {
                 return false;
             }
@@ -568,7 +570,7 @@ namespace Shared.Proxy
                     }
                     {
                         uint length_to_follow = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                        uint this_len = (uint)(data_len - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        uint this_len = (uint)(data_len - CTRL_FRAGMENT_HDR_SIZE);
                         ulong announced_len = (ulong)length_to_follow + this_len;
 
                         if (_fragmentPacketPos == 0)
