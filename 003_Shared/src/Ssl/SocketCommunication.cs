@@ -67,13 +67,15 @@ public class SocketCommunication : ICommunication, IDisposable
 
         try
         {
-            // EndConnect failures are only logged; whether the connect counts as failed is decided
-            // by the wait result below.
-            _socket.EndConnect(socketAsync);
+            // A connect that has not finished within the timeout is aborted by closing the socket;
+            // EndConnect failures are logged and reported as a failed connect.
+            if (isConnectionSuccessful) _socket.EndConnect(socketAsync);
+            else _socket.Close();
         }
         catch (SocketException ex)
         {
             Log.Debug($"Connect [{_debugName}] Exception: {ex.Message}");
+            throw new IOException("Connection failed.", ex);
         }
 
         if (!isConnectionSuccessful)
