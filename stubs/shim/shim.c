@@ -25,10 +25,10 @@ typedef void (*shim_log_callback)(const char *output);
 
 static shim_log_callback log_callback;
 
-/* The runtime frees a returned string, so it gets its own copy. */
+/* The string belongs to OpenSSL; the caller copies it. */
 const char *shim_get_ssl_version(void)
 {
-    return strdup(OpenSSL_version(OPENSSL_VERSION));
+    return OpenSSL_version(OPENSSL_VERSION);
 }
 
 /* Multi-user mode needs WinpkFilter.dll, which no machine but Windows has: NO_DLL. */

@@ -123,8 +123,16 @@ namespace Shared.Ssl
         public static extern void shim_set_network_handle_callback([MarshalAs(UnmanagedType.FunctionPtr)] NetworkHandleCallback callbackPointer);
 
         // const char *shim_get_ssl_version();
-        [DllImport(DLLNAME)]
-        public static extern string shim_get_ssl_version();
+        [DllImport(DLLNAME, EntryPoint = "shim_get_ssl_version")]
+        private static extern IntPtr shim_get_ssl_version_native();
+
+        public static string shim_get_ssl_version()
+        {
+            var ptr = shim_get_ssl_version_native();
+            return ptr != IntPtr.Zero
+                ? Marshal.PtrToStringAnsi(ptr)
+                : null;
+        }
 
         // int shim_read_packet(int b, char* buf, int len, int timeout);
         [DllImport(DLLNAME)]
