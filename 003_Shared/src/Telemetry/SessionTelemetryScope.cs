@@ -63,7 +63,11 @@ public sealed class SessionTelemetryScope : IAsyncDisposable
         // Signin is disposed before unregistering so records it ends in disposal can still resolve
         // this profile; anything exported after unregistering is dropped.
         Signin.Dispose();
-        _registry.UnregisterProfileSink(_profileId);
+        // A newer scope for the same profile may have replaced this sink; its sink stays.
+        if (_registry.TryGetProfileSink(_profileId, out var current) && ReferenceEquals(current, _sink))
+        {
+            _registry.UnregisterProfileSink(_profileId);
+        }
 
         // The sink is disposed only when it implements IAsyncDisposable, and only after it is out
         // of the registry so routing can no longer pick it.
