@@ -178,13 +178,13 @@ public sealed class SiteConnectionTelemetry
             // Prefer state written since the earlier read so fields set concurrently, such as
             // SigninId, are not lost.
             var baseState = current ?? existing ?? new SiteTraceState(null, null, null, null);
-            // The stored GatewayActivity is the span disposed below; a later GetSpanIdForSite call
-            // can still return its span ID.
+            // The span is ended below, so it is no longer held; a later GetSpanIdForSite call
+            // starts a new one.
             _siteTraceStateById[siteId] = baseState with
             {
                 LastReportedTraceParent = status.TraceParent,
                 GatewaySigninId = signinId,
-                GatewayActivity = span,
+                GatewayActivity = ReferenceEquals(baseState.GatewayActivity, span) ? null : baseState.GatewayActivity,
             };
         }
 
