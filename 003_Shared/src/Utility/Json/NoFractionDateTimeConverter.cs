@@ -18,7 +18,7 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
             throw new FormatException();
         }
 
-        if (Utf8Parser.TryParse(reader.ValueSpan, out DateTime value, out int _, 'O'))
+        if (reader.TryGetDateTime(out DateTime value))
         {
             return value;
         }
@@ -32,16 +32,16 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
         // offset does not fit, so TryFormat fails and this throws.
         byte[] result = new byte[28];
 
-        if (!Utf8Formatter.TryFormat(value, result, out int _, new StandardFormat('O')))
+        if (!Utf8Formatter.TryFormat(value, result, out int written, new StandardFormat('O')))
         {
             throw new FormatException();
         }
 
-        byte[] output = new byte[24];
-        // Keeps the first 23 bytes plus the last byte, giving "2024-01-02T03:04:05.123Z"; the
-        // result is only correct for UTC values ending in 'Z'.
+        byte[] output = new byte[written - 4];
+        // Keeps the first 23 bytes plus any trailing zone marker, giving "2024-01-02T03:04:05.123Z"
+        // for UTC values and "2024-01-02T03:04:05.123" for unspecified ones.
         Buffer.BlockCopy(result, 0, output, 0, 23);
-        Buffer.BlockCopy(result, result.Length - 1, output, output.Length - 1, 1);
+        Buffer.BlockCopy(result, 27, output, 23, written - 27);
 
         writer.WriteStringValue(output);
     }
