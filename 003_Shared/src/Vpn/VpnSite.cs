@@ -55,6 +55,7 @@ namespace Shared.Vpn
         private string _natMode;
         private bool _tunnelRulesReady;
         private volatile bool _keepConnecting;
+        private volatile int _connectionGeneration;
         private IVpnDevice _vpn;
         private byte[] _fragmentPacket;
         private uint _fragmentPacketPos;
@@ -294,21 +295,22 @@ namespace Shared.Vpn
                 Logout();
                 CloseTunnel();
             }
-            _connectionThread = new Thread(() => RunConnectionThreadAsync(p12, ca, vpn).ConfigureAwait(false).GetAwaiter().GetResult());
+            var generation = ++_connectionGeneration;
+            _connectionThread = new Thread(() => RunConnectionThreadAsync(p12, ca, vpn, generation).ConfigureAwait(false).GetAwaiter().GetResult());
             _connectionThread.Start();
         }
 
-        private async Task RunConnectionThreadAsync(string p12, string ca, IVpnDevice vpn)
+        private async Task RunConnectionThreadAsync(string p12, string ca, IVpnDevice vpn, int generation)
         {
             _keepConnecting = true;
 
-            while (_keepConnecting)
+            while (_keepConnecting && generation == _connectionGeneration)
             {
                 LogD("Connect...");
                 var start = DateTime.Now;
-                // The loop stops only when RunTunnel reports that its tunnel was replaced by
-                // another connection, or when Logout clears _keepConnecting. A failed connect or a
-                // normal drop leads to a retry.
+                // The loop stops when RunTunnel reports that its tunnel was replaced by
+                // another connection, when a newer connection thread was started, or when Logout
+                // clears _keepConnecting. A failed connect or a normal drop leads to a retry.
                 if (await ConnectAsync(p12, ca, vpn).ConfigureAwait(false) && !RunTunnel())
                 {
                     break;
@@ -360,7 +362,7 @@ namespace Shared.Vpn
         {
             if (addr[0] == 0xff ||
                 (addr[0] == 0xfe && (addr[1] & 0xc0) == 0x80) ||
-                (addr[0] == 0x20 && (addr[1] == 0x01 || addr[1] == 0x02))) //deprecated
+                (addr[0] == 0x20 && addr[1] == 0x01 && addr[2] == 0x00 && (addr[3] == 0x00 || (addr[3] & 0xf0) == 0x20))) //Teredo 2001::/32, ORCHIDv2 2001:20::/28
             {
                 return false; //link-local
             }
@@ -602,10 +604,10 @@ namespace Shared.Vpn
                     // fragment. The last fragment carries 0.
                     var fragmentTotalLength = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
                     // Payload length is the fragment data after the 4-byte control header and the
-                    // 6-byte fragment header. dataLen already excludes the control header, so it
-                    // is subtracted again here. The dataLen <= 11 check above keeps this unsigned
-                    // value from wrapping.
-                    var len2 = (uint)dataLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE;
+                    // 6-byte fragment header. dataLen already excludes the control header, so only
+                    // the fragment header is subtracted here. The dataLen <= 11 check above keeps
+                    // this unsigned value from wrapping.
+                    var len2 = (uint)dataLen - CTRL_FRAGMENT_HDR_SIZE;
                     if (_fragmentPacketPos == 0)
                     {
                         // On the first fragment, the total is the bytes still to come plus this
