@@ -16,7 +16,9 @@ namespace Shared.Websocket
             header.Add("Host", url.Host);
             header.Add("Connection", "Upgrade");
             header.Add("Sec-WebSocket-Version", "13");
-            key = "dGhlIHNhbXBsZSBub25jZQ==";
+            var nonce = new byte[16];
+            System.Security.Cryptography.RandomNumberGenerator.Fill(nonce);
+            key = Convert.ToBase64String(nonce);
             header.Add("Sec-WebSocket-Key", key);
 
             // Accept is added only when the caller supplies one.
