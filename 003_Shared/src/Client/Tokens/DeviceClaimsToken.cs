@@ -85,10 +85,13 @@ public class DeviceClaimsToken
 
     protected bool Equals(DeviceClaimsToken other) => other.Plain.ContentEquals(Plain);
 
-    /// <summary>
-    /// Hashes the dictionary reference, not its contents, so equal tokens can hash differently.
-    /// </summary>
-    public override int GetHashCode() => Plain.GetHashCode();
+    public override int GetHashCode()
+    {
+        int hash = Plain.Count;
+        foreach (string key in Plain.Keys)
+            hash ^= key.GetHashCode();
+        return hash;
+    }
 
     #endregion
 }
