@@ -40,7 +40,7 @@ namespace Stratus.WindowsClient.Proxy
                 {
                     proxyServer = config.HttpProxy.Server + ':' + config.HttpProxy.Port;
                 }
-                else if (config.TotalProxies > 1)
+                else if (config.TotalProxies > 0)
                 {
                     if (!String.IsNullOrEmpty(config.HttpProxy.Server))
                     {
