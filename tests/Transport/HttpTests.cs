@@ -32,7 +32,7 @@ public class HttpTests
         Assert.Contains("Content-Length: 7\r\n", sent);
         Assert.EndsWith("\r\n\r\n{\"a\":1}", sent);
 
-        pair.Peer.Send(Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n4\r\n{\"ok"));
+        pair.Peer.Send(Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nX-Region: Zürich\r\nTransfer-Encoding: chunked\r\n\r\n4\r\n{\"ok"));
         await Task.Delay(50);
         pair.Peer.Send(Encoding.UTF8.GetBytes("\r\n5\r\n\":1}\n\r\n0\r\n\r\n"));
 
@@ -59,7 +59,7 @@ public class HttpTests
         var server = new HttpServerConnection(pair.Project, new EchoExecutor());
         _ = Task.Run(server.Process);
 
-        pair.Peer.Send(Encoding.UTF8.GetBytes("PUT /saml HTTP/1.1\r\nX-Test: yes\r\nContent-Length: 9\r\n\r\nSAML"));
+        pair.Peer.Send(Encoding.UTF8.GetBytes("PUT /saml HTTP/1.1\r\nX-Test: grüß\r\nContent-Length: 9\r\n\r\nSAML"));
         await Task.Delay(50);
         pair.Peer.Send(Encoding.UTF8.GetBytes("Resp="));
 
@@ -70,6 +70,6 @@ public class HttpTests
 
         server.Dispose();
         Assert.Equal(200, response.Code.Code);
-        Assert.Equal("PUT /saml yes SAMLResp=", response.Body);
+        Assert.Equal("PUT /saml grüß SAMLResp=", response.Body);
     }
 }

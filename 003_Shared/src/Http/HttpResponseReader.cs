@@ -232,8 +232,7 @@ public class HttpResponseReader
     private HttpResponse? CheckHeader()
     {
         var localBuffer = _bufferStream.ToArray();
-        var strBuffer = Encoding.UTF8.GetString(localBuffer, 0, localBuffer.Length);
-        var endOfHeaderIndex = strBuffer.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+        var endOfHeaderIndex = localBuffer.AsSpan().IndexOf("\r\n\r\n"u8);
 
         if (endOfHeaderIndex != -1)
         {
