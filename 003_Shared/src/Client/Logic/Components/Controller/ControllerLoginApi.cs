@@ -551,7 +551,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
             Log.Info("Getting entitlement tokens for the first time.");
             AuthorizationData? authorizationData = await _controllerApi.UpdateEntitlementTokensAsync().ConfigureAwait(false);
             // Null data or an empty token list both count as no entitlement.
-            if (authorizationData?.Tokens.Count > 0)
+            if (authorizationData?.Tokens?.Count > 0)
             {
                 Log.Debug("Successfully retrieved entitlement token(s) during login.");
                 UpdateLoginData(loginData, authorizationData);

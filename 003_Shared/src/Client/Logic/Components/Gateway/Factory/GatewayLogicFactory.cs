@@ -34,7 +34,7 @@ public class GatewayLogicFactory : IGatewayLogicFactory
     public IGatewayLogic? CreateGatewayLogic(string siteId, string gatewayName, string debugName, ClientAppSource clientAppSource)
     {
         // Tokens are matched by site name against siteId; the first matching token wins.
-        var authToken = _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Name == siteId);
+        var authToken = _tokenProvider.AuthorizationData?.Tokens?.Find(token => token.SiteInfo.Name == siteId);
         // Returns null unless the user has a token for the site and it lists this gateway, so
         // callers must handle a missing site or gateway.
         if (authToken?.SiteInfo.Gateways?.Find(gateway => gateway.Name == gatewayName) is null)
@@ -58,7 +58,7 @@ public class GatewayLogicFactory : IGatewayLogicFactory
     {
         // Returns 0 when there is no authorization data, no token for the site, or no gateway
         // list.
-        var numGateways = _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Name == siteId)?.SiteInfo.Gateways?.Count;
+        var numGateways = _tokenProvider.AuthorizationData?.Tokens?.Find(token => token.SiteInfo.Name == siteId)?.SiteInfo.Gateways?.Count;
         return numGateways ?? 0;
     }
 
