@@ -1,8 +1,10 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using Nerdbank.Streams;
 using Shared.Base.Stream;
+using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection;
@@ -22,7 +24,8 @@ public class AppTests
         new(new AppConfiguration(settings, storage ?? new MemorySecureStorage()), new NoDriverCommunicationFactory(), new NullVersionUpdateLogic(), clientType);
 
     /// <summary>
-    /// The caller's side: newline-delimited JSON-RPC 2.0 written and read as text.
+    /// The caller's side: newline-delimited JSON-RPC 2.0 written and read as text, with non-ASCII
+    /// text sent as UTF-8 unescaped, as a browser's JSON.stringify does.
     /// </summary>
     private sealed class LineClient(Stream stream)
     {
@@ -33,7 +36,8 @@ public class AppTests
         public async Task<JsonElement> CallAsync(string method, object parameters)
         {
             var id = ++_id;
-            var request = JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method, @params = parameters }) + "\n";
+            var request = JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method, @params = parameters },
+                new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }) + "\n";
             await stream.WriteAsync(Encoding.UTF8.GetBytes(request));
             await stream.FlushAsync();
             while (true)
@@ -92,6 +96,23 @@ public class AppTests
     }
 
     /// <summary>
+    /// The UI service reads a call longer than its read buffers with its multi-byte text intact: an
+    /// unknown method is named back exactly in the error.
+    /// </summary>
+    [Fact]
+    public async Task LongNonAsciiCallIsReadIntact()
+    {
+        var (serverEnd, clientEnd) = FullDuplexStream.CreatePair();
+        var liveApps = new LiveAppHandler(CreateLogic(new MemorySettings(), ClientType.Lite).EmpowerLiveAppFactory, false, () => { });
+        using var liveApp = liveApps.CreateLiveApp(new TextLineStreamToMessageCommunication(new StreamCommunication(serverEnd)));
+        var name = "grüße" + new string('€', 5000);
+
+        var reply = await new LineClient(clientEnd).CallAsync(name, Array.Empty<object>());
+
+        Assert.Contains($"'{name}'", reply.GetProperty("error").GetProperty("message").GetString());
+    }
+
+    /// <summary>
     /// AES-GCM as the UI seals a value: nonce | ciphertext | tag, base64.
     /// </summary>
     private static string Seal(byte[] plain, byte[] key)
@@ -144,5 +165,22 @@ public class AppTests
         var rejected = await LoginViewAsync(view => view.GetProperty("externalError").ValueKind == JsonValueKind.Object);
         Assert.Equal(("alice", "pä$$word"), ServiceSignInTests.SentCredentials(controller));
         Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, rejected.GetProperty("externalError").GetProperty("message").GetString());
+    }
+
+    /// <summary>
+    /// A profile reload from the web drops the setup work still queued, and a caller awaiting
+    /// that work sees it cancelled.
+    /// </summary>
+    [Fact]
+    public async Task WebProfileReloadCancelsQueuedSetupWork()
+    {
+        var logic = CreateLogic(new MemorySettings(), ClientType.Web);
+        var setupLogic = logic.StatusProvider.SetupLogic;
+        await setupLogic.ProcessAsync(Time.GetTimeInSecondsSinceStart());
+        var approval = setupLogic.AcceptUserApprovalAsync();
+
+        logic.StatusProvider.ReloadWebProfiles();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => approval.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }

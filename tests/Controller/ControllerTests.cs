@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Shared.Client;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -85,5 +87,37 @@ public class ControllerTests
         Assert.True(error.OtpRequired);
         Assert.Equal(("Enter code", "ann"), (error.OtpMessage, error.Username));
         Assert.Equal("GET /certificate-authority/ca/", controller.Requests[0].Line);
+    }
+
+    /// <summary>
+    /// A controller that closes the connection after each answer is reconnected to on every
+    /// following request, so each request still gets its answer.
+    /// </summary>
+    [Fact]
+    public async Task EachRequestReconnectsAfterTheControllerClosedTheConnection()
+    {
+        using var controller = new LoopbackController(_ => (200, """{"certificate":"ca1"}"""), closeAfterAnswer: true);
+        using var fetcher = new ControllerFetcherFactory()
+            .CreateControllerFetcher(4, new ControllerUrl(controller.Url, null), null!, null!, 5000);
+        await fetcher.ConnectAsync();
+
+        for (var i = 0; i < 3; i++)
+            Assert.Equal("ca1", await Task.Run(fetcher.GetCaCertificateAsync).WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    /// <summary>
+    /// Connecting to a controller port where nothing listens fails the connect with an IOException.
+    /// </summary>
+    [Fact]
+    public async Task RefusedConnectToTheControllerFailsTheConnect()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
+        listener.Stop();
+
+        using var fetcher = new ControllerFetcherFactory().CreateControllerFetcher(4, new ControllerUrl(url, null), null!, null!, 5000);
+
+        await Assert.ThrowsAsync<IOException>(() => fetcher.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }

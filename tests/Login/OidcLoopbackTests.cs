@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http;
+using System.Web;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Service;
+using Tests.App;
 using Xunit;
 
 namespace Tests.Login;
@@ -73,6 +76,29 @@ public class OidcLoopbackTests
             Assert.Equal(HttpStatusCode.OK, post.StatusCode);
             Assert.Contains("<script>window.close();</script>", await post.Content.ReadAsStringAsync());
             Assert.Equal("PHNhbWw+a+b/=", await token.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        }
+        finally
+        {
+            handler.CleanUp();
+        }
+    }
+
+    /// <summary>
+    /// Switching user with a provider that wants a Google refresh token opens the authorize URL
+    /// asking for both account selection and consent, with offline access.
+    /// </summary>
+    [Fact]
+    public async Task SwitchUserWithGoogleRefreshTokenAsksForAccountAndConsent()
+    {
+        var provider = new OidcProvider("google", "https://idp.test/authorize", "https://idp.test/token", "client", "openid email", null, true);
+        var browser = new BrowserStandIn();
+        var handler = new OidcHandler(provider, browser, new MemorySecureStorage(), new MemorySettings(), false, false, "");
+        try
+        {
+            Assert.False(await handler.RenewTokenAsync(() => Task.CompletedTask, switchUser: true));
+            var query = HttpUtility.ParseQueryString(new Uri(browser.OpenedUrl!).Query);
+            Assert.Equal("select_account consent", query["prompt"]);
+            Assert.Equal("offline", query["access_type"]);
         }
         finally
         {

@@ -9,13 +9,15 @@ namespace Tests.Session;
 /// Stands in for the link to an outside party (the VPN driver pipe, or the driver's send-to path to
 /// a gateway): the project writes text, the test reads it back line by line and writes lines back.
 /// </summary>
-internal sealed class TextLinePair : ITextMessageCommunication, ITextCommunicationFactory
+internal sealed class TextLinePair : ITextMessageCommunication, ITextCommunicationFactory, ITextMessageCommunicationFactory
 {
     private readonly Channel<string> _toProject = Channel.CreateUnbounded<string>();
     private readonly Channel<string> _fromProject = Channel.CreateUnbounded<string>();
     private readonly StringBuilder _partial = new();
 
     public ITextMessageCommunication Create() => this;
+
+    public ITextMessageCommunication CreateTextMessageCommunication(string id) => this;
 
     public Task SendMessageAsync(string message)
     {

@@ -22,3 +22,9 @@ internal static class ConsoleCapture
         return writer.ToString();
     }
 }
+
+/// <summary>
+/// Tests that capture the console run alone, so no other test's log lines land in the capture.
+/// </summary>
+[Xunit.CollectionDefinition("Console", DisableParallelization = true)]
+public class ConsoleCollection;

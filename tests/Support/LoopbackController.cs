@@ -9,7 +9,8 @@ namespace Tests.Support;
 /// <summary>
 /// A minimal HTTP/1.1 controller on 127.0.0.1: answers each request with what the answer function
 /// computes from its method and path (e.g. "POST /authentication/"), on kept-alive connections, and
-/// records each request line with its body. Given a server certificate, it speaks https.
+/// records each request line with its body. Given a server certificate, it speaks https; with
+/// closeAfterAnswer it closes each connection once it has answered one request.
 /// </summary>
 internal sealed class LoopbackController : IDisposable
 {
@@ -17,11 +18,13 @@ internal sealed class LoopbackController : IDisposable
     private readonly Func<string, (int Status, string Body)> _answer;
     private readonly List<(string Line, string Body)> _requests = [];
     private readonly X509Certificate2? _certificate;
+    private readonly bool _closeAfterAnswer;
 
-    public LoopbackController(Func<string, (int, string)> answer, X509Certificate2? certificate = null)
+    public LoopbackController(Func<string, (int, string)> answer, X509Certificate2? certificate = null, bool closeAfterAnswer = false)
     {
         _answer = answer;
         _certificate = certificate;
+        _closeAfterAnswer = closeAfterAnswer;
         _listener.Start();
         _ = AcceptAsync();
     }
@@ -81,6 +84,8 @@ internal sealed class LoopbackController : IDisposable
             await stream.WriteAsync(Encoding.ASCII.GetBytes(
                 $"HTTP/1.1 {status} X\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\n\r\n"));
             await stream.WriteAsync(bytes);
+            if (_closeAfterAnswer)
+                return;
         }
     }
 
