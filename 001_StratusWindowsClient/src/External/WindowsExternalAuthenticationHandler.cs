@@ -16,7 +16,7 @@ namespace Stratus.WindowsClient.External
 {
     public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandler
     {
-        public WindowsExternalAuthenticationHandler(bool isMultUser) => IsMultiUser = isMultUser;
+        public WindowsExternalAuthenticationHandler(bool isMultiUser) => IsMultiUser = isMultiUser;
 
         private bool IsMultiUser { get; }
 

@@ -196,9 +196,9 @@ public class HttpResponseReader
             if (trimmed.Length == 0)
                 continue;
 
-            var seperatorIndex = trimmed.IndexOf(':');
-            var key = trimmed.Substring(0, seperatorIndex).Trim();
-            var value = trimmed.Substring(seperatorIndex + 1).Trim();
+            var separatorIndex = trimmed.IndexOf(':');
+            var key = trimmed.Substring(0, separatorIndex).Trim();
+            var value = trimmed.Substring(separatorIndex + 1).Trim();
 
             dictionary.Add(key, value);
         }

@@ -344,7 +344,7 @@ namespace Shared.Proxy
          *     IPv6: Not unspecified address ( :: ) or loopback address ( ::1 )
          */
 
-        private static bool IsIP4Routeable(byte[] addr)
+        private static bool IsIpv4Routable(byte[] addr)
         {
             return
               (addr[0] != 0) && // Zero 
@@ -355,7 +355,7 @@ namespace Shared.Proxy
         }
 
 
-        private static bool IsIP6Routeable(byte[] addr)
+        private static bool IsIpv6Routable(byte[] addr)
         {
             if (addr[0] == (byte)0xFF || // Multicast
             (addr[0] == (byte)0xFE && // Link Local
@@ -522,7 +522,7 @@ namespace Shared.Proxy
                             Array.Copy(bufExcludedRoutes, posExcludedRoutes, addr, 0, 4);
                             // Stop routes via lo that is local to device.
                             // If we start supporting local gateway, we must change this.
-                            if (Ip4 != null && mask > 0 && IsIP4Routeable(addr))
+                            if (Ip4 != null && mask > 0 && IsIpv4Routable(addr))
                             {
                                 IPAddress ipaddr = new IPAddress(addr);
                                 newExcludedRoute = ipaddr?.ToString() + "/" + mask.ToString();
@@ -540,7 +540,7 @@ namespace Shared.Proxy
                             Array.Copy(bufExcludedRoutes, posExcludedRoutes, addr, 0, 16);
                             // Stop routes via lo that is local to device.
                             // If we start supporting local gateway, we must change this.
-                            if (Ip6 != null && mask > 0 && IsIP6Routeable(addr))
+                            if (Ip6 != null && mask > 0 && IsIpv6Routable(addr))
                             {
                                 IPAddress ipaddr = new IPAddress(addr);
                                 newExcludedRoute = ipaddr?.ToString() + "/" + mask.ToString();

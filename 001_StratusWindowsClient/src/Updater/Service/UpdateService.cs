@@ -52,7 +52,7 @@ namespace Stratus.WindowsClient.Updater.Service
       Log.Debug("Check for upgrade leftovers to remove");
       _ = Task.Run(() => CleanUpgradeFiles(cancellationToken), cancellationToken);
 
-      _ = Task.Run(CleanUpderCurrentFiles, cancellationToken);
+      _ = Task.Run(CleanUpdaterCurrentFiles, cancellationToken);
     }
 
     private static void CleanInstallerTempFolder()
@@ -112,7 +112,7 @@ namespace Stratus.WindowsClient.Updater.Service
       Log.Warn("Upgrade folder could not be fully removed");
     }
 
-    private static void CleanUpderCurrentFiles()
+    private static void CleanUpdaterCurrentFiles()
     {
       string? appDir =
         RegistryManager.ReadRegValue(RegistryQueries.RegistryApplicationInstallationDirectory);
@@ -121,8 +121,8 @@ namespace Stratus.WindowsClient.Updater.Service
         return;
       }
 
-      string upgraderCurrentDir = Path.Combine(appDir, "Updater", "Current");
-      _ = Filesystem.RemoveFolder(upgraderCurrentDir, forceRemove: false);
+      string updaterCurrentDir = Path.Combine(appDir, "Updater", "Current");
+      _ = Filesystem.RemoveFolder(updaterCurrentDir, forceRemove: false);
     }
 
     public Task StartServiceAsync(bool blocking = false)

@@ -121,9 +121,9 @@ public class HttpRequestReader
 
         foreach (var headerLine in headerLines)
         {
-            var seperatorIndex = headerLine.IndexOf(':');
-            var key = headerLine.Substring(0, seperatorIndex).Trim();
-            var value = headerLine.Substring(seperatorIndex + 1).Trim();
+            var separatorIndex = headerLine.IndexOf(':');
+            var key = headerLine.Substring(0, separatorIndex).Trim();
+            var value = headerLine.Substring(separatorIndex + 1).Trim();
 
             dictionary.Add(key, value);
         }

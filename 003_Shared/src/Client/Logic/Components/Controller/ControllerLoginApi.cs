@@ -116,7 +116,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
         return _controllerUrl != null && _identityProvider != null && _controllerApi.IsInitialized;
     }
 
-    public async Task<(IdentityProvider IdenitityProvider, string? ControllerCertificate, string? ControllerCaFingerprint)> InitializeControllerAsync(ControllerUrl? controllerUrl, string? caFingerprint, string identityProviderName, string? nextCaFingerprint)
+    public async Task<(IdentityProvider IdentityProvider, string? ControllerCertificate, string? ControllerCaFingerprint)> InitializeControllerAsync(ControllerUrl? controllerUrl, string? caFingerprint, string identityProviderName, string? nextCaFingerprint)
     {
         // Returns the fetched CA certificate and the fingerprint that matched it, so the caller
         // can store whichever of the current or next fingerprint was accepted. Both are null when

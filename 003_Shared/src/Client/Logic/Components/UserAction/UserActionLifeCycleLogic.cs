@@ -327,9 +327,9 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionP
         }
 
         // Remove these actions if already displayed.
-        foreach (var cosumerAction in (existingActions.Where(action => action.GetType() == type)))
+        foreach (var consumerAction in (existingActions.Where(action => action.GetType() == type)))
         {
-            await _actionCenter.RemoveRequestAsync(cosumerAction).ConfigureAwait(false);
+            await _actionCenter.RemoveRequestAsync(consumerAction).ConfigureAwait(false);
         }
     }
 

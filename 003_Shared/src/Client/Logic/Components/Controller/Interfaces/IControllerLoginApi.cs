@@ -17,7 +17,7 @@ public interface IControllerLoginApi : IDisposable
     /// Returns the provider, plus the CA certificate fetched from the controller and the fingerprint
     /// it matched, for the caller to keep.
     /// </summary>
-    Task<(IdentityProvider IdenitityProvider, string? ControllerCertificate, string? ControllerCaFingerprint)> InitializeControllerAsync(ControllerUrl controllerUrl, string caFingerprint, string? identityProviderName, string? nextCaFingerprint);
+    Task<(IdentityProvider IdentityProvider, string? ControllerCertificate, string? ControllerCaFingerprint)> InitializeControllerAsync(ControllerUrl controllerUrl, string caFingerprint, string? identityProviderName, string? nextCaFingerprint);
     Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages);
     /// <summary>
     /// Logs in with an onboarding passcode; isCanceled is polled so the caller can stop waiting.
