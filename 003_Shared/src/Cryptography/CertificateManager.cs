@@ -17,7 +17,7 @@ namespace Shared.Cryptography
 {
     public class CertificateManager(string certificateStoreName) : ICertificateManager
     {
-        private string aka = certificateStoreName;
+        private string _certificateStoreName = certificateStoreName;
         private const string UpnOid = "1.3.6.1.4.1.311.20.2.3";
         private const string ClientAuthenticationOid = "1.3.6.1.5.5.7.3.2";
         private const string ClientSmartCardOid = "1.3.6.1.4.1.311.20.2.2";
@@ -513,7 +513,7 @@ namespace Shared.Cryptography
 
         public void StoreCertificate(string alias, X509Certificate2 certificate)
         {
-            StoreCertificate(aka, alias, certificate);
+            StoreCertificate(_certificateStoreName, alias, certificate);
         }
 
         private static void StoreCertificate(string storeName, string alias, X509Certificate2 certificate)
@@ -565,7 +565,7 @@ namespace Shared.Cryptography
 
         private X509Certificate2 FetchCertificate(string alias, bool useLocalComputer = false)
         {
-            var store = new X509Store(aka, useLocalComputer ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
+            var store = new X509Store(_certificateStoreName, useLocalComputer ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             var resultCert = FindCert(store.Certificates, alias);
             store.Close();
@@ -584,7 +584,7 @@ namespace Shared.Cryptography
 
         private void DeleteCert(string alias)
         {
-            var store = new X509Store(aka, StoreLocation.CurrentUser);
+            var store = new X509Store(_certificateStoreName, StoreLocation.CurrentUser);
             store.Open(OpenFlags.MaxAllowed);
             var cert = FindCert(store.Certificates, alias);
             if ( cert != null ) store.Remove(cert);

@@ -58,13 +58,13 @@ namespace Shared.Debug
             SetColor(level);
             // The time is always converted to UTC and written in ISO 8601 form with milliseconds,
             // for example "[2024-05-01T13:45:07.123Z] text".
-            var output2 = _includeTimestamp
+            var line = _includeTimestamp
                 ? "[" + time.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'") + "] " +
                   output
                 : output;
             // When the debug console is selected, the color is still set but nothing is written.
             if (_useDebugConsole) return;
-            Console.WriteLine(output2);
+            Console.WriteLine(line);
         }
     }
 }

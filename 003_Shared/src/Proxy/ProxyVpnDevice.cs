@@ -377,9 +377,9 @@ namespace Shared.Proxy
             ///
             /// Same JSON object
             ///
-            var tmpVpnDeployment = deploymentJson.ToObject<VpnDeployment>();
+            var newDeployment = deploymentJson.ToObject<VpnDeployment>();
             // A different JSON string that parses to an equal deployment also needs no redeploy.
-            if (tmpVpnDeployment != null && tmpVpnDeployment.Equals(_vpnDeployment))
+            if (newDeployment != null && newDeployment.Equals(_vpnDeployment))
             {
                 _p12 = p12;
                 _ca = ca;
@@ -397,7 +397,7 @@ namespace Shared.Proxy
                 _p12 = p12;
                 _ca = ca;
                 _jsonDeployment = deploymentJson;
-                _vpnDeployment = tmpVpnDeployment;
+                _vpnDeployment = newDeployment;
 
                 await RedeployAsync().ConfigureAwait(false);
             }
@@ -912,9 +912,9 @@ namespace Shared.Proxy
 
             while (_keepConnecting)
             {
-                VpnErrorCode vrc = await site.ConnectAsync(p12, ca).ConfigureAwait(false);
+                VpnErrorCode errorCode = await site.ConnectAsync(p12, ca).ConfigureAwait(false);
 
-                if (vrc == VpnErrorCode.None)
+                if (errorCode == VpnErrorCode.None)
                 {
                     Log.Info($"Site '{site.Name}' connected. Registering in SdpProxy");
 
@@ -987,7 +987,7 @@ namespace Shared.Proxy
                 // Certificate-type failures are retried at most retryLimit times, 5 s apart.
                 // Example: the sixth failure marks the site Down and stops. All other errors retry
                 // every 2 s without a limit until _keepConnecting is cleared.
-                switch (vrc)
+                switch (errorCode)
                 {
                     /*
                      * Certificate errors can be caused by (in order of likeliness):
@@ -1005,7 +1005,7 @@ namespace Shared.Proxy
                         certFailuresCount++;
                         if (certFailuresCount <= retryLimit)
                         {
-                            Log.Warn($"SSL Error ({vrc}) while connecting with site. Certificate errors can be caused by expired certificates, clock skew or network issues. Retrying connection. Attempt {certFailuresCount}/{retryLimit}");
+                            Log.Warn($"SSL Error ({errorCode}) while connecting with site. Certificate errors can be caused by expired certificates, clock skew or network issues. Retrying connection. Attempt {certFailuresCount}/{retryLimit}");
                             // Returns false once _keepConnecting is cleared, so Logout stops the
                             // retry loop within about 100 ms.
                             if (SleepWithCancellation(5000))
@@ -1016,7 +1016,7 @@ namespace Shared.Proxy
                         else
                         {
                             Log.Warn("Unrecoverable SSL Error while connecting with site. Aborting site connection");
-                            SetSiteStatus(site.Name, null, null, null, VpnSiteStatus.Down, vrc, null);
+                            SetSiteStatus(site.Name, null, null, null, VpnSiteStatus.Down, errorCode, null);
                         }
                         break;
                     default:

@@ -752,14 +752,14 @@ namespace Shared.Proxy
             if (len > 65535)
             {
                 rv = true;
-                int fragported = 0;
+                int bytesSent = 0;
                 len--;
                 byte[] fragmentbuf = new byte[MAX_PACKET_SIZE];
-                while (fragported < len)
+                while (bytesSent < len)
                 {
                     fragmentbuf[0] = VpnTypeCtrl;
                     fragmentbuf[1] = VpnSubTypeFragment;
-                    int this_len = len - fragported;
+                    int this_len = len - bytesSent;
                     if (this_len > MAX_FRAGMENT_DATA_LEN)
                     {
                         this_len = MAX_FRAGMENT_DATA_LEN;
@@ -768,18 +768,18 @@ namespace Shared.Proxy
                     fragmentbuf[3] = (byte)((this_len + 6) % 256);
                     fragmentbuf[4] = VpnSubTypeJsonRpc;
                     fragmentbuf[5] = ZlibCompression;
-                    int left_to_send = len - fragported - this_len;
+                    int left_to_send = len - bytesSent - this_len;
                     fragmentbuf[6] = (byte)((left_to_send >> 24) & 0xFF);
                     fragmentbuf[7] = (byte)((left_to_send >> 16) & 0xFF);
                     fragmentbuf[8] = (byte)((left_to_send >> 8) & 0xFF);
                     fragmentbuf[9] = (byte)(left_to_send & 0xFF);
-                    Array.Copy(buf, CTRL_MSG_HDR_SIZE + 1 + fragported, fragmentbuf, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, this_len);
+                    Array.Copy(buf, CTRL_MSG_HDR_SIZE + 1 + bytesSent, fragmentbuf, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, this_len);
                     if (SslWrapper.shim_write(_tunnel, fragmentbuf, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + this_len, 0) != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + this_len)
                     {
                         rv = false;
                         break;
                     }
-                    fragported += this_len;
+                    bytesSent += this_len;
                 }
             }
             else

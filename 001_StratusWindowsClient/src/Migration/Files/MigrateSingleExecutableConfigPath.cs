@@ -106,9 +106,9 @@ namespace Stratus.WindowsClient.Migration.Files
             var versions = userConfigPath.GetDirectories();
 
             // Picks the highest version subfolder, so only the newest settings are carried over.
-            var userUserLocalConfigPath = Filesystem.GetMaxVersionInDirs(versions);
+            var newestVersionDir = Filesystem.GetMaxVersionInDirs(versions);
 
-            if (userUserLocalConfigPath == null)
+            if (newestVersionDir == null)
             {
                 Log.Debug("Unable to migrate client configuration - no version folder found");
                 return;
@@ -116,8 +116,8 @@ namespace Stratus.WindowsClient.Migration.Files
 
             // Copies from the parent of the version folder, so the source is the service-URL
             // folder itself.
-            var userLocalConfigFile = userUserLocalConfigPath.Parent?.FullName;
-            if (string.IsNullOrEmpty(userLocalConfigFile))
+            var sourceFolder = newestVersionDir.Parent?.FullName;
+            if (string.IsNullOrEmpty(sourceFolder))
             {
                 Log.Debug("Unable to migrate client configuration - invalid version directory ");
                 return;
@@ -125,7 +125,7 @@ namespace Stratus.WindowsClient.Migration.Files
 
 
             // Migrate last version
-            Filesystem.CopyFiles(userLocalConfigFile, destinationFolderPath);
+            Filesystem.CopyFiles(sourceFolder, destinationFolderPath);
 
             // Delete old version
             Filesystem.RemoveFolder(userConfigPath.FullName, recursive: false);

@@ -73,9 +73,9 @@ public class UserLoginContextHandler : IPlapSessionConsumer
     /// </summary>
     public void RemovedSessionUser(WindowsUser user)
     {
-        var userUserString = user.CreateUserString();
-        SLog.Debug($"Session removal detected for '{userUserString}', with expected user '{PlapUser}'");
-        if (PlapUser != userUserString)
+        var userString = user.CreateUserString();
+        SLog.Debug($"Session removal detected for '{userString}', with expected user '{PlapUser}'");
+        if (PlapUser != userString)
         {
             return;
         }

@@ -16,16 +16,16 @@ public class RegistryDeviceIdRetriever : IDeviceIdRetriever
     public string? RetrieveDeviceId()
     {
         string? deviceId = null;
-        RegistryManager registryManagerLiteCorp = new(RegistryHive.LocalMachine, RegistryView.Default, @"Software\\EvsaTix\\Lite");
+        RegistryManager registryManager = new(RegistryHive.LocalMachine, RegistryView.Default, @"Software\\EvsaTix\\Lite");
 
-        string? gettingDeviceId = registryManagerLiteCorp.ReadString(DeviceIdRegistryKey);
+        string? storedDeviceId = registryManager.ReadString(DeviceIdRegistryKey);
 
-        if (string.IsNullOrEmpty(gettingDeviceId))
+        if (string.IsNullOrEmpty(storedDeviceId))
         {
             return null;
         }
 
-        if (Guid.TryParse(gettingDeviceId, out Guid parseResult))
+        if (Guid.TryParse(storedDeviceId, out Guid parseResult))
         {
             deviceId = parseResult.ToString();
         }

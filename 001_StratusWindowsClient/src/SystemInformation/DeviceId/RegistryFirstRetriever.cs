@@ -4,14 +4,14 @@ namespace Stratus.WindowsClient.SystemInformation.DeviceId;
 
 public class RegistryFirstRetriever : IDeviceIdRetriever
 {
-    private readonly IDeviceIdRetriever _retriever = new RegistryDeviceIdRetriever();
-    private readonly IDeviceIdRetriever _retriever2 = new WmicDeviceIdRetriever();
-    private readonly IDeviceIdRetriever _retriever3 = new MachineGuidRetriever();
+    private readonly IDeviceIdRetriever _registryRetriever = new RegistryDeviceIdRetriever();
+    private readonly IDeviceIdRetriever _wmicRetriever = new WmicDeviceIdRetriever();
+    private readonly IDeviceIdRetriever _machineGuidRetriever = new MachineGuidRetriever();
 
     public string? RetrieveDeviceId()
     {
         // The first non-null ID wins, in order: stored registry ID, then WMI product UUID, then
         // MachineGuid. Later sources are queried only when the earlier ones give null.
-        return _retriever.RetrieveDeviceId() ?? _retriever2.RetrieveDeviceId() ?? _retriever3.RetrieveDeviceId();
+        return _registryRetriever.RetrieveDeviceId() ?? _wmicRetriever.RetrieveDeviceId() ?? _machineGuidRetriever.RetrieveDeviceId();
     }
 }

@@ -113,8 +113,8 @@ public class RegistryManager
             var localKey   = RegistryKey.OpenBaseKey(_registryHive, _registryView);
             // CreateSubKey opens the key writable and creates it when missing; deleting an absent
             // value throws and returns false.
-            var localKey2 = localKey.CreateSubKey(_subKey);
-            localKey2.DeleteValue(keyName);
+            var subKey = localKey.CreateSubKey(_subKey);
+            subKey.DeleteValue(keyName);
             return true;
         }
         catch (Exception)

@@ -67,8 +67,8 @@ public class HttpRequestReader
         var payloadBuffer = new byte[_payloadLengthToWaitFor];
         Array.Copy(_buffer, payloadBuffer, _payloadLengthToWaitFor);
 
-        var dummyString = Encoding.UTF8.GetString(payloadBuffer);
-        var request = new HttpRequest(_lastRequest.Method, _lastRequest.Headers, _lastRequest.Path, dummyString);
+        var body = Encoding.UTF8.GetString(payloadBuffer);
+        var request = new HttpRequest(_lastRequest.Method, _lastRequest.Headers, _lastRequest.Path, body);
         Log.Trace(request.ToString());
         SkipBuffer(_payloadLengthToWaitFor);
 

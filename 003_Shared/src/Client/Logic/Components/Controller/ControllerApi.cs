@@ -698,9 +698,9 @@ namespace Shared.Client.Logic.Components.Controller
                     var proxyAutoConfigUrl = authorizationData.ProxyAutoConfigUrl;
                     if (!string.IsNullOrEmpty(proxyAutoConfigUrl))
                     {
-                        var persistance = authorizationData.ProxyAutoConfigPersist ? "" : "not";
+                        var negation = authorizationData.ProxyAutoConfigPersist ? "" : "not";
                         Log.Info($"Proxy Auto Config '{proxyAutoConfigUrl}' is received." +
-                                $" It will {persistance} persist.");
+                                $" It will {negation} persist.");
                     }
 
                     var dnsSuffix = authorizationData.TrustedNetworkCheckDnsSuffix;

@@ -23,7 +23,7 @@ public class SetupLogic
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
     private readonly ConcurrentQueue<Func<Task>> _taskProcessingQueue = new();
     private readonly ConcurrentDictionary<Func<Task>, Action> _pendingCancellations = new();
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
 
     public delegate void SetupUpdated();
     public delegate void InitializeSetupResult(string? errorMessage);
@@ -39,7 +39,7 @@ public class SetupLogic
         _controllerLoginApiFactory = controllerLoginApiFactory;
         // Retry delay grows from 1 to 30 seconds. The timer starts in the due state, so the first
         // headless retry is not delayed.
-        _headlessRetryRetryTimer = new RetryTimerIncreasing(interval: 1, threshold: 30, RetryTimer.TimerState.Due);
+        _headlessRetryTimer = new RetryTimerIncreasing(interval: 1, threshold: 30, RetryTimer.TimerState.Due);
 
         // This only enqueues the load. Nothing runs until the first ProcessAsync call.
         RetrieveSetupAsync();
@@ -51,7 +51,7 @@ public class SetupLogic
         {
             if (_settingsManager.IsService || _settingsManager.IsWeb)
             {
-                _headlessRetryRetryTimer.Start(Time.GetTimeInSecondsSinceStart());
+                _headlessRetryTimer.Start(Time.GetTimeInSecondsSinceStart());
             }
 
             // Needs to be done before actually loading setup, so that new profiles are applied first.
@@ -276,7 +276,7 @@ public class SetupLogic
 
             await _currentSetup.StoreProfileAsync(profile, clientConfigurator).ConfigureAwait(false);
             // A successful creation resets the headless retry backoff to its shortest delay.
-            _headlessRetryRetryTimer.ResetToDefault();
+            _headlessRetryTimer.ResetToDefault();
             return profile;
         }
         catch (UrlException ex)
@@ -631,7 +631,7 @@ public class SetupLogic
         else if (_settingsManager.IsService || _settingsManager.IsWeb)
         {
             // Trying to find controller in network - e.g., waiting for network availability, configuration, or first user login in case of OAuth
-            if (!_headlessRetryRetryTimer.IsDue(currentTime))
+            if (!_headlessRetryTimer.IsDue(currentTime))
             {
                 return false;
             }

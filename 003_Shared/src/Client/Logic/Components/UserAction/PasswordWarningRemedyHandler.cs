@@ -15,9 +15,9 @@ public class PasswordWarningRemedyHandler : UserActionLifeCycleHandler
     {
     }
 
-    public override async Task ConsumeAsync(IConsumable blueprint, ConsumableProperties? props)
+    public override async Task ConsumeAsync(IConsumable consumable, ConsumableProperties? props)
     {
-        if (blueprint is not PasswordWarningConsumable warning)
+        if (consumable is not PasswordWarningConsumable warning)
         {
             return;
         }

@@ -85,8 +85,8 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable
         await DefaultActionDataAsync(_consumerLoginAction).ConfigureAwait(false);
         // Handlers are attached here and detached only in FinishAsync, so each StartAsync should
         // be paired with a finish.
-        _consumerLoginAction.OnUserInputAsync += HandleInputAsyncLoginLoginActionAsync;
-        _consumerLoginAction.OnCancelAsync += HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync += HandleLoginActionInputAsync;
+        _consumerLoginAction.OnCancelAsync += HandleLoginActionCancelAsync;
         await RequestNewInputAsync(_consumerLoginAction).ConfigureAwait(false);
         _consumerLoginAction.LogoutErrorMessage = null;
         return await _taskSource.Task.ConfigureAwait(false);
@@ -120,7 +120,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable
         return await _taskSource.Task;
     }
 
-    private async Task HandleInputAsyncLoginLoginActionAsync()
+    private async Task HandleLoginActionInputAsync()
     {
         // GoToLogin counts as a user cancel and ends the step without processing input.
         if (_consumerLoginAction.GoToLogin)
@@ -170,7 +170,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable
         _signinTelemetry.RecordLoginResult(result, null);
     }
 
-    private async Task HandleCancelAsyncLoginLoginActionAsync()
+    private async Task HandleLoginActionCancelAsync()
     {
         Log.Debug("Process cancel for action");
 
@@ -196,8 +196,8 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable
         Log.Debug($"Finish handler with new state '{result.LoginState}'");
 
         // Detached first so no further user events reach a handler that is tearing down.
-        _consumerLoginAction.OnUserInputAsync -= HandleInputAsyncLoginLoginActionAsync;
-        _consumerLoginAction.OnCancelAsync -= HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync -= HandleLoginActionInputAsync;
+        _consumerLoginAction.OnCancelAsync -= HandleLoginActionCancelAsync;
 
         await CleanUpAsync(_consumerLoginAction).ConfigureAwait(false);
         await ActionCenter.RemoveRequestAsync(_consumerLoginAction, true).ConfigureAwait(false);
