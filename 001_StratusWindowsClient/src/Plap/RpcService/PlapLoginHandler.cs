@@ -167,10 +167,9 @@ public class PlapLoginHandler : ServiceConfigHandler, IDisposable
 
 
     /// <summary>
-    /// True only for an idle action that can take a username and password; the name reads the other
-    /// way round from what it checks.
+    /// True only for an idle action that can take a username and password.
     /// </summary>
-    private static bool CheckActionAuthenticating(ILoginAction loginAction)
+    private static bool IsActionReadyForCredentials(ILoginAction loginAction)
     {
         // Check that action is set and is not authenticating.
         return loginAction is not null && !loginAction.Authenticating &&
@@ -201,7 +200,7 @@ public class PlapLoginHandler : ServiceConfigHandler, IDisposable
         // onboarding secret.
         _onboardingAction = null;
         CleanState();
-        if (CheckActionAuthenticating(_loginAction))
+        if (IsActionReadyForCredentials(_loginAction))
         {
             Log.Debug("LoginAction is in good state.");
             // There is one action and is ready for username/password.
@@ -233,7 +232,7 @@ public class PlapLoginHandler : ServiceConfigHandler, IDisposable
     /// </summary>
     public InitializeStatusCode IsInitialized()
     {
-        return _statusProvider.ConnectionStatus.IsDisconnected() && CheckActionAuthenticating(_loginAction)
+        return _statusProvider.ConnectionStatus.IsDisconnected() && IsActionReadyForCredentials(_loginAction)
             ? InitializeStatusCode.Initialized
             : InitializeStatusCode.Initializing;
     }
@@ -258,7 +257,7 @@ public class PlapLoginHandler : ServiceConfigHandler, IDisposable
     public async Task<bool> LoginAsync(Credentials credentials)
     {
         Log.Debug($"Doing login with '{credentials?.Username}'");
-        if (!CheckActionAuthenticating(_loginAction))
+        if (!IsActionReadyForCredentials(_loginAction))
         {
             Log.Warn("Can't login, no action exists.");
             return false;
@@ -430,7 +429,7 @@ public class PlapLoginHandler : ServiceConfigHandler, IDisposable
 
         // Authentication actions wait for LoginAsync to supply credentials rather than being
         // answered here.
-        if (CheckActionAuthenticating(loginAction))
+        if (IsActionReadyForCredentials(loginAction))
         {
             Log.Debug("Got authentication action");
             return;

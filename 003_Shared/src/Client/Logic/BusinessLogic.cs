@@ -27,9 +27,9 @@ namespace Shared.Client.Logic
         private BusinessLogicState? _queuedState;
 
         /// <summary>
-        /// Despite its name this is synchronous; it only wraps the private constructor.
+        /// Only wraps the private constructor.
         /// </summary>
-        public static BusinessLogic CreateAsync(
+        public static BusinessLogic Create(
             SetupLogic setupLogic,
             StatusProvider statusProvider,
             SessionCollectionLogic sessionCollectionLogic,

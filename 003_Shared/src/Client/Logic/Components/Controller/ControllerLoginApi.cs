@@ -89,9 +89,9 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
     /// <summary>
     /// With checkAll false only the controller URL is required (before authentication); checkAll
     /// true also requires an identity provider (token and certificate phases). Throws
-    /// InvalidOperationException instead of returning false, despite the name.
+    /// InvalidOperationException when one is missing.
     /// </summary>
-    private void IsOperationValid(bool checkAll = false)
+    private void EnsureOperationValid(bool checkAll = false)
     {
         if (_controllerUrl == null)
         {
@@ -273,7 +273,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
 
     public async Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages)
     {
-        IsOperationValid();
+        EnsureOperationValid();
         // The identity provider from InitializeControllerAsync is replaced by the one carried in
         // loginData.
         _identityProvider = loginData.IdentityProvider;
@@ -544,7 +544,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
 
     private async Task RetrieveEntitlementTokenCoreAsync(LoginData loginData)
     {
-        IsOperationValid(true);
+        EnsureOperationValid(true);
 
         try
         {
@@ -613,7 +613,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
 
     private async Task UpdateVpnTokenCoreAsync()
     {
-        IsOperationValid(true);
+        EnsureOperationValid(true);
 
         try
         {
@@ -653,7 +653,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
 
     private IdentityProvider GetRequiredIdentityProvider()
     {
-        IsOperationValid(true);
+        EnsureOperationValid(true);
         return _identityProvider ?? throw new InvalidOperationException("Login must be called before completing identity-provider dependent operations.");
     }
 
