@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Fido2Error = Shared.FIDO2.Fido2ErrorCode;
 
 namespace Shared.FIDO2;
 
@@ -78,10 +77,10 @@ public static class Fido2Wrapper
     /// errorCode is filled in by the shim; check it before using the returned string.
     /// </summary>
     [DllImport(Dllname)]
-    public static extern string shim_fido2_register(string request, out Fido2Error errorCode);
+    public static extern string shim_fido2_register(string request, out Fido2ErrorCode errorCode);
 
     [DllImport(Dllname)]
-    public static extern string shim_fido2_authenticate(string request, out Fido2Error errorCode);
+    public static extern string shim_fido2_authenticate(string request, out Fido2ErrorCode errorCode);
 
     [DllImport(Dllname)]
     public static extern void shim_fido2_set_log_callback([MarshalAs(UnmanagedType.FunctionPtr)] LogCallback callbackPointer, Fido2ShimLogLevel logLevel);
