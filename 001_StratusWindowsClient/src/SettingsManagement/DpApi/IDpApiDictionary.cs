@@ -1,22 +1,15 @@
-#nullable enable
 using System.Collections.Generic;
-using System.Text.Json.Serialization;
 
 namespace Stratus.WindowsClient.SettingsManagement.DpApi
 {
-    public class ProfileConfigurationsContract : IDpApiDictionary
+    /// <summary>
+    /// <see cref="IDictionary{TKey,TValue}"/> that can be Dp-Api encrypted.
+    /// </summary>
+    public interface IDpApiDictionary
     {
-        [JsonPropertyName("profileConfigurations")]
-        public IDictionary<string, string> Dictionary { get; set; }
-    }
-    public class RefreshTokensContract : IDpApiDictionary
-    {
-        [JsonPropertyName("refreshTokens")]
-        public IDictionary<string, string> Dictionary { get; set; }
-    }
-    public class ProfilesDataContract : IDpApiDictionary
-    {
-        [JsonPropertyName("profiles")]
-        public IDictionary<string, string> Dictionary { get; set; }
+        /// <summary>
+        /// The entries that are encrypted or decrypted as a group.
+        /// </summary>
+        IDictionary<string, string> Dictionary { get; set; }
     }
 }
