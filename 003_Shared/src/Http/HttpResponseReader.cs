@@ -226,7 +226,7 @@ public class HttpResponseReader
     {
         var localBuffer = _bufferStream.ToArray();
         _bufferStream.SetLength(0);
-        _bufferStream.Write(localBuffer, octetLength, (int)(localBuffer.Length - octetLength));
+        _bufferStream.Write(localBuffer, octetLength, localBuffer.Length - octetLength);
     }
 
     private HttpResponse? CheckHeader()

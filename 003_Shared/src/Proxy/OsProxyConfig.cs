@@ -49,7 +49,7 @@ namespace Shared.Proxy
                 return false;
             }
 
-            if ((object)this == (object)p)
+            if (ReferenceEquals(this, p))
             {
                 return true;
             }
@@ -258,7 +258,7 @@ namespace Shared.Proxy
                 return false;
             }
 
-            if ((object)this == (object)p)
+            if (ReferenceEquals(this, p))
             {
                 return true;
             }

@@ -191,7 +191,7 @@ namespace Shared.Proxy
             if (sum_weights > 0)
             {
                 Random r = new Random();
-                int n = r.Next(0, (int)sum_weights);
+                int n = r.Next(0, sum_weights);
                 sum_weights = 0;
                 foreach (VpnGateway gw in Gateways)
                 {
@@ -351,31 +351,31 @@ namespace Shared.Proxy
               (addr[0] != 127) && // Loopback
               (addr[0] != 255 || addr[1] != 255 || addr[2] != 255 || addr[3] != 255) &&
               ((addr[0] & 0xF0) != 0xE0) && // Multicast
-              !(addr[0] == (byte)169 && addr[1] == (byte)254); // Link Local
+              !(addr[0] == 169 && addr[1] == 254); // Link Local
         }
 
 
         private static bool IsIpv6Routable(byte[] addr)
         {
-            if (addr[0] == (byte)0xFF || // Multicast
-            (addr[0] == (byte)0xFE && // Link Local
-              (addr[1] & 0xC0) == (byte)0x80) ||
-            (addr[0] == (byte)0x20 && // Teredo prefix
-              addr[1] == (byte)0x01 && addr[2] == (byte)0x00 && addr[3] == (byte)0x00) ||
-            (addr[0] == (byte)0x20 && // ORCHIDv2 prefix
-              addr[1] == (byte)0x01 && addr[2] == (byte)0x00 && (addr[3] & 0xF0) == 0x20))
+            if (addr[0] == 0xFF || // Multicast
+            (addr[0] == 0xFE && // Link Local
+              (addr[1] & 0xC0) == 0x80) ||
+            (addr[0] == 0x20 && // Teredo prefix
+              addr[1] == 0x01 && addr[2] == 0x00 && addr[3] == 0x00) ||
+            (addr[0] == 0x20 && // ORCHIDv2 prefix
+              addr[1] == 0x01 && addr[2] == 0x00 && (addr[3] & 0xF0) == 0x20))
             {
                 return false;
             }
             int i = 0;
             for (; i < 16; ++i)
             {
-                if (addr[i] != (byte)0)
+                if (addr[i] != 0)
                 {
                     break;
                 }
             }
-            if (i == 16 || (i == 15 && addr[15] == (byte)1))
+            if (i == 16 || (i == 15 && addr[15] == 1))
             {
                 return false;
             }
@@ -575,7 +575,7 @@ namespace Shared.Proxy
 
                         if (_fragmentPacketPos == 0)
                         {
-                            if (announced_len > (ulong)(int.MaxValue - CTRL_MSG_HDR_SIZE - 1))
+                            if (announced_len > int.MaxValue - CTRL_MSG_HDR_SIZE - 1)
                             {
                                 Log.Debug(_debugName.CreateCallerLog("Fragmented message too long"));
                                 _fragmentPacket = null;
@@ -588,7 +588,7 @@ namespace Shared.Proxy
                             _fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + 1 + this_len];
 
                         }
-                        else if (packet[CTRL_MSG_HDR_SIZE] != _fragmentSubtype || packet[CTRL_MSG_HDR_SIZE + 1] != _fragmentCompression || (ulong)(_fragmentTotalLength - _fragmentPacketPos) != announced_len)
+                        else if (packet[CTRL_MSG_HDR_SIZE] != _fragmentSubtype || packet[CTRL_MSG_HDR_SIZE + 1] != _fragmentCompression || _fragmentTotalLength - _fragmentPacketPos != announced_len)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Out of order fragment"));
                             _fragmentPacketPos = 0;
@@ -616,7 +616,7 @@ namespace Shared.Proxy
                         {
                             fp[0] = VpnTypeCtrl;
                             fp[1] = _fragmentSubtype;
-                            fp[2] = (byte)0; fp[3] = (byte)0;
+                            fp[2] = 0; fp[3] = 0;
                             fp[4] = _fragmentCompression;
                             HandleControlPacket(fp, (int)(CTRL_MSG_HDR_SIZE + 1 + _fragmentTotalLength));
                             _fragmentPacketPos = 0;

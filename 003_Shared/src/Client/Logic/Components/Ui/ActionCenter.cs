@@ -141,7 +141,7 @@ public class ActionCenter : IActionCenter, IActionCenterSession, IActionCenterCo
     {
         // Only IUserAction entries carry an id. Other actions are skipped, and the first match
         // wins if ids repeat.
-        return _actions.Where(action => action is IUserAction).Cast<IUserAction>()
+        return _actions.OfType<IUserAction>()
             .FirstOrDefault(ua => ua.Id == id);
     }
 

@@ -59,7 +59,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
                 DisableNewUserOnboarding = clientSettings.NewUserOnboarding == ShowOrHide.Hide,
                 DisableProfiles = clientSettings.ShowAddAndRemoveProfiles == ShowOrHide.Hide,
                 DisableQuit = clientSettings.Quit == ShowOrHide.Hide,
-                DisableRememberMe = (int)clientSettings.KeepMeSignedIn != 0,
+                DisableRememberMe = clientSettings.KeepMeSignedIn != Toggle.Show,
                 DisableSignout = clientSettings.SignOut == ShowOrHide.Hide,
                 DisableSuspend = clientSettings.SuspendAndResume == ShowOrHide.Hide
             };
