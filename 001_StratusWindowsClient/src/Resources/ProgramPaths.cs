@@ -23,9 +23,7 @@ namespace Stratus.WindowsClient.Resources
         internal static string GetLocalConfigPath()
         {
             var roamingFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            var evsatixFolder = Path.Combine(roamingFolderPath, "Evsatix");
-
-            return evsatixFolder;
+            return Path.Combine(roamingFolderPath, "Evsatix");
         }
 
         public static string GetLocalProfilePath()

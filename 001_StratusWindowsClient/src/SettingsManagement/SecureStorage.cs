@@ -190,8 +190,7 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
         // does not prompt for it.
         CngProperty cngProperty = new("SmartCardPin", pin.ToByteArray(Encoding.Unicode), CngPropertyOptions.None);
         cng.Key.SetProperty(cngProperty);
-        byte[] signature = cng.SignData(dataToSign, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
-        return signature;
+        return cng.SignData(dataToSign, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
     }
 
     /// <summary>

@@ -18,9 +18,7 @@ public static class WMIHandler
 
 			// Only the first instance is read, and a missing property value gives null rather than
 			// an exception.
-			string? cpuId = wmiConnection.CreateQuery("SELECT * FROM " + className).Select(p => p[propertyName]?.ToString()).FirstOrDefault();
-
-			return cpuId;
+			return wmiConnection.CreateQuery("SELECT * FROM " + className).Select(p => p[propertyName]?.ToString()).FirstOrDefault();
 		}
 		catch (Exception exc)
 		{

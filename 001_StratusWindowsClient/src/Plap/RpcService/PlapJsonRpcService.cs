@@ -155,9 +155,7 @@ internal class PlapJsonRpcService : ConfiguratorJsonRpcService
 
         // Never waits for a running check: the caller gets false until it completes, and is
         // expected to poll again.
-        var contract = new GenericContract { Success = _checkLdapTask.IsCompleted && await _checkLdapTask.ConfigureAwait(false) };
-
-        return contract;
+        return new GenericContract { Success = _checkLdapTask.IsCompleted && await _checkLdapTask.ConfigureAwait(false) };
     }
 
     [JsonRpcMethod("request-logout")]

@@ -143,9 +143,7 @@ public class HttpRequestReader
         var parsedFirstLine = ParseFirstLine(firstLine);
         var uri = new HttpUri(parsedFirstLine.Path);
 
-        var request = new HttpRequest(parsedFirstLine.Method, dictionary, uri, null);
-
-        return request;
+        return new HttpRequest(parsedFirstLine.Method, dictionary, uri, null);
     }
 
     private void SkipBuffer(int octetLength)

@@ -12,7 +12,7 @@ public static class HttpResponseWriter
         if (response == null)
             return;
 
-        var accum = $"{"HTTP/1.1"} {response.Code.Code} {response.CodeText}\n";
+        var accum = $"HTTP/1.1 {response.Code.Code} {response.CodeText}\n";
 
         var dict = new HttpHeaderDictionary(response.Headers);
 

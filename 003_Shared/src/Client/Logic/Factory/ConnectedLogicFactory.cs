@@ -99,8 +99,7 @@ namespace Shared.Client.Logic.Factory
             // The site status provider gets always-on behaviour only when the client runs as a
             // service and the system reports always-on. A non-service client stays off even on an
             // always-on system.
-            var siteStatusProvider = new SiteStatusProvider(loginData.ControllerUrl, _tokenProvider, _certificateProvider, _overrideSrcIpProvider, _appConfig.SettingsManager.IsService && isAlwaysOn);
-            return siteStatusProvider;
+            return new SiteStatusProvider(loginData.ControllerUrl, _tokenProvider, _certificateProvider, _overrideSrcIpProvider, _appConfig.SettingsManager.IsService && isAlwaysOn);
         }
 
         public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic, SiteStatusProvider siteStatusProvider)

@@ -285,10 +285,7 @@ public class SamlProvider : IdentityProvider
         }
 
         // The first child's value is used, so a NameID whose first child is an element gives null.
-        var ret = nameIdNode.ChildNodes.FirstOrDefault()?.Value;
-        return ret != null
-            ? $"{ret}"
-            : null;
+        return nameIdNode.ChildNodes.FirstOrDefault()?.Value;
     }
 
     private string? CreateFromCustomSaml(XmlDocument doc, IDictionary<string, string> ns, SamlUserNameAttributeOptions optionsSelection)

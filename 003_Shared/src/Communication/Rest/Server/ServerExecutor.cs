@@ -84,9 +84,7 @@ namespace Shared.Communication.Rest.Server
                 status = new HttpResponseCode(204);
             }
 
-            var responseString = CreateJSONResponse(status, "OK", answerData);
-
-            return responseString;
+            return CreateJSONResponse(status, "OK", answerData);
         }
 
         private static HttpResponse CreateJSONResponse(HttpResponseCode code, string codeText, string jsonBody)

@@ -202,8 +202,7 @@ public class SetupLogic
 
     public async Task<IList<Profile>> ListProfilesAsync()
     {
-        var profiles = await _currentSetup.FetchAllProfilesAsync().ConfigureAwait(false);
-        return profiles;
+        return await _currentSetup.FetchAllProfilesAsync().ConfigureAwait(false);
     }
 
     public Task<Profile> CreateNewProfileAsync(string url)
