@@ -16,14 +16,12 @@ public static class Session
     {
         var user     = string.Empty;
         var domain   = string.Empty;
-        var buf      = IntPtr.Zero;
-        var bufBytes = 0;
 
         // A returned size of 1 or less is only the terminator, meaning no user is signed in to the
         // session.
         if (NativeMethods.WTSQuerySessionInformation(IntPtr.Zero, (uint)sessionId,
                 NativeMethods.WtsInfoClass.WtsUserName,
-                out buf, out bufBytes) && bufBytes > 1)
+                out var buf, out var bufBytes) && bufBytes > 1)
         {
             user = Marshal.PtrToStringAnsi(buf);
             NativeMethods.WTSFreeMemory(buf);
@@ -70,11 +68,9 @@ public static class Session
     {
         // Starts as a non-active state so that a failed query reports the session as inactive.
         var connectState   = 8; // Defaults to 8 (WTSDown)
-        var buff           = IntPtr.Zero;
-        var bytesReturned  = 0;
 
         if (NativeMethods.WTSQuerySessionInformation(IntPtr.Zero, sessionId,
-                NativeMethods.WtsInfoClass.WtsConnectState, out buff, out bytesReturned) && bytesReturned > 1)
+                NativeMethods.WtsInfoClass.WtsConnectState, out var buff, out var bytesReturned) && bytesReturned > 1)
         {
             connectState = Marshal.ReadInt32(buff);
             NativeMethods.WTSFreeMemory(buff);

@@ -152,7 +152,7 @@ namespace Shared.Proxy
             {
                 ag.Handle((e) =>
                 {
-                    if (e is SocketException se)
+                    if (e is SocketException)
                     {
                         SslWrapper.shim_log_device("lookup of " + host + " failed: " + e.Message);
                         return true;

@@ -187,7 +187,7 @@ namespace Stratus.WindowsClient.Updater.Service
         /// </summary>
         private static bool RobustCopy(string path, string tempInstallerPath, int copyRetries = InstallerCopyMaxRetries)
         {
-            var fileSize = 0L;
+            long fileSize;
             try
             {
                 var fileInfo = new FileInfo(path);

@@ -74,7 +74,7 @@ namespace Shared.Client.Logic.IdentityProviders
 
             var utcString = Convert.ToBase64String(utcBytes);
 
-            var signature = default(byte[]);
+            byte[]? signature;
             try
             {
                 signature = SecureCertificate.SignData(utcBytes, pin);
