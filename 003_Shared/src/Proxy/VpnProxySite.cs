@@ -585,7 +585,7 @@ namespace Shared.Proxy
                             _fragmentCompression = packet[CTRL_MSG_HDR_SIZE + 1];
                             _fragmentTotalLength = (uint)announced_len;
                             // The buffer grows as fragments arrive, up to the announced total.
-                            _fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + 1 + this_len];
+                            _fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + this_len];
 
                         }
                         else if (packet[CTRL_MSG_HDR_SIZE] != _fragmentSubtype || packet[CTRL_MSG_HDR_SIZE + 1] != _fragmentCompression || _fragmentTotalLength - _fragmentPacketPos != announced_len)
@@ -602,15 +602,15 @@ namespace Shared.Proxy
                             _fragmentPacketPos = 0;
                             break;
                         }
-                        long needed_len = CTRL_MSG_HDR_SIZE + 1 + (long)_fragmentPacketPos + this_len;
+                        long needed_len = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + (long)_fragmentPacketPos + this_len;
                         if (fp.Length < needed_len)
                         {
-                            long full_len = CTRL_MSG_HDR_SIZE + 1 + (long)_fragmentTotalLength;
+                            long full_len = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + (long)_fragmentTotalLength;
                             long grown_len = Math.Max(needed_len, Math.Min((long)fp.Length * 2, full_len));
                             Array.Resize(ref fp, (int)grown_len);
                             _fragmentPacket = fp;
                         }
-                        Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fp, CTRL_MSG_HDR_SIZE + 1 + _fragmentPacketPos, this_len);
+                        Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fp, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + _fragmentPacketPos, this_len);
                         _fragmentPacketPos += this_len;
                         if (_fragmentPacketPos == _fragmentTotalLength)
                         {
@@ -618,7 +618,7 @@ namespace Shared.Proxy
                             fp[1] = _fragmentSubtype;
                             fp[2] = 0; fp[3] = 0;
                             fp[4] = _fragmentCompression;
-                            HandleControlPacket(fp, (int)(CTRL_MSG_HDR_SIZE + 1 + _fragmentTotalLength));
+                            HandleControlPacket(fp, (int)(CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + _fragmentTotalLength));
                             _fragmentPacketPos = 0;
                             _fragmentPacket = null;
                             break;
@@ -724,7 +724,7 @@ namespace Shared.Proxy
         {
             byte[] packet = Encoding.UTF8.GetBytes(msg);
             int len = packet.Length;
-            byte[] buf = new byte[CTRL_MSG_HDR_SIZE + 1 + len];
+            byte[] buf = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + len];
             buf[0] = VpnTypeCtrl;
             buf[1] = VpnSubTypeJsonRpc;
             buf[CTRL_MSG_HDR_SIZE] = Uncompressed;
@@ -740,7 +740,7 @@ namespace Shared.Proxy
                 }
             }
 
-            len = len + 1;
+            len += CTRL_COMPRESSION_HDR_SIZE;
 
             if (len + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && (_currentVpnGateway?.Protocol == "dtls"))
             {
@@ -753,7 +753,7 @@ namespace Shared.Proxy
             {
                 rv = true;
                 int bytesSent = 0;
-                len--;
+                len -= CTRL_COMPRESSION_HDR_SIZE;
                 byte[] fragmentbuf = new byte[MAX_PACKET_SIZE];
                 while (bytesSent < len)
                 {
@@ -764,8 +764,8 @@ namespace Shared.Proxy
                     {
                         this_len = MAX_FRAGMENT_DATA_LEN;
                     }
-                    fragmentbuf[2] = (byte)((this_len + 6) / 256);
-                    fragmentbuf[3] = (byte)((this_len + 6) % 256);
+                    fragmentbuf[2] = (byte)((this_len + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                    fragmentbuf[3] = (byte)((this_len + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     fragmentbuf[4] = VpnSubTypeJsonRpc;
                     fragmentbuf[5] = ZlibCompression;
                     int left_to_send = len - bytesSent - this_len;
@@ -773,7 +773,7 @@ namespace Shared.Proxy
                     fragmentbuf[7] = (byte)((left_to_send >> 16) & 0xFF);
                     fragmentbuf[8] = (byte)((left_to_send >> 8) & 0xFF);
                     fragmentbuf[9] = (byte)(left_to_send & 0xFF);
-                    Array.Copy(buf, CTRL_MSG_HDR_SIZE + 1 + bytesSent, fragmentbuf, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, this_len);
+                    Array.Copy(buf, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + bytesSent, fragmentbuf, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, this_len);
                     if (SslWrapper.shim_write(_tunnel, fragmentbuf, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + this_len, 0) != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + this_len)
                     {
                         rv = false;

@@ -950,7 +950,7 @@ namespace Shared.Vpn
             var tmp = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + totSize];
             tmp[0] = VpnTypeCtrl;
             tmp[1] = VpnSubTypeJsonRpc;
-            tmp[4] = Uncompressed;
+            tmp[CTRL_MSG_HDR_SIZE] = Uncompressed;
             Buffer.BlockCopy(bytes, 0, tmp, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, totSize);
             // The compressed output is written over the uncompressed copy in tmp. It is used only
             // if shim_pack returns a positive size within totSize.
@@ -960,7 +960,7 @@ namespace Shared.Vpn
                 if (o > 0)
                 {
                     totSize = o;
-                    tmp[4] = ZlibCompression;
+                    tmp[CTRL_MSG_HDR_SIZE] = ZlibCompression;
                 }
             }
             totSize += CTRL_COMPRESSION_HDR_SIZE;
