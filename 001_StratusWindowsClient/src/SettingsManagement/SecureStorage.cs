@@ -244,9 +244,9 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
         // it is freed straight after the copy.
         var gcHandle = GCHandle.Alloc(uiPolicyBytes, GCHandleType.Pinned);
         var ptr = gcHandle.AddrOfPinnedObject();
-        var pp = Marshal.PtrToStructure<CngInterop.UiPolicy>(ptr);
+        var uiPolicy = Marshal.PtrToStructure<CngInterop.UiPolicy>(ptr);
         gcHandle.Free();
-        return pp.DwFlags != 0;
+        return uiPolicy.DwFlags != 0;
     }
 
     /// <summary>

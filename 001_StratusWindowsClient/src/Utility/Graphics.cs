@@ -8,24 +8,21 @@ namespace Stratus.WindowsClient.Utility;
 static class Graphics
 {
     /// <summary>
-    /// Input and output are base64. Despite the name, any format GDI+ can read is accepted. Copying
-    /// into a new Bitmap lets the source stream be closed, since Image.FromStream needs its stream
-    /// to stay open.
+    /// Input and output are base64; any format GDI+ can read is accepted. Copying into a new
+    /// Bitmap lets the source stream be closed, since Image.FromStream needs its stream to stay
+    /// open.
     /// </summary>
-    public static string ConvertToBitmap(string jpeg)
+    public static string ConvertToBitmap(string imageBase64)
     {
-        byte[] jpegBytes = Convert.FromBase64String(jpeg);
+        byte[] imageBytes = Convert.FromBase64String(imageBase64);
         Bitmap bitmap;
-        using (MemoryStream jpegMs = new MemoryStream(jpegBytes))
+        using (MemoryStream imageStream = new MemoryStream(imageBytes))
         {
-            Image jpeg2 = Image.FromStream(jpegMs);
-            bitmap = new Bitmap(jpeg2);
+            Image image = Image.FromStream(imageStream);
+            bitmap = new Bitmap(image);
         }
-        Image bmp = bitmap;
         MemoryStream ms = new MemoryStream();
-        bmp.Save(ms, ImageFormat.Bmp);
-        var arr = ms.ToArray();
-        string bmpBase64 = Convert.ToBase64String(arr);
-        return bmpBase64;
+        bitmap.Save(ms, ImageFormat.Bmp);
+        return Convert.ToBase64String(ms.ToArray());
     }
 }

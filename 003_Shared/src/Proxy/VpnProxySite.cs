@@ -191,14 +191,14 @@ namespace Shared.Proxy
             if (sum_weights > 0)
             {
                 Random r = new Random();
-                int n = r.Next(0, sum_weights);
+                int draw = r.Next(0, sum_weights);
                 sum_weights = 0;
                 foreach (VpnGateway gw in Gateways)
                 {
                     if (gw != null && DateTime.Now.Subtract(gw.DeadAt).TotalSeconds >= 30 && gw.AppsUnhealthy <= minUnhealthy)
                     {
                         sum_weights += gw.Weight;
-                        if (sum_weights > n)
+                        if (sum_weights > draw)
                         {
                             return gw;
                         }

@@ -171,7 +171,7 @@ namespace Shared.Vpn
             // that level, and not marked dead within the last 30 seconds, take part in the
             // weighted draw.
             var minUnhealthy = Gateways.Min(gw => gw?.AppsUnhealthy);
-            var alive = 0;
+            var totalWeight = 0;
             foreach (var gw in Gateways)
             {
                 if (gw != null)
@@ -180,20 +180,20 @@ namespace Shared.Vpn
                     {
                         if (gw.AppsUnhealthy <= minUnhealthy)
                         {
-                            alive += gw.Weight;
+                            totalWeight += gw.Weight;
                         }
                     }
                 }
             }
 
-            if (alive > 0)
+            if (totalWeight > 0)
             {
                 var r = new Random();
-                // The draw is weighted by the Weight field. For weights 1 and 3, rg is in 0..3,
+                // The draw is weighted by the Weight field. For weights 1 and 3, draw is in 0..3,
                 // and a value of 1..3 picks the second gateway. The second loop must apply exactly
-                // the same filter as the first so that the running sum can reach alive.
-                var rg = r.Next(0, alive);
-                alive = 0;
+                // the same filter as the first so that the running sum can reach totalWeight.
+                var draw = r.Next(0, totalWeight);
+                totalWeight = 0;
                 foreach (var gw in Gateways)
                 {
                     if (gw != null)
@@ -202,8 +202,8 @@ namespace Shared.Vpn
                         {
                             if (gw.AppsUnhealthy <= minUnhealthy)
                             {
-                                alive += gw.Weight;
-                                if (alive > rg)
+                                totalWeight += gw.Weight;
+                                if (totalWeight > draw)
                                 {
                                     return gw;
                                 }

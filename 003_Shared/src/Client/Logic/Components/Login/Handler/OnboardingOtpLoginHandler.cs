@@ -83,12 +83,12 @@ public class OnboardingOtpLoginHandler : ConnectLoginHandler<OnBoardingOtpAction
         {
             Log.Info("Onboarding OTP login aborted due to collective failover during login finalization.");
         }
-        catch (ErrorMessageException ex2)
+        catch (ErrorMessageException ex)
         {
             // A rejected code keeps the user on this prompt with the server's messages instead of
             // leaving the step.
-            action.ErrorMessage = ex2.ErrorMessage;
-            action.ExtraErrorMessage = ex2.ExtraErrorMessage;
+            action.ErrorMessage = ex.ErrorMessage;
+            action.ExtraErrorMessage = ex.ExtraErrorMessage;
             await RequestNewInputAsync(action).ConfigureAwait(continueOnCapturedContext: false);
         }
         catch (OnBoardingLoginException)
@@ -99,10 +99,10 @@ public class OnboardingOtpLoginHandler : ConnectLoginHandler<OnBoardingOtpAction
         {
             await GoBackToLoginAsync(new ErrorMessage(DisplayMessages.OnBoardingFailedError)).ConfigureAwait(continueOnCapturedContext: false);
         }
-        catch (RadiusReinitializeException ex3)
+        catch (RadiusReinitializeException ex)
         {
             action.ErrorMessage = new ErrorMessage(DisplayMessages.RadiusReEnter);
-            action.ExtraErrorMessage = new ErrorMessage(ex3.ExtraMessage);
+            action.ExtraErrorMessage = new ErrorMessage(ex.ExtraMessage);
             try
             {
                 // A failed reinitialisation is ignored and the user is prompted again with the

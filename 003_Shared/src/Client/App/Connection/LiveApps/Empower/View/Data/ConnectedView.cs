@@ -132,18 +132,18 @@ public class ConnectedView
             shortcut =>
             {
                 Shared.Client.App.Connection.LiveApps.Empower.Types.RemoteConnectionInfo? usable = null;
-                var ri = shortcut.RemoteConnection;
-                if (ri != null)
+                var remoteConnection = shortcut.RemoteConnection;
+                if (remoteConnection != null)
                 {
                     // A remote connection that fails IsValid is dropped, so neither the fallback
                     // Uri nor RemoteConnectionInfo is built from it.
-                    if (ri.IsValid())
+                    if (remoteConnection.IsValid())
                     {
-                        usable = ri;
+                        usable = remoteConnection;
                     }
                     else
                     {
-                        Shared.Debug.Log.Warn($"Dropping remote connection for '{shortcut.Id}': invalid port {ri.Port}");
+                        Shared.Debug.Log.Warn($"Dropping remote connection for '{shortcut.Id}': invalid port {remoteConnection.Port}");
                     }
                 }
                 return new AppShortcutContract
