@@ -26,6 +26,21 @@ public static class EnumerableExtensions
         return items ?? [];
     }
 
+    /// <summary>
+    /// A hash that agrees with comparing the items in order; a null sequence hashes like an empty
+    /// one.
+    /// </summary>
+    public static int ContentHashCode<T>(this IEnumerable<T>? items)
+    {
+        unchecked
+        {
+            var hash = 0;
+            foreach (var item in items.OrEmptyIfNull())
+                hash = (hash * 397) ^ (item is null ? 0 : item.GetHashCode());
+            return hash;
+        }
+    }
+
     public static bool CaseInsensitiveContains(this IEnumerable<string>? items, string? value)
     {
         return items != null && items.Any(item => string.Equals(item, value, StringComparison.OrdinalIgnoreCase));

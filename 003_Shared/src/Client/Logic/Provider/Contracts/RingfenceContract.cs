@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.Json.Serialization;
+using Shared.Extensions;
 namespace Shared.Client.Logic.Provider.Contracts;
 
 /// <summary>
@@ -49,21 +50,9 @@ public class RingfenceContract
             hashCode = (hashCode * 397) ^ Direction.GetHashCode();
             // Hashes the list items in order, which agrees with the item comparison in
             // Equals.
-            hashCode = (hashCode * 397) ^ ListHash(Hosts);
-            hashCode = (hashCode * 397) ^ ListHash(Ports);
+            hashCode = (hashCode * 397) ^ Hosts.ContentHashCode();
+            hashCode = (hashCode * 397) ^ Ports.ContentHashCode();
             return hashCode;
-        }
-    }
-
-    private static int ListHash(List<string>? list)
-    {
-        unchecked
-        {
-            var hash = 0;
-            if (list is null) return hash;
-            foreach (var item in list)
-                hash = (hash * 397) ^ item.GetHashCode();
-            return hash;
         }
     }
     

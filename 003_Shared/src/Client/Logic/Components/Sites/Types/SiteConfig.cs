@@ -181,39 +181,27 @@ public class SiteConfig
         {
             var hashCode = ClientCertificateP12 != null ? ClientCertificateP12.GetHashCode() : 0;
             hashCode = (hashCode * 397) ^ (CaCert != null ? CaCert.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ SequenceHash(Sites);
+            hashCode = (hashCode * 397) ^ Sites.ContentHashCode();
             hashCode = (hashCode * 397) ^ Id.GetHashCode();
-            hashCode = (hashCode * 397) ^ SequenceHash(DnsServers);
-            hashCode = (hashCode * 397) ^ SequenceHash(DnsSearchDomains);
-            hashCode = (hashCode * 397) ^ SequenceHash(Controllers);
+            hashCode = (hashCode * 397) ^ DnsServers.ContentHashCode();
+            hashCode = (hashCode * 397) ^ DnsSearchDomains.ContentHashCode();
+            hashCode = (hashCode * 397) ^ Controllers.ContentHashCode();
             hashCode = (hashCode * 397) ^ BlockLocalDnsRequests.GetHashCode();
-            hashCode = (hashCode * 397) ^ SequenceHash(RingfenceRules);
+            hashCode = (hashCode * 397) ^ RingfenceRules.ContentHashCode();
             hashCode = (hashCode * 397) ^ VerifyFirewall.GetHashCode();
             hashCode = (hashCode * 397) ^ VerifyRoutes.GetHashCode();
             hashCode = (hashCode * 397) ^ VerifyAutoConfigUrl.GetHashCode();
             hashCode = (hashCode * 397) ^ Background.GetHashCode();
             hashCode = (hashCode * 397) ^ (ProxyAutoConfigUrl != null ? ProxyAutoConfigUrl.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ ProxyAutoConfigUrlPersist.GetHashCode();
-            hashCode = (hashCode * 397) ^ SequenceHash(PolicyDnsDomains);
-            hashCode = (hashCode * 397) ^ SequenceHash(DnsIpRegistrations);
+            hashCode = (hashCode * 397) ^ PolicyDnsDomains.ContentHashCode();
+            hashCode = (hashCode * 397) ^ DnsIpRegistrations.ContentHashCode();
             hashCode = (hashCode * 397) ^ EnforceWindowsNetworkProfileAsDomain.GetHashCode();
             hashCode = (hashCode * 397) ^ (OverrideSrcIp != null ? OverrideSrcIp.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ NetworkIdleTimeout;
             hashCode = (hashCode * 397) ^ (TraceParent != null ? TraceParent.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ (SigninId != null ? SigninId.GetHashCode() : 0);
             return hashCode;
-        }
-    }
-
-    private static int SequenceHash<T>(IEnumerable<T>? items)
-    {
-        unchecked
-        {
-            var hash = 0;
-            if (items == null) return hash;
-            foreach (var item in items)
-                hash = (hash * 397) ^ (item is null ? 0 : item.GetHashCode());
-            return hash;
         }
     }
 }

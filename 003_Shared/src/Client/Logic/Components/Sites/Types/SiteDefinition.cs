@@ -105,21 +105,6 @@ public readonly struct SiteDefinition(
 
     public override bool Equals(object? obj) => obj is SiteDefinition other && Equals(other);
 
-    private static int SequenceHashCode<T>(IEnumerable<T>? sequence)
-    {
-        if (sequence is null) return 0;
-
-        unchecked
-        {
-            var hash = 17;
-            foreach (var item in sequence)
-            {
-                hash = (hash * 31) ^ (item is null ? 0 : EqualityComparer<T>.Default.GetHashCode(item));
-            }
-            return hash;
-        }
-    }
-
     public override int GetHashCode()
     {
         // Multiply by 397 and XOR per member; unchecked lets the product wrap around instead of
@@ -129,11 +114,11 @@ public readonly struct SiteDefinition(
             var hashCode = Id != null ? Id.GetHashCode() : 0;
             hashCode = (hashCode * 397) ^ (AllocatedIpv4 != null ? AllocatedIpv4.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ (AllocatedIpv6 != null ? AllocatedIpv6.GetHashCode() : 0);
-            hashCode = (hashCode * 397) ^ SequenceHashCode(Gateways);
-            hashCode = (hashCode * 397) ^ SequenceHashCode(ConnectionBrokers);
+            hashCode = (hashCode * 397) ^ Gateways.ContentHashCode();
+            hashCode = (hashCode * 397) ^ ConnectionBrokers.ContentHashCode();
             hashCode = (hashCode * 397) ^ EntitlementBasedRouting.GetHashCode();
-            hashCode = (hashCode * 397) ^ SequenceHashCode(Routes);
-            hashCode = (hashCode * 397) ^ SequenceHashCode(ExcludedRoutes);
+            hashCode = (hashCode * 397) ^ Routes.ContentHashCode();
+            hashCode = (hashCode * 397) ^ ExcludedRoutes.ContentHashCode();
             hashCode = (hashCode * 397) ^ (SpaConfigWithMode != null ? SpaConfigWithMode.GetHashCode() : 0);
             hashCode = (hashCode * 397) ^ (ParentSpanId != null ? ParentSpanId.GetHashCode() : 0);
             return hashCode;
