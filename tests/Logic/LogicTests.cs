@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -135,5 +136,19 @@ public class LogicTests
         monitor.Start();
 
         await Wait.UntilAsync(monitor.SleepDetected);
+    }
+
+    /// <summary>
+    /// A system idle counter that drops means the user just acted, so idle time starts again.
+    /// </summary>
+    [Fact]
+    public async Task IdleTimeStartsAgainWhenTheSystemCounterDrops()
+    {
+        var idle = new IdleTimeAggregator();
+        idle.SetSecondsIdle(0u);
+        await Task.Delay(1100);
+        Assert.Equal(1u, idle.GetSecondsIdle(60u));
+
+        Assert.Equal(0u, idle.GetSecondsIdle(2u));
     }
 }

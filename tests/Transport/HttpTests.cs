@@ -72,4 +72,13 @@ public class HttpTests
         Assert.Equal(200, response.Code.Code);
         Assert.Equal("PUT /saml grüß SAMLResp=", response.Body);
     }
+
+    [Fact]
+    public void RequestOverTheSizeLimitIsRefused()
+    {
+        // A header that never ends, and one that declares a body of a gigabyte.
+        Assert.Throws<IOException>(() => new HttpRequestReader().FeedData(new byte[11 * 1024 * 1024]));
+        Assert.Throws<IOException>(() => new HttpRequestReader().FeedData(
+            Encoding.ASCII.GetBytes("POST /saml HTTP/1.1\r\nContent-Length: 1073741824\r\n\r\n")));
+    }
 }

@@ -7,7 +7,7 @@ namespace Tests.Transport;
 
 /// <summary>
 /// The project's websocket client and server joined over a loopback socket pair: upgrade handshake,
-/// masked client frames, and server frames with the 16-bit extended length.
+/// masked client frames, and a long server message sent in fragments.
 /// </summary>
 public class WebsocketTests
 {
@@ -38,7 +38,8 @@ public class WebsocketTests
         await client.SendMessageAsync("{\"method\":\"ping\"}");
         Assert.Equal("{\"method\":\"ping\"}", await server.ReadMessageAsync().WaitAsync(TimeSpan.FromSeconds(10)));
 
-        var longText = new string('x', 1000) + "é";
+        // Sent as two frames, 64-bit and 16-bit extended length, the "é" split between them.
+        var longText = new string('x', 65_535) + "é" + new string('y', 1000);
         await server.SendMessageAsync(longText);
         Assert.Equal(longText, await client.ReadMessageAsync().WaitAsync(TimeSpan.FromSeconds(10)));
     }

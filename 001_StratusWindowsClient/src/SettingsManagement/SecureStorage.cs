@@ -325,15 +325,14 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
     /// <param name="hostname">The Evsatix Gateway hostname</param>
     public async Task MigrateNextCaCertificateAsync(string hostname, string previousOnBoardingPrefix, string nextOnBoardingPrefix)
     {
-        // The current certificate is removed before the next one is checked, so if no next
-        // certificate exists the host is left with none.
-        RemoveCaCertificate(hostname);
         string? certificate = await FetchNextCaCertificateAsync(hostname).ConfigureAwait(false);
         if (certificate == null)
         {
             Log.Warn("Next certificate is null. Cannot migrate.");
             return;
         }
+        // The current certificate is removed only once a next one is there to replace it.
+        RemoveCaCertificate(hostname);
         // The staged entry is removed before the new current one is stored; a failure in between
         // leaves neither stored.
         CertManager.RemoveCertificate($"Next-{hostname}");

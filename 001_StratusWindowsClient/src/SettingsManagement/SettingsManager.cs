@@ -53,7 +53,7 @@ namespace Stratus.WindowsClient.SettingsManagement
                     url = decryptedUrl!;
                 }
 
-                return url == null ? null : new Uri(url);
+                return Uri.TryCreate(url, UriKind.Absolute, out var controllerUrl) ? controllerUrl : null;
             }
             set
             {

@@ -19,6 +19,10 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
     private readonly string _name;
 
     private MemoryStream _memoryStream;
+    /// <summary>
+    /// The unmasked payloads of a text message whose last fragment has not arrived yet.
+    /// </summary>
+    private readonly MemoryStream _textFragments = new();
     private WebsocketConnectionLogicUpdater? _updater;
     private bool _running;
     protected readonly ICommunication Stream;
@@ -150,6 +154,28 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
         return octets == null ? string.Empty : Encoding.UTF8.GetString(octets, 0, octets.Length);
     }
 
+    /// <summary>
+    /// Joins a text message sent in fragments: a Text frame without FIN, Continuation frames,
+    /// the last one with FIN. The bytes are joined before decoding, as a character may be split.
+    /// </summary>
+    private string? JoinTextFragment(WebsocketFrame frame)
+    {
+        if (frame.IsFin && _textFragments.Length == 0)
+        {
+            return OctetsToText(frame);
+        }
+
+        _textFragments.Write(UnmaskTextIfNeeded(frame) ?? []);
+        if (!frame.IsFin)
+        {
+            return null;
+        }
+
+        var text = Encoding.UTF8.GetString(_textFragments.GetBuffer(), 0, (int)_textFragments.Length);
+        _textFragments.SetLength(0);
+        return text;
+    }
+
     private string? ReturnTextIfComplete()
     {
         // Loops so that pings, pongs and closes queued ahead of a text frame are handled within
@@ -161,9 +187,15 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
             byte[] payloadBytes = ReadPayload(frame);
             frame.Payload = new WebsocketPayload(payloadBytes);
 
-            if (frame.Opcode == WebsocketOpcode.Text)
+            if (frame.Opcode is WebsocketOpcode.Text or WebsocketOpcode.Continuation)
             {
-                return OctetsToText(frame);
+                var text = JoinTextFragment(frame);
+                if (text != null)
+                {
+                    return text;
+                }
+
+                continue;
             }
             HandleNonTextOpcode(frame);
         }
@@ -203,8 +235,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
                 HandleClose(frame);
                 break;
             default:
-                // Binary and continuation frames are not reassembled here, so a fragmented
-                // incoming text message ends up here.
+                // Binary frames are not handled here.
                 throw new NotImplementedException($"Can not handle opcode:{frame.Opcode}");
         }
     }

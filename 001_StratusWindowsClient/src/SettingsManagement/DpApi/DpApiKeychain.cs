@@ -92,7 +92,7 @@ namespace Stratus.WindowsClient.SettingsManagement.DpApi
 
             var option = _storage.ReadProtectedData();
             var result = option.Map(contract => contract?.Dictionary?.Keys.ToList());
-            return result.ValueOrDefault();
+            return result.ValueOrDefault() ?? new List<string>();
         }
     }
 }

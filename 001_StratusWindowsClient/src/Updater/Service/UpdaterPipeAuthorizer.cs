@@ -8,6 +8,7 @@ namespace Stratus.WindowsClient.Updater.Service
     using System.Text;
     using Shared.Base.Stream;
     using Shared.Base.Stream.Interfaces;
+    using Shared.Cryptography;
     using Shared.Debug;
     using StreamJsonRpc;
     using static Stratus.WindowsClient.WindowsUtils.ProcessExtensions;
@@ -32,8 +33,8 @@ namespace Stratus.WindowsClient.Updater.Service
             _tryGetClientProcessId = tryGetClientProcessId ?? TryGetClientProcessId;
             _getProcessPath = getProcessPath ?? GetProcessPath;
             _verifyCert = verifyCert ?? Verification.VerifyCert;
-            // Worked out once at construction: an unsigned service build turns off caller checks
-            // for this instance's lifetime.
+            // Worked out once at construction: a service build that carries no certificate turns off
+            // caller checks for this instance's lifetime.
             _skipCallerVerification = !(isOwnExecutableSigned ?? IsOwnExecutableSigned)();
         }
 
@@ -69,7 +70,7 @@ namespace Stratus.WindowsClient.Updater.Service
             // Skipped only after the process id and path checks have passed.
             if (_skipCallerVerification)
             {
-                Log.Warn($"Updater service executable is not signed by Evsatix, so skipping caller signature check for '{callerPath}' (PID {processId.Value}). This should only happen on developer/debug builds.");
+                Log.Warn($"Updater service executable is not signed, so skipping caller signature check for '{callerPath}' (PID {processId.Value}). This should only happen on developer/debug builds.");
                 return (true, null);
             }
 
@@ -94,7 +95,8 @@ namespace Stratus.WindowsClient.Updater.Service
         }
 
         /// <summary>
-        /// Returns true whenever signing cannot be determined, so caller checks stay on.
+        /// Returns false only for an executable that carries no certificate; a signed one whose
+        /// chain or publisher fails the check still counts as signed, so caller checks stay on.
         /// </summary>
         private static bool IsOwnExecutableSigned()
         {
@@ -107,7 +109,7 @@ namespace Stratus.WindowsClient.Updater.Service
 
             try
             {
-                return Verification.VerifyCert(ownExecutablePath);
+                return CertificateExtensions.GetAppCertificate(ownExecutablePath) != null;
             }
             catch (Exception e)
             {

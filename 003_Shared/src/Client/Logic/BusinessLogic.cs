@@ -89,10 +89,10 @@ namespace Shared.Client.Logic
         {
             Log.Debug("Begin dispose");
 
-            // Sessions are disposed before the loop flag is cleared, so a pass still running can
-            // reach disposed sessions.
-            await _sessionCollectionLogic.DisposeAsync().ConfigureAwait(false);
+            // The loop flag is cleared before the sessions are disposed, so no new pass starts on
+            // disposed sessions.
             Shutdown();
+            await _sessionCollectionLogic.DisposeAsync().ConfigureAwait(false);
             _statusProvider.OnReady -= HandleOnReady;
             _statusProvider.OnCleanUpState -= HandleOnCleanUpState;
             _statusProvider.OnShutdown -= HandleOnShutdown;

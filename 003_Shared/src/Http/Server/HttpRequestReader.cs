@@ -14,6 +14,10 @@ public class HttpRequestReader
         
         public required HttpMethod Method  { get; init; }
     }
+    /// <summary>
+    /// A request, header and body together, may not buffer more than this.
+    /// </summary>
+    private const int MaxRequestLength = 1024 * 1024 * 10;
     private byte[] _buffer = new byte[1024 * 100];
     private long _bufferPosition;
     private HttpRequestReaderState _state;
@@ -30,10 +34,10 @@ public class HttpRequestReader
         var requiredLength = _bufferPosition + data.Length;
         if (requiredLength > _buffer.Length)
         {
-            if (requiredLength > Array.MaxLength)
+            if (requiredLength > MaxRequestLength)
                 throw new IOException("Request exceeds the maximum buffer size.");
 
-            Array.Resize(ref _buffer, (int)Math.Min(Array.MaxLength, Math.Max(requiredLength, _buffer.Length * 2L)));
+            Array.Resize(ref _buffer, (int)Math.Min(MaxRequestLength, Math.Max(requiredLength, _buffer.Length * 2L)));
         }
         
         Array.Copy(data, 0, _buffer, _bufferPosition, data.Length);
@@ -173,7 +177,7 @@ public class HttpRequestReader
             if (_lastRequest.Headers.Exists("Content-Length"))
             {
                 if (!_lastRequest.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor) ||
-                    _payloadLengthToWaitFor < 0)
+                    _payloadLengthToWaitFor < 0 || _payloadLengthToWaitFor > MaxRequestLength)
                     throw new IOException("Invalid content length.");
             }
             else

@@ -21,10 +21,10 @@ namespace Shared.Client.Logic.Components.AutoUpdate;
 public class FileDownloader
 {
 	/// <summary>
-	/// One HttpClient shared by every instance, so the limits and User-Agent set in the constructor
-	/// apply to all of them.
+	/// Each instance has its own HttpClient, which the constructor sets up before any request is
+	/// sent on it.
 	/// </summary>
-	private static readonly HttpClient Client = new();
+	private readonly HttpClient _client = new();
 	public event Func<string, bool, bool, Task>? OnDownloadCompletedAsync;
 	public event Func<Exception, Task>? OnDownloadErroredAsync;
 	private readonly string _downloadDestinationPath;
@@ -37,13 +37,12 @@ public class FileDownloader
 	{
 		_downloadDestinationPath = downloadDestinationPath;
 		// 450 * 1000 * 1000 = 450,000,000 bytes.
-		Client.MaxResponseContentBufferSize = 450 * 1000 * 1000; // Max to 450mb. Larger than package.
-		Client.Timeout = _timeout;
+		_client.MaxResponseContentBufferSize = 450 * 1000 * 1000; // Max to 450mb. Larger than package.
+		_client.Timeout = _timeout;
 		// Strips non-ASCII characters, which HTTP header values cannot carry.
 		var productVersion = Regex.Replace(ApplicationVersion.Current().Version, @"[^\u0000-\u007F]+", string.Empty);
 		var productValue = new ProductHeaderValue("EvsatixClient", productVersion);
-		// Each new instance adds another product entry to the shared User-Agent header.
-		Client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(productValue));
+		_client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(productValue));
 	}
 
 	public virtual void SetFolderPermission(string path)
@@ -70,7 +69,7 @@ public class FileDownloader
 			if (_lastETag != null)
 			{
 				Log.Info($"We already have a file with ETag: {_lastETag}. Downloading file headers only to compare tags.");
-				using var headResponse = await Client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url));
+				using var headResponse = await _client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url));
 				// A matching ETag means the file from the last download is reused and completion
 				// is raised with the third argument true.
 				if (_lastETag.Equals(headResponse.Headers.ETag))
@@ -92,7 +91,7 @@ public class FileDownloader
 				File.Move(filePath, previousFilePath);
 			}
 
-			using var response = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+			using var response = await _client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
 			if (!response.IsSuccessStatusCode)
 			{
 				throw new Exception($"Download failed with status code '{(int)response.StatusCode} {response.StatusCode}'.");
@@ -133,6 +132,8 @@ public class FileDownloader
 		catch (Exception e)
 		{
 			_downloading = false;
+			// The file that is deleted below may be the one the cached tag stands for.
+			_lastETag = null;
 			Log.Error($"Error during file download. {e}");
 			try
 			{
@@ -171,7 +172,8 @@ public class FileDownloader
 		{
 			_downloading = true;
 			var filePath = _downloadDestinationPath;
-			var parentDir = Directory.GetParent(filePath);
+			// With a separator at its end, the destination folder itself is the parent of the file.
+			var parentDir = Directory.GetParent(filePath + Path.DirectorySeparatorChar);
 			if (parentDir == null)
 			{
 				Log.Error("Failed to get parent directory for download path: " + filePath);

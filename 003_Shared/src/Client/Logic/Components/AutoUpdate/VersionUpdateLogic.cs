@@ -73,7 +73,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             // If the file is a caching file then use the temporary path
             var downloadFilePath = cachedFile ? Path.Combine(InstallerDownloadTempPath, Path.GetFileName(filePath)) : filePath;
             // An unverified file is deleted and the pending flag is left unchanged, so no update
-            // is offered for it.
+            // is offered for it; its tag is dropped so that a retry downloads it again.
             if (!await VerifyInstallerAsync(downloadFilePath).ConfigureAwait(false))
             {
                 Log.Warn("Installer was downloaded but not verified");
@@ -81,6 +81,8 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 // Delete the file anyway; tolerate missing directory.
                 try { File.Delete(downloadFilePath); }
                 catch (DirectoryNotFoundException) { }
+                _fileDownloader.ClearCache();
+                await AsyncEvent.InvokeAsync(UpdateStateChangedAsync, new UpdateClientResult(UpdateClientState.Error)).ConfigureAwait(false);
                 return;
             }
 

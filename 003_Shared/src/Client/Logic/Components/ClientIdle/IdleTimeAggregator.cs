@@ -18,13 +18,14 @@ public class IdleTimeAggregator
     public uint GetSecondsIdle(uint systemSecondsIdle)
     {
         var now = DateTimeOffset.UtcNow;
-        var derivedSecondsIdleDouble = (now - _lastInteraction).TotalSeconds;
         // A counter that did not grow means new input, which resets idle time. Example: readings
-        // 30 and then 2 mean the user acted, so the next interval starts from now.
+        // 30 and then 2 mean the user acted, so idle time starts again from now.
         if (systemSecondsIdle <= _lastSystemSecondsIdle)
         {
             _lastInteraction = now;
         }
+
+        var derivedSecondsIdleDouble = (now - _lastInteraction).TotalSeconds;
 
         _lastSystemSecondsIdle = systemSecondsIdle;
         // Derived from elapsed wall time, not the system value, and capped at uint.MaxValue.
